@@ -1,0 +1,828 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+internal partial class Module1
+{
+    internal static unsafe int axf(ATL.CAxHostWindow* p, short* pbAllowShowUI) {
+        if (pbAllowShowUI == (short*)0) {
+            return -2147467261;
+        }
+        int allowValue = -1;
+        // Bit 64 set means show UI is allowed. The reported value is -1 (true) when the bit is set
+        // and 0 otherwise.
+        if ((*(int*)((nint)p + 124) & 64) == 0) {
+            allowValue = ~allowValue;
+        }
+        short allowShowUI = (short)allowValue;
+        *pbAllowShowUI = allowShowUI;
+        return 0;
+    }
+    internal static unsafe int axg(ATL.CAxHostWindow* p, char* bstrOptionKeyPath) {
+        aqf((ATL.CComBSTR*)((nint)p + 156), bstrOptionKeyPath);
+        return 0;
+    }
+    internal static unsafe int axh(ATL.CAxHostWindow* p, char** pbstrOptionKeyPath) {
+        if (pbstrOptionKeyPath == (char**)0) {
+            return -2147467261;
+        }
+        char* optionKeyPath = (char*)*(int*)((nint)p + 156);
+        *pbstrOptionKeyPath = (char*)SysAllocString(optionKeyPath);
+        return 0;
+    }
+    internal static unsafe int axi(ATL.CAxHostWindow* p, IDispatch* pDispatch) {
+        aqb((ATL.ax*)((nint)p + 8), pDispatch);
+        return 0;
+    }
+    internal static unsafe int axk(ATL.CAxHostWindow* p) {
+        return -2147467263;
+    }
+    internal static unsafe int axl(ATL.CAxHostWindow* p, uint A_0, uint A_1, IMoniker** A_2) {
+        return -2147467263;
+    }
+    internal static unsafe int axo(ATL.CAxHostWindow* p, int A_0) {
+        return -2147467263;
+    }
+    internal static unsafe int axp(ATL.CAxHostWindow* p) {
+        return -2147467263;
+    }
+    internal static unsafe int axq(ATL.CAxHostWindow* p, HWND__** phwnd) {
+        if (phwnd == (HWND__**)0) {
+            return -2147467259;
+        }
+        *(int*)phwnd = *(int*)((nint)p - 40);
+        return 0;
+    }
+    internal static unsafe int axr(ATL.CAxHostWindow* p, int A_0) {
+        return -2147467263;
+    }
+    internal static unsafe int axs(ATL.CAxHostWindow* p) {
+        return 0;
+    }
+    internal static unsafe int axu(ATL.CAxHostWindow* p) {
+        *(int*)((nint)p + 108) = *(int*)((nint)p + 108) | 2;
+        return 0;
+    }
+    internal static unsafe int axw(ATL.CAxHostWindow* p, tagSIZE A_0) {
+        return -2147467263;
+    }
+    internal static unsafe int axx(ATL.CAxHostWindow* p, int A_0) {
+        *(int*)((nint)p + 108) = *(int*)((nint)p + 108) & -3;
+        return 0;
+    }
+    internal static unsafe int axz(ATL.CAxHostWindow* p) {
+        return -2147467263;
+    }
+    internal static unsafe int aya(ATL.CAxHostWindow* p) {
+        return -2147467263;
+    }
+    internal static unsafe int aye(ATL.CAxHostWindow* p) {
+        return 0;
+    }
+    internal static unsafe int ayf(ATL.CAxHostWindow* p) {
+        return ~*(int*)((nint)p + 156) & 1;
+    }
+    internal static unsafe int ayg(ATL.CAxHostWindow* p) {
+        return ~(*(int*)((nint)p + 108) >> 4) & 1;
+    }
+    /// <summary>
+    /// Capture state is kept in bit 16 so that ayg can report it.
+    /// </summary>
+    internal static unsafe int ayh(ATL.CAxHostWindow* p, int fCapture) {
+        if (fCapture != 0) {
+            SetCapture((HWND__*)*(int*)((nint)p - 40));
+            *(int*)((nint)p + 108) = *(int*)((nint)p + 108) | 16;
+        } else {
+            ReleaseCapture();
+            *(int*)((nint)p + 108) = *(int*)((nint)p + 108) & -17;
+        }
+        return 0;
+    }
+    internal static unsafe int ayi(ATL.CAxHostWindow* p) {
+        return ~(*(int*)((nint)p + 108) >> 5) & 1;
+    }
+    internal static unsafe int ayj(ATL.CAxHostWindow* p, int fGotFocus) {
+        *(int*)((nint)p + 108) = *(int*)((nint)p + 108) ^ (fGotFocus << 5 ^ *(int*)((nint)p + 108)) & 32;
+        return 0;
+    }
+    internal static unsafe int aym(ATL.CAxHostWindow* p, tagRECT* pRect, int fErase) {
+        InvalidateRect((HWND__*)*(int*)((nint)p - 40), pRect, fErase);
+        return 0;
+    }
+    internal static unsafe int ayn(ATL.CAxHostWindow* p, HRGN__* hRGN, int fErase) {
+        InvalidateRgn((HWND__*)*(int*)((nint)p - 40), hRGN, fErase);
+        return 0;
+    }
+    internal static unsafe int ayo(ATL.CAxHostWindow* p, int A_0, int A_1, tagRECT* A_2, tagRECT* A_3) {
+        return 0;
+    }
+    internal static unsafe int ayp(ATL.CAxHostWindow* p, tagRECT* A_0) {
+        return 0;
+    }
+    internal static unsafe int ayq(ATL.CAxHostWindow* p, uint msg, uint wParam, int lParam, int* plResult) {
+        *plResult = CallWindowProcW((void*)*(int*)((nint)p - 44 + 32), (HWND__*)*(int*)((nint)p - 44 + 4), msg, wParam, lParam);
+        return 0;
+    }
+    internal static unsafe int ayr(ATL.CAxHostWindow* p) {
+        return 0;
+    }
+    internal static unsafe int ays(ATL.CAxHostWindow* p, int A_0) {
+        return 0;
+    }
+    internal static unsafe int ayu(ATL.CAxHostWindow* p, _POINTL* A_0, tagPOINTF* A_1, uint A_2) {
+        return -2147467263;
+    }
+    internal static unsafe int avy(ATL.CAxHostWindow* p, tagMSG* A_0, uint A_1) {
+        return 1;
+    }
+    internal static unsafe int ayv(ATL.CAxHostWindow* p, int fGotFocus) {
+        *(int*)((nint)p + 104) = *(int*)((nint)p + 104) ^ (fGotFocus << 5 ^ *(int*)((nint)p + 104)) & 32;
+        return 0;
+    }
+    internal static unsafe int ayw(ATL.CAxHostWindow* p) {
+        return -2147467263;
+    }
+    internal static unsafe void ayx(ATL.CAxHostWindow* p, tagFORMATETC* A_0, tagSTGMEDIUM* A_1) {
+    }
+    internal static unsafe void ayy(ATL.CAxHostWindow* p, uint A_0, int A_1) {
+    }
+    internal static unsafe void ayz(ATL.CAxHostWindow* p, IMoniker* A_0) {
+    }
+    internal static unsafe void aza(ATL.CAxHostWindow* p) {
+    }
+    internal static unsafe void azb(ATL.CAxHostWindow* p) {
+    }
+    internal static unsafe int azc(ATL.CAxHostWindow* p, IBindCtx* A_0, char* A_1, uint* A_2, IMoniker** A_3) {
+        return -2147467263;
+    }
+    internal static unsafe int aze(ATL.CAxHostWindow* p, int fLock) {
+        *(int*)((nint)p + 100) = *(int*)((nint)p + 100) ^ (fLock << 7 ^ *(int*)((nint)p + 100)) & 128;
+        return 0;
+    }
+    internal static unsafe void azg(ATL.CAxHostWindow* p) {
+        // When flag 16 is set, the window is detached instead of destroyed, and the flag is
+        // cleared only if detaching returned an object.
+        if ((*(int*)((nint)p + 200) & 16) != 0) {
+            if (bgf((ATL.bl*)p, (HWND__*)1) != (IUnknown*)0) {
+                *(int*)((nint)p + 200) = *(int*)((nint)p + 200) & -17;
+            }
+        } else {
+            DestroyWindow((HWND__*)*(int*)((nint)p + 4));
+        }
+    }
+    internal static unsafe void azj(ATL.bn* p) {
+        uint thunkData;
+        ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
+        // The thunk data is freed only when it was allocated; zero means there is nothing to
+        // release.
+        thunkData = (uint)(*(int*)((nint)thunk + 12));
+        if (thunkData != 0) {
+            AtlThunk_FreeData(thunkData);
+        }
+    }
+    /// <summary>
+    /// Converts HIMETRIC (0.01 mm) to pixels using the screen DPI. An inch is 2540 HIMETRIC, so
+    /// 2540 at 96 DPI gives 96 px. MulDiv rounds and avoids intermediate overflow.
+    /// </summary>
+    internal static unsafe void baj(tagSIZE* lpSizeInHiMetric, tagSIZE* lpSizeInPix) {
+        if (lpSizeInHiMetric == (tagSIZE*)0) {
+            apw(-2147467261);
+        }
+        if (lpSizeInPix == (tagSIZE*)0) {
+            apw(-2147467261);
+        }
+        // The screen DC is released before the math, since only the DPI values are needed.
+        HDC__* dc = GetDC((HWND__*)0);
+        int pixelsPerInchY;
+        int pixelsPerInchX = GetDeviceCaps(dc, 88);
+        pixelsPerInchY = GetDeviceCaps(dc, 90);
+        ReleaseDC((HWND__*)0, dc);
+        *(int*)lpSizeInPix = MulDiv(pixelsPerInchX, *(int*)lpSizeInHiMetric, 2540);
+        *(int*)((nint)lpSizeInPix + 4) = MulDiv(pixelsPerInchY, *(int*)((nint)lpSizeInHiMetric + 4), 2540);
+    }
+    /// <summary>
+    /// Inverse of baj: pixels are converted to HIMETRIC, so 96 px at 96 DPI gives 2540.
+    /// </summary>
+    internal static unsafe void bak(tagSIZE* lpSizeInPix, tagSIZE* lpSizeInHiMetric) {
+        if (lpSizeInPix == (tagSIZE*)0) {
+            apw(-2147467261);
+        }
+        if (lpSizeInHiMetric == (tagSIZE*)0) {
+            apw(-2147467261);
+        }
+        HDC__* dc = GetDC((HWND__*)0);
+        int pixelsPerInchY;
+        int pixelsPerInchX = GetDeviceCaps(dc, 88);
+        pixelsPerInchY = GetDeviceCaps(dc, 90);
+        ReleaseDC((HWND__*)0, dc);
+        *(int*)lpSizeInHiMetric = MulDiv(2540, *(int*)lpSizeInPix, pixelsPerInchX);
+        *(int*)((nint)lpSizeInHiMetric + 4) = MulDiv(2540, *(int*)((nint)lpSizeInPix + 4), pixelsPerInchY);
+    }
+    internal static unsafe int bap(CListCtrl* p, int nItem, uint dwData) {
+        return can(p, nItem, 0, 4u, 0, 0, 0u, 0u, (int)dwData);
+    }
+    internal static unsafe int baq(CListCtrl* p, int nItem, char* lpszItem, int nImage) {
+        return baq(p, 3u, nItem, lpszItem, 0u, 0u, nImage, 0);
+    }
+    internal static unsafe int bar(CListCtrl* p, int nItem, int nFlags) {
+        // The flags are truncated to 16 bits before being sent as LVM_GETNEXTITEM.
+        return (int)SendMessageW((HWND__*)*(int*)((nint)p + 32), 4108u, (uint)nItem, (ushort)nFlags);
+    }
+    /// <summary>
+    /// Returns the current index and advances pos to the next selected item. Positions are
+    /// one-based, so 0 means the end; LVM_GETNEXTITEM returning -1 turns into 0.
+    /// </summary>
+    internal static unsafe int bas(CListCtrl* p, __POSITION** pos) {
+        uint index = (uint)(*(int*)pos - 1);
+        HWND__* listWindow = (HWND__*)*(int*)((nint)p + 32);
+        *(int*)pos = (int)SendMessageW(listWindow, 4108u, index, 2) + 1;
+        return (int)index;
+    }
+    internal static unsafe _TREEITEM* bau(CTreeCtrl* p, char* lpszItem, int nImage, int nSelectedImage, _TREEITEM* hParent, _TREEITEM* hInsertAfter) {
+        return bau(p, 35u, lpszItem, nImage, nSelectedImage, 0u, 0u, 0, hParent, hInsertAfter);
+    }
+    internal static unsafe int bav(CTreeCtrl* p, _TREEITEM* hItem, uint dwData) {
+        return cce(p, hItem, 4u, 0, 0, 0, 0u, 0u, (int)dwData);
+    }
+    internal static unsafe void bay(ATL.co* p) {
+        bzu((ATL.al*)p);
+    }
+    internal static unsafe void bbc(ListCtrlEx* p, tagNMHDR* __unnamed000, int* pResult) {
+        int selectedIndex = bba(p);
+        if (selectedIndex != -1) {
+            SendMessageW((HWND__*)*(int*)((nint)cbp(GetParent((HWND__*)*(int*)((nint)p + 32))) + 32), pl, (uint)selectedIndex, 0);
+        }
+        *pResult = 0;
+    }
+    /// <summary>
+    /// Adds the want-all-keys code while Enter is the current message, so Enter reaches bbe instead
+    /// of closing the dialog.
+    /// </summary>
+    internal static unsafe uint bbd(ListCtrlEx* p) {
+        uint code = (uint)cbx((CWnd*)p);
+        if (*(int*)((nint)cbl() + 8) == 13) {
+            code = code | 4u;
+        }
+        return code;
+    }
+    /// <summary>
+    /// Enter sends the selected index to the parent's window; any other key goes to default
+    /// handling.
+    /// </summary>
+    internal static unsafe void bbe(ListCtrlEx* p, uint nChar, uint nRepCnt, uint nFlags) {
+        if (nChar == 13) {
+            int selectedIndex = bba(p);
+            if (selectedIndex != -1) {
+                SendMessageW((HWND__*)*(int*)((nint)cbp(GetParent((HWND__*)*(int*)((nint)p + 32))) + 32), pl, (uint)selectedIndex, 0);
+            }
+        } else {
+            cbx((CWnd*)p);
+        }
+    }
+    internal static unsafe AFX_MSGMAP* bbg(ListCtrlEx* p) {
+        return bbh();
+    }
+    internal static unsafe void bbi(FileNameEdit* p, ATL.al* text) {
+        cbs((CWnd*)p, cab((ATL.dz*)text));
+    }
+    internal static unsafe int bbk(FileNameEdit* p, tagMSG* pMsg) {
+        // Only Enter arriving as WM_KEYDOWN (256), and only when style bit 11 of the control is
+        // clear, goes to bbl; if bbl returns false, the message falls through to normal
+        // pretranslation.
+        if (*(int*)((nint)pMsg + 4) == 256 && *(int*)((nint)pMsg + 8) == 13 && (byte)(cbm((CWnd*)p) >> 11 & 1u) == 0 && bbl(p)) {
+            return 1;
+        }
+        return cbw((CWnd*)p, pMsg);
+    }
+    /// <summary>
+    /// The first click only focuses the box and selects all of its text (EM_SETSEL 0..-1), then
+    /// scrolls the caret into view. Later clicks behave normally.
+    /// </summary>
+    internal static unsafe void bbm(FileNameEdit* p, uint nFlags, CPoint point) {
+        if ((nint)cbp((HWND__*)GetFocus()) != (nint)p) {
+            cbv((CWnd*)p);
+            SendMessageW((HWND__*)*(int*)((nint)p + 32), 177u, 0u, -1);
+            SendMessageW((HWND__*)*(int*)((nint)p + 32), 183u, 0u, 0);
+        } else {
+            cbx((CWnd*)p);
+        }
+    }
+    /// <summary>
+    /// Turns a file wildcard into an anchored regex: * becomes .*, ? becomes a single dot, and all
+    /// other text is escaped literally. For example, "a*.txt" gives "^a.*\.txt$". An empty pattern
+    /// gives "^$", which matches only an empty string.
+    /// </summary>
+    internal static string bbn(string pattern) {
+        int wildcardIndex, start;
+        StringBuilder builder;
+        char[] wildcards;
+        List<string> tokens = new List<string>();
+        wildcards = new char[2];
+        wildcards[0] = '*';
+        wildcards[1] = '?';
+        start = 0;
+        wildcardIndex = pattern.IndexOfAny(wildcards, 0);
+        if (wildcardIndex != -1) {
+            do {
+                // Consecutive wildcards produce no empty literal token between them.
+                if (wildcardIndex > start) {
+                    tokens.Add(pattern.Substring(start, wildcardIndex - start));
+                }
+                tokens.Add(pattern.Substring(wildcardIndex, 1));
+                start = wildcardIndex + 1;
+                wildcardIndex = pattern.IndexOfAny(wildcards, start);
+            } while (wildcardIndex != -1);
+        }
+        // Text after the last wildcard, or the whole pattern when it has none, becomes the final
+        // literal.
+        if (start < pattern.Length) {
+            tokens.Add(pattern.Substring(start));
+        }
+        builder = new StringBuilder();
+        builder.Append("^");
+        string token;
+        List<string>.Enumerator enumerator = tokens.GetEnumerator();
+        if (enumerator.MoveNext()) {
+            do {
+                token = enumerator.Current;
+                if (token == "*") {
+                    builder.Append(".*");
+                } else if (token == "?") {
+                    builder.Append('.');
+                } else {
+                    builder.Append(System.Text.RegularExpressions.Regex.Escape(token));
+                }
+            } while (enumerator.MoveNext());
+        }
+        builder.Append("$");
+        return builder.ToString();
+    }
+    internal static unsafe AFX_MSGMAP* bbp(FileNameEdit* p) {
+        return bbq();
+    }
+    internal static unsafe void* bbs(uint _Count, uint _Sz, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool _Try_aligned_allocation) {
+        if (_Count == 0) {
+            return (void*)0;
+        }
+        // Count times size must fit in 32 bits. The multiply below relies on this check.
+        if (4294967295 / _Sz < _Count) {
+            cbk();
+        }
+        void* result;
+        uint size = _Count * _Sz;
+        // Blocks of 4096 bytes or more are over-allocated by 35 bytes: 32 for alignment plus room
+        // for the raw pointer stored just below the result. For example, raw 0x1000 gives 0x1020,
+        // with 0x1000 saved at 0x101C.
+        if (_Try_aligned_allocation && 4096 <= size) {
+            uint rawBlock;
+            uint paddedSize = size + 35u;
+            // Adding the padding can wrap around, and a wrapped size would be smaller than
+            // requested.
+            if (paddedSize <= size) {
+                cbk();
+            }
+            rawBlock = (uint)@new(paddedSize);
+            if (rawBlock == 0) {
+                _invalid_parameter_noinfo_noreturn();
+            }
+            result = (void*)(rawBlock + 35u & 4294967264u);
+            *(int*)((nint)result - 4) = (int)rawBlock;
+        } else {
+            result = @new(size);
+            if (result == (void*)0) {
+                _invalid_parameter_noinfo_noreturn();
+            }
+        }
+        return result;
+    }
+    internal static unsafe void bbt(void* _Ptr, uint _Count, uint _Sz) {
+        if (_Count > 4294967295 / _Sz) {
+            _invalid_parameter_noinfo_noreturn();
+        }
+        // Freeing must use the same 4096-byte threshold as bbs. Otherwise an aligned block would
+        // be passed to delete at its shifted address.
+        if (4096 <= _Count * _Sz) {
+            if (((nint)_Ptr & 31) != 0) {
+                _invalid_parameter_noinfo_noreturn();
+            }
+            uint rawBlock = (uint)(*(int*)((nint)_Ptr - 4));
+            if (rawBlock >= (nuint)(nint)_Ptr) {
+                _invalid_parameter_noinfo_noreturn();
+            }
+            // The stored raw pointer must lie 4 to 35 bytes below the aligned pointer, matching
+            // the padding added in bbs.
+            uint offset = (uint)(int)((nint)_Ptr - (int)rawBlock);
+            if (4 > offset) {
+                _invalid_parameter_noinfo_noreturn();
+            }
+            if (offset > 35) {
+                _invalid_parameter_noinfo_noreturn();
+            }
+            _Ptr = (void*)rawBlock;
+        }
+        delete(_Ptr);
+    }
+    internal static unsafe void bbw(ATL.cp* p) {
+        uint thunkData;
+        ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
+        thunkData = (uint)(*(int*)((nint)thunk + 12));
+        if (thunkData != 0) {
+            AtlThunk_FreeData(thunkData);
+        }
+    }
+    internal static unsafe void bca(ListCtrlEx* p) {
+        car((CListCtrl*)p);
+    }
+    internal static unsafe void bcc(FileNameEdit* p) {
+        cay((CEdit*)p);
+    }
+    internal static unsafe int bce(BrowseDialog* p, ushort wNotifyCode, ushort wID, HWND__* hWndCtl, int* bHandled) {
+        EndDialog((HWND__*)*(int*)((nint)p + 4), wID);
+        return 0;
+    }
+    [System.Security.SecuritySafeCritical]
+    internal static unsafe string bcu(ct* p) {
+        // The int at p holds a GCHandle pointing to a string; bcx creates it with a null target.
+        nint handlePointer = new System.IntPtr(*(int*)p);
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
+        return (string)handle.Target;
+    }
+    [System.Security.SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe ct* bcv(ct* p, string t) {
+        nint handlePointer = new System.IntPtr(*(int*)p);
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
+        handle.Target = (object)t;
+        return p;
+    }
+    [System.Security.SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe void bcw(ct* p) {
+        nint handlePointer = new System.IntPtr(*(int*)p);
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
+        // The slot is zeroed after Free, so a stale handle is never reused.
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Security.SecuritySafeCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe ct* bcx(ct* p) {
+        System.IntPtr handlePointer = (nint)System.Runtime.InteropServices.GCHandle.Alloc((object)null);
+        *(int*)p = (int)handlePointer.ToPointer();
+        return p;
+    }
+    internal static unsafe int bcz(ATL.cp* p, HWND__* hWnd, uint uMsg, uint wParam, int lParam, int* lResult, uint dwMsgMapID) {
+        if (dwMsgMapID == 0) {
+            // WM_INITDIALOG (272) triggers bfl on the stored window, and WM_DESTROY (2) is marked
+            // as handled; all other messages are left unhandled.
+            if (uMsg == 272) {
+                bfl((ATL.dl*)p, (HWND__*)*(int*)((nint)p + 164));
+                *lResult = 1;
+            } else if (uMsg == 2) {
+                *lResult = 1;
+            }
+        }
+        return 0;
+    }
+    internal static unsafe int bda(ATL.cp* p, int nRetCode) {
+        return EndDialog((HWND__*)*(int*)((nint)p + 4), nRetCode);
+    }
+    internal static unsafe void bdd(ATL.co* p) {
+        PathRemoveExtensionW(caa((ATL.dz*)p, bzz((ATL.dz*)p)));
+        bzx((ATL.dz*)p, -1);
+    }
+    internal static unsafe void bdf(ATL.da* p) {
+        void* block = *(void**)p;
+        if (block != (void*)0) {
+            block = (void*)((nint)block - 8);
+            // The block is freed only when the marker 8 bytes before the pointer matches; the
+            // pointer is always cleared afterwards.
+            if (*(int*)block == 56797) {
+                free(block);
+            }
+        }
+        *(int*)p = 0;
+    }
+    internal static unsafe int bdg(ATL.db* p) {
+        *(int*)((nint)p + 16) = *(int*)((nint)p + 8);
+        return 0;
+    }
+    internal static unsafe uint bdj(ATL.dc* p) {
+        *(int*)((nint)p + 24) = *(int*)((nint)p + 24) + 1;
+        return (uint)(*(int*)((nint)p + 24));
+    }
+    internal static unsafe uint bdn(ATL.dd* p) {
+        *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
+        return (uint)(*(int*)((nint)p + 4));
+    }
+    internal static unsafe uint bdr(ATL.de* p) {
+        *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
+        return (uint)(*(int*)((nint)p + 4));
+    }
+    internal static unsafe int bdy(ATL.bp* p, uint* pctinfo) {
+        if (pctinfo == (uint*)0) {
+            return -2147467261;
+        }
+        *(int*)pctinfo = 1;
+        return 0;
+    }
+    internal static unsafe void bee(ATL.dk* p) {
+        uint thunkData;
+        ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
+        thunkData = (uint)(*(int*)((nint)thunk + 12));
+        if (thunkData != 0) {
+            AtlThunk_FreeData(thunkData);
+        }
+    }
+    internal static unsafe void bef(ATL.dl* p, HWND__* A_0) {
+    }
+    internal static unsafe void beg(ATL.dl* p) {
+        uint thunkData;
+        ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
+        thunkData = (uint)(*(int*)((nint)thunk + 12));
+        if (thunkData != 0) {
+            AtlThunk_FreeData(thunkData);
+        }
+    }
+    internal static unsafe void beh(ATL.bl* p, HWND__* A_0) {
+    }
+    internal static unsafe int bei(ATL.bl* p) {
+        // Without a current message the default result is 0.
+        ATL._ATL_MSG* currentMessage = (ATL._ATL_MSG*)*(int*)((nint)p + 24);
+        int result = 0;
+        if (currentMessage != (ATL._ATL_MSG*)0) {
+            uint message, wParam;
+            int lParam = *(int*)((nint)currentMessage + 12);
+            wParam = (uint)(*(int*)((nint)currentMessage + 8));
+            message = (uint)(*(int*)((nint)currentMessage + 4));
+            result = (int)CallWindowProcW((void*)*(int*)((nint)p + 32), (HWND__*)*(int*)((nint)p + 4), message, wParam, lParam);
+        }
+        return result;
+    }
+    /// <summary>
+    /// The buffer is freed only when present, and both trailing fields are always reset to 0.
+    /// </summary>
+    internal static unsafe void bel(ATL.dy* p) {
+        uint buffer = (uint)(*(int*)p);
+        if (buffer != 0) {
+            free((void*)buffer);
+            *(int*)p = 0;
+        }
+        *(int*)((nint)p + 4) = 0;
+        *(int*)((nint)p + 8) = 0;
+    }
+    internal static unsafe void bet(ATL.ec* p) {
+    }
+    internal static unsafe void bev(ATL.ee* p) {
+        bgk((ATL.db*)p);
+    }
+    internal static unsafe void bez(ATL.CWndProcThunk* p) {
+        uint thunkData = (uint)(*(int*)((nint)p + 12));
+        if (thunkData != 0) {
+            AtlThunk_FreeData(thunkData);
+        }
+    }
+    internal static unsafe IUnknown* bfa(ATL.eg* p) {
+        return *(IUnknown**)((nint)p + 80);
+    }
+    internal static unsafe int bfe(ATL.co* p) {
+        char* extension;
+        char* path = cab((ATL.dz*)p);
+        extension = PathFindExtensionW(path);
+        // An empty extension gives -1. Otherwise the result is the character index of the dot; the
+        // byte difference is halved because characters are 2 bytes wide.
+        if (*(ushort*)extension == 0) {
+            return -1;
+        }
+        return (int)((nint)extension - (nint)path >> 1);
+    }
+    internal static unsafe uint bfh(ATL.eh* p) {
+        *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
+        return (uint)(*(int*)((nint)p + 4));
+    }
+    internal static unsafe char* bfm(ATL.bh* p, int nLength) {
+        if (nLength < 0) {
+            apw(-2147024809);
+        }
+        ATL.CStringData* data = (ATL.CStringData*)(*(int*)p - 16);
+        // One test covers both cases. (1 - refs) goes negative when the buffer is shared, and
+        // (alloc - nLength) goes negative when it is too small. OR-ing them gives a negative value
+        // if either is negative, so shared or undersized data is reallocated before the pointer is
+        // returned.
+        if ((1 - *(int*)((nint)data + 12) | *(int*)((nint)data + 8) - nLength) < 0) {
+            bfr(p, nLength);
+        }
+        return *(char**)p;
+    }
+    internal static unsafe void bfo(ATL.eg* p) {
+        auu((ATL.CAxHostWindow*)p);
+    }
+    internal static unsafe void bfr(ATL.bh* p, int nLength) {
+        int newLength;
+        ATL.CStringData* data = (ATL.CStringData*)(*(int*)p - 16);
+        int allocLength;
+        int currentLength = *(int*)((nint)data + 4);
+        int requiredLength;
+        // The new length is never below the current length, so existing text is kept.
+        if (currentLength <= nLength) {
+            requiredLength = nLength;
+        } else {
+            requiredLength = currentLength;
+        }
+        nLength = requiredLength;
+        // Shared data (reference count above 1) is always copied, never grown in place, so other
+        // holders keep their text.
+        if ((byte)(*(int*)((nint)data + 12) > 1 ? 1 : 0) != 0) {
+            bfv(p, nLength);
+        } else {
+            allocLength = *(int*)((nint)data + 8);
+            if (allocLength < nLength) {
+                newLength = allocLength;
+                // Growth is 1.5x below 1 GiB and a fixed 1 MiB step above it, so the int never
+                // overflows. For example, alloc 100 with 120 requested grows to 150, and 100 with
+                // 200 requested grows to 200, since the larger of the two wins.
+                if (newLength > 1073741824) {
+                    newLength = newLength + 1048576;
+                } else {
+                    newLength = newLength / 2 + newLength;
+                }
+                int grownLength;
+                if (newLength >= nLength) {
+                    grownLength = newLength;
+                } else {
+                    grownLength = nLength;
+                }
+                newLength = grownLength;
+                bfu(p, newLength);
+            }
+        }
+    }
+    internal static unsafe void bfs(ATL.ei* p) {
+        char* buffer = *(char**)p;
+        // A pointer to the inline buffer right after the field is not heap memory and must not be
+        // freed.
+        if (buffer != (char*)((nint)p + 4)) {
+            free((void*)buffer);
+        }
+    }
+    internal static void bfx() {
+        apw(-2147024882);
+    }
+    /// <summary>
+    /// Stores the critical section. The owned flag is set only when the lock is actually entered,
+    /// so bfz leaves it only when it is held.
+    /// </summary>
+    internal static unsafe ATL.ej* bfy(ATL.ej* p, ATL.CComCriticalSection* cs, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool bInitialLock) {
+        *(int*)p = (int)cs;
+        *(sbyte*)((nint)p + 4) = 0;
+        if (bInitialLock) {
+            EnterCriticalSection((_RTL_CRITICAL_SECTION*)cs);
+            *(sbyte*)((nint)p + 4) = 1;
+        }
+        return p;
+    }
+    internal static unsafe void bfz(ATL.ej* p) {
+        if (*(byte*)((nint)p + 4) != 0) {
+            LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)p);
+            *(sbyte*)((nint)p + 4) = 0;
+        }
+    }
+    /// <summary>
+    /// Advances the cursor by up to celt 4-byte entries, stopping at the end. It returns 1 when
+    /// fewer than celt entries were skipped and 0 when all were.
+    /// </summary>
+    internal static unsafe int bgm(ATL.db* p, uint celt) {
+        uint skipped, remaining;
+        int current = *(int*)((nint)p + 16);
+        remaining = (uint)(*(int*)((nint)p + 12) - current >> 2);
+        uint count;
+        if (celt <= remaining) {
+            count = celt;
+        } else {
+            count = remaining;
+        }
+        skipped = count;
+        *(int*)((nint)p + 16) = (int)skipped * 4 + current;
+        int result;
+        if (celt != skipped) {
+            result = 1;
+        } else {
+            result = 0;
+        }
+        return result;
+    }
+    internal static unsafe Filter* bgt(ek* p) {
+        // A null node is rejected; the payload starts 8 bytes into the node.
+        uint node = (uint)(*(int*)((nint)p + 4));
+        if (node == 0) {
+            AfxThrowInvalidArgException();
+        }
+        return (Filter*)(node + 8u);
+    }
+    internal static unsafe void bgy(void* location, ushort* value) {
+    }
+    internal static unsafe void bgz(char** ppBuff, int nLength, char* pszFixedBuffer, int nFixedBufferLength) {
+        if (ppBuff == (char**)0) {
+            apw(-2147024809);
+        }
+        if (nLength < 0) {
+            apw(-2147024809);
+        }
+        if (pszFixedBuffer == (char*)0) {
+            apw(-2147024809);
+        }
+        // The buffer either points at the caller's fixed array or owns heap memory. It must move
+        // to the heap only when nLength exceeds the fixed capacity, and back to the fixed array
+        // (freeing the heap copy) when it fits again.
+        uint currentBuffer = (uint)(*(int*)ppBuff);
+        if (currentBuffer != (nuint)(nint)pszFixedBuffer) {
+            if (nLength > nFixedBufferLength) {
+                // The reallocation counts 2-byte characters, so nLength is a character count, not
+                // a byte count.
+                char* newBuffer = (char*)_recalloc(currentBuffer, (uint)nLength, 2u);
+                if (newBuffer == (char*)0) {
+                    apw(-2147024882);
+                }
+                *(int*)ppBuff = (int)newBuffer;
+            } else {
+                free((void*)currentBuffer);
+                *(int*)ppBuff = (int)pszFixedBuffer;
+            }
+        } else if (nLength > nFixedBufferLength) {
+            *(int*)ppBuff = (int)calloc((uint)nLength, 2u);
+        } else {
+            *(int*)ppBuff = (int)pszFixedBuffer;
+        }
+        // Failure is reported after every branch, because calloc can return null on the
+        // fixed-to-heap path.
+        if (*(int*)ppBuff == 0) {
+            apw(-2147024882);
+        }
+    }
+    internal static unsafe void* bim(uint nCount, uint nSize) {
+        // The product is computed in 64 bits so that an overflow returns null instead of
+        // allocating a wrapped, too-small size.
+        ulong total = (ulong)nCount * (ulong)nSize;
+        uint size;
+        if (total <= 4294967295) {
+            size = (uint)total;
+        } else {
+            return (void*)0;
+        }
+        return CoTaskMemAlloc(size);
+    }
+    internal static unsafe void* bin(void* pvMemory, uint nCount, uint nSize) {
+        ulong total = (ulong)nCount * (ulong)nSize;
+        uint size;
+        if (total <= 4294967295) {
+            size = (uint)total;
+        } else {
+            return (void*)0;
+        }
+        return CoTaskMemRealloc(pvMemory, size);
+    }
+    internal static int bip(uint nError) {
+        uint result;
+        if ((int)nError <= 0) {
+            result = nError;
+        } else {
+            // Maps a positive Win32 error code to a failure HRESULT in the Win32 facility; for
+            // example, 5 becomes 0x80070005. Zero and values that are already negative HRESULTs
+            // pass through unchanged.
+            result = nError & 65535 | 2147942400;
+        }
+        return (int)result;
+    }
+    /// <summary>
+    /// Copies lp into lpDest, doubling each apostrophe (39). Count tracks characters written,
+    /// including the doubled ones, so the output plus its terminator never exceeds destSizeInChars.
+    /// A doubled quote is dropped if it would not fit.
+    /// </summary>
+    internal static unsafe void bis(char* lpDest, uint destSizeInChars, char* lp) {
+        // Zero capacity writes nothing, not even a terminator.
+        if (destSizeInChars != 0) {
+            uint count = 0;
+            if (0u < destSizeInChars - 1) {
+                do {
+                    ushort current = *(ushort*)lp;
+                    if (current == 0) {
+                        break;
+                    }
+                    (*(ushort*)lpDest) = current;
+                    lpDest = (char*)((nint)lpDest + 2);
+                    if (*(ushort*)lp == 39) {
+                        count = count + 1;
+                        if (count < destSizeInChars - 1) {
+                            (*(short*)lpDest) = 39;
+                            lpDest = (char*)((nint)lpDest + 2);
+                        }
+                    }
+                    lp = (char*)((nint)lp + 2);
+                    count = count + 1;
+                } while (count < destSizeInChars - 1);
+            }
+            (*(short*)lpDest) = 0;
+        }
+    }
+}
