@@ -521,7 +521,7 @@ internal partial class Module1
 
   internal static unsafe void bne(dv* p) => bnc(p);
 
-  internal static unsafe void bnh(ju* p) => bbt(*(int *) p, 1U, 52U);
+  internal static unsafe void bnh(ju* p) => bbt((void*) *(int *) p, 1U, 52U);
 
   internal static unsafe int bnk(cz* p)
   {
@@ -1079,7 +1079,7 @@ internal partial class Module1
 
   internal static unsafe int btu(CDialog* p, uint nIDTemplate, CWnd* pParentWnd)
   {
-    return btu(p, (ushort) nIDTemplate, pParentWnd);
+    return btu(p, (char*) (ushort) nIDTemplate, pParentWnd);
   }
 
   /// <summary>

@@ -1,0 +1,31 @@
+// Stand-in for the ATL, MFC and Win32 headers: the types the connector addresses by byte
+// offsets only. Each is an empty struct; its layout lives in the code that reads it.
+namespace ATL
+{
+    internal struct CAxHostWindow { } internal struct CComBSTR { } internal struct CComCriticalSection { }
+    internal struct CStringData { } internal struct CWndProcThunk { } internal struct _ATL_MSG { }
+    internal struct _ATL_CATMAP_ENTRY { } internal struct CRegKey { } internal struct CRegObject { }
+    internal struct CRegParser { internal struct CParseBuffer { } } internal struct CExpansionVector { }
+    internal struct al { } internal struct ax { } internal struct bh { } internal struct bl { } internal struct bn { }
+    internal struct bp { } internal struct co { } internal struct cp { } internal struct cr { } internal struct cu { }
+    internal struct cv { } internal struct cw { } internal struct cz { } internal struct da { } internal struct db { }
+    internal struct dc { } internal struct dd { } internal struct de { } internal struct dk { } internal struct dl { }
+    internal struct dr { } internal struct ds { } internal struct dt { } internal struct du { }
+    internal struct dv { internal struct dx { } } internal struct dy { } internal struct dz { } internal struct ec { }
+    internal struct ee { } internal struct eg { } internal struct eh { } internal struct ei { } internal struct ej { }
+    internal struct jo { } internal struct jr { } internal struct js { } internal struct ju { } internal struct jw { }
+    internal struct jy { } internal struct kl { } internal struct kn { }
+}
+// The files import std; its vector lives in the ATL-named structs above.
+namespace std { internal struct allocator { } }
+
+internal struct ct { } internal struct ek { }
+internal struct CWnd { } internal struct CDialog { } internal struct CEdit { } internal struct CListCtrl { }
+internal struct CTreeCtrl { } internal struct CMapStringToPtr { } internal struct CRuntimeClass { }
+internal struct COleControlSite { } internal struct AFX_MSGMAP { } internal struct CPoint { }
+internal struct HWND__ { } internal struct HDC__ { } internal struct HRGN__ { } internal struct tagMSG { }
+internal struct tagSIZE { } internal struct tagRECT { } internal struct tagPOINT { } internal struct tagPOINTF { }
+internal struct _POINTL { } internal struct tagNMHDR { } internal struct tagCREATESTRUCTW { }
+internal struct tagFORMATETC { } internal struct tagSTGMEDIUM { } internal struct _TREEITEM { }
+internal struct __POSITION { } internal struct _GUID { } internal struct _RTL_CRITICAL_SECTION { }
+internal struct IUnknown { } internal struct IDispatch { } internal struct IMoniker { } internal struct IBindCtx { }
