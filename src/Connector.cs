@@ -14,7 +14,7 @@ using Evernote.EDAM.Type;
 /// </summary>
 internal partial class Module1
 {
-    internal static unsafe void* ya;
+    internal static unsafe void* ya; // ATL's module object: the registrar reads nothing from it here
     internal static uint alm;
     internal static unsafe MimeTypes* aln;
     internal const int OpenCommand = 1, SaveCommand = 2;

@@ -131,8 +131,8 @@ internal partial class Module1
     internal static unsafe int bfl(dl* p, HWND__* hWndCenter) => 1;
     internal static unsafe int bfl(dl* p, int nIDDlgInit) => 1;
     internal static unsafe IUnknown* bgf(bl* p, HWND__* bForce) {
-        int hWnd = *(int*)((nint)p + 4), previous = *(int*)((nint)p + 32);
-        Windows[hWnd].Proc = previous == 0 ? null : procedures[previous - 1];
+        int hWnd = *(int*)((nint)p + 4);
+        Windows[hWnd].Proc = null;
         (*(int*)((nint)p + 4), *(int*)((nint)p + 32)) = (0, 0);
         return (IUnknown*)hWnd;
     }

@@ -87,11 +87,8 @@ internal partial class Module1
         return row;
     }
 
-    /// <summary>A window procedure as a number: 0 is the default one of the window's class.</summary>
+    /// <summary>The only window procedure a number can name here is the default one of the window's class.</summary>
     internal static unsafe int CallWindowProcW(void* proc, HWND__* hWnd, uint msg, uint wParam, int lParam) {
-        if (proc != (void*)0) {
-            return procedures[(int)proc - 1]((int)hWnd, msg, wParam, lParam);
-        }
         StandInWindow w = Windows[(int)hWnd];
         switch (msg) {
             case 135: // WM_GETDLGCODE: edits and lists want arrows and characters, not Enter
@@ -112,11 +109,6 @@ internal partial class Module1
                 return 0;
         }
         return 0;
-    }
-    private static readonly List<WindowProc> procedures = new List<WindowProc>();
-    internal static int WindowProcNumber(WindowProc proc) {
-        procedures.Add(proc);
-        return procedures.Count;
     }
 
     internal static unsafe HWND__* GetParent(HWND__* hWnd) => (HWND__*)Windows[(int)hWnd].Parent;
