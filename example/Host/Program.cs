@@ -98,7 +98,7 @@ internal static unsafe class Program
         Module1.UserInput.Enqueue((0, 273u, 1u, null));
         Console.WriteLine("save: " + Hr(Module1.RunCommand(connector, Module1.SaveCommand, (uint)owner, docId, (char**)0)));
         Note stored = Module1.bmp((ATL.cw*)((nint)wrapper + 8)).GetNote("Work/Budget copy", true);
-        Console.WriteLine($"stored: {stored.Title}, " + string.Join(", ", stored.Resources.Select(r => $"{r.Attributes.FileName} {r.Mime}, {r.Data.Body.Length} bytes, hash checked by the service")));
+        Console.WriteLine($"stored: {stored.Title}, " + string.Join(", ", stored.Resources.Select(r => $"{r.Attributes.FileName} {r.Mime}, {r.Data.Body.Length} bytes, MD5 {BitConverter.ToString(r.Data.BodyHash)} (the service refuses one that does not match)")));
         Console.WriteLine("MIME type of an extension the table lacks (.xyz): " + Module1.bqn(Module1.bqp(), ".xyz"));
 
         Console.WriteLine("== 10. preview a note in the web browser control");
