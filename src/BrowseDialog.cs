@@ -79,8 +79,9 @@ internal partial class Module1
             }
             foreach (Note note in notes) {
                 foreach (Resource resource in note.Resources) {
-                    if (MatchesFilters(p, brj(wrapper, resource))) {
-                        rows.Add((note.Guid, brj(wrapper, resource)));
+                    string name = brj(wrapper, resource);
+                    if (MatchesFilters(p, name)) {
+                        rows.Add((note.Guid, name));
                     }
                 }
             }

@@ -206,11 +206,12 @@ internal partial class Module1
         }
         string folder = Path.GetTempPath() + "cloudnotes-" + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(folder);
-        File.WriteAllBytes(Path.Combine(folder, brj(wrapper, resource)), resource.Data.Body);
+        string fileName = brj(wrapper, resource), file = folder + "\\" + fileName;
+        File.WriteAllBytes(Path.Combine(folder, fileName), resource.Data.Body);
         Document* document = (Document*)malloc(32);
-        SetCString((al*)((nint)document + 4), folder + "\\" + brj(wrapper, resource));
+        SetCString((al*)((nint)document + 4), file);
         SetCString((al*)((nint)document + 12), note.Title);
-        SetCString((al*)((nint)document + 16), folder + "\\" + brj(wrapper, resource));
+        SetCString((al*)((nint)document + 16), file);
         fixed (char* id = Guid.NewGuid().ToString("B")) {
             bqi((CMapStringToPtr*)((nint)p + 96), id, document);
             *docId = SysAllocString(id);
