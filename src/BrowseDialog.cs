@@ -58,8 +58,7 @@ internal partial class Module1
         } else if (msg == 273) {
             return bce(p, 0, (ushort)wParam, (HWND__*)0, &result);
         }
-        bcz((cp*)p, (HWND__*)hWnd, msg, wParam, lParam, &result, 0);
-        return result;
+        return bcz((cp*)p, (HWND__*)hWnd, msg, wParam, lParam, &result, 0) != 0 ? result : 0;
     }
 
     /// <summary>Filters from the MIME table; the notebooks in the tree; a row for each attachment whose name matches a filter.</summary>

@@ -479,8 +479,10 @@ internal partial class Module1
             if (uMsg == 272) {
                 bfl((ATL.dl*)p, (HWND__*)*(int*)((nint)p + 164));
                 *lResult = 1;
+                return 1;
             } else if (uMsg == 2) {
                 *lResult = 1;
+                return 1;
             }
         }
         return 0;

@@ -18,9 +18,9 @@ internal partial class Module1
         *(int*)(browser + 32) = CreateStandInWindow("Shell Embedding", 0, 0, *(int*)(host + 4), null);
         List<string> answers = HostStandInBrowserControl((CAxHostWindow*)(host + 44), (CHtmlControlSite*)htmlSite, note.Content);
         bov((CWebBrowser2*)browser);
+        bfo((eg*)host); // first: the option key path at +200 would read as azg's flags
         azg((CAxHostWindow*)host);
         azj((bn*)host);
-        bfo((eg*)host);
         free(host);
         free(browser);
         free(htmlSite);

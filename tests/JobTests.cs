@@ -141,6 +141,9 @@ public unsafe class JobTests : IDisposable
         Assert.Equal((1, 0, "Budget.pdf"), (enter.Result, enter.Row, enter.Box));
         var cancel = Browse((0, 273u, 2u, null));
         Assert.Equal((2, -1), (cancel.Result, cancel.Row));
+        BrowseDialog* dialog = Module1.RunBrowseDialog(Wrapper, owner);
+        Assert.Equal(1, Module1.SendMessageW(*(int*)((nint)dialog + 4), 2, 0, 0)); // WM_DESTROY is handled
+        Module1.FreeBrowseDialog(dialog);
     }
 
     [Fact]
@@ -238,6 +241,7 @@ public unsafe class JobTests : IDisposable
         Assert.Equal(new[] { "extent 2540x1270 HIMETRIC: 96x48 px", "back: 2540x1270 HIMETRIC" }, answers.Skip(3).Take(2));
         Assert.Equal(new[] { "capture off: 1", "focus on: 0", "focus off: 1" }, answers.Skip(6).Take(3));
         Assert.Equal(new[] { "lock in container: 128", "unlock: 0", "properties forwarded: -517 = <en-note>budget</en-note>" }, answers.Skip(10));
+        Assert.DoesNotContain(int.Parse(answers[2].Split(',', ';')[1]), Module1.Windows.Keys); // the host window is destroyed
     }
 
     [Fact]
