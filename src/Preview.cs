@@ -7,7 +7,8 @@ internal partial class Module1
     /// <summary>
     /// Previews a note in the web browser control: CWebBrowser2 on a CHtmlControlSite, inside an
     /// ATL host window of 256 bytes (+4 its window, +32 the previous window procedure, +44 the
-    /// CAxHostWindow site whose flags lie at +100, +104, +108, +124 and +156 from it, +200 flags).
+    /// CAxHostWindow site whose flags lie at +100, +104, +108 and +124 from it, its option key
+    /// path at +156 from it, which is the host's +200 that azg reads as flags).
     /// Returns what the hosted control's calls on its site answered.
     /// </summary>
     internal static unsafe List<string> PreviewNote(CEvernoteWrapper* wrapper, uint cachedNote, int hWndParent) {
