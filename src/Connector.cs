@@ -10,16 +10,16 @@ using Evernote.EDAM.Type;
 /// The connector object, CComObject&lt;CConnector&gt;: +4 reference count, +8 name, +16 flag byte,
 /// +20 menu items (first, last, end), +32 CEvernoteWrapper (+4 StoreFactory, +8 NoteStoreWrapper,
 /// +12 MD5 provider), +96 DocumentMap. A Document: +0 open mode, +4 local file, +12 title, +16 the
-/// path that bpf removes, +28 closed flag.
+/// path that DeleteLocalCopy removes, +28 closed flag.
 /// </summary>
 internal partial class Module1
 {
-    internal static unsafe void* ya; // ATL's module object: the registrar reads nothing from it here
-    internal static uint alm;
-    internal static unsafe MimeTypes* aln;
+    internal static unsafe void* AtlModule; // ATL's module object: the registrar reads nothing from it here
+    internal static uint ResourceIdOffset;
+    internal static unsafe MimeTypes* MimeTypesInstance;
     internal const int OpenCommand = 1, SaveCommand = 2;
 
-    internal static unsafe int bng(int pv, _GUID* riid, void** ppv) {
+    internal static unsafe int CreateConnector(int pv, _GUID* riid, void** ppv) {
         if (ppv == (void**)0) {
             return -2147467261;
         }
@@ -43,9 +43,9 @@ internal partial class Module1
         int* item = stackalloc int[8] { id, 0, 0, -1, 0, 200 + id, 100 + id, enabledWithoutDoc };
         SetCString((al*)(item + 1), text);
         SetCString((al*)(item + 2), tooltip);
-        bsr((js*)((nint)p + 20), (MenuItem*)item);
-        bzu((al*)(item + 1));
-        bzu((al*)(item + 2));
+        PushBack((js*)((nint)p + 20), (MenuItem*)item);
+        Destruct((al*)(item + 1));
+        Destruct((al*)(item + 2));
     }
 
     /// <summary>The connector answers for IUnknown ({00000000-0000-0000-C000-000000000046}).</summary>
@@ -70,35 +70,35 @@ internal partial class Module1
         foreach (int slot in StringToPtrMap((CMapStringToPtr*)((nint)p + 96)).Values) {
             Document* document = (Document*)*(int*)slot;
             if (*((byte*)document + 28) != 0) {
-                bpf(document);
+                DeleteLocalCopy(document);
             }
-            bzu((al*)((nint)document + 4));
-            bzu((al*)((nint)document + 12));
-            bzu((al*)((nint)document + 16));
+            Destruct((al*)((nint)document + 4));
+            Destruct((al*)((nint)document + 12));
+            Destruct((al*)((nint)document + 16));
             free(document);
             free(slot);
         }
         ((GCHandle)(IntPtr)(*(int*)((nint)p + 96))).Free();
         if (*(int*)((nint)p + 36) != 0) {
-            bsb((cu*)((nint)p + 36));
-            bmq((cw*)((nint)p + 40));
-            bsl((kl*)((nint)p + 44));
+            Destruct((cu*)((nint)p + 36));
+            Destruct((cw*)((nint)p + 40));
+            Destruct((kl*)((nint)p + 44));
         }
-        blg((MenuItemList*)((nint)p + 20));
-        bzu((al*)((nint)p + 8));
+        Destruct((MenuItemList*)((nint)p + 20));
+        Destruct((al*)((nint)p + 8));
         free(p);
         return 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool bsp(MenuItemList* p, int num, int* menuItemId, char** text, char** tooltip, short* isPartOfToolbar, DMSConnector.CallbackType* cbType, uint* hIconBig, uint* hIconSmall, short* enabledWithoutDoc) {
-        if (num < 0 || num >= bso(p)) {
+    internal static unsafe bool GetMenuItem(MenuItemList* p, int num, int* menuItemId, char** text, char** tooltip, short* isPartOfToolbar, DMSConnector.CallbackType* cbType, uint* hIconBig, uint* hIconSmall, short* enabledWithoutDoc) {
+        if (num < 0 || num >= GetCount(p)) {
             return false;
         }
         int* item = (int*)(*(int*)p + num * 32);
         *menuItemId = item[0];
-        *(int*)text = cci((al*)(item + 1));
-        *(int*)tooltip = cci((al*)(item + 2));
+        *(int*)text = AllocSysString((al*)(item + 1));
+        *(int*)tooltip = AllocSysString((al*)(item + 2));
         *isPartOfToolbar = (short)item[3];
         *(int*)cbType = item[4];
         (*hIconBig, *hIconSmall) = ((uint)item[5], (uint)item[6]);
@@ -107,42 +107,42 @@ internal partial class Module1
     }
 
     /// <summary>Grows the menu item vector to hold at least count more items.</summary>
-    internal static unsafe void bss(js* p, uint count) {
+    internal static unsafe void Grow(js* p, uint count) {
         int first = *(int*)p, size = (*(int*)((nint)p + 4) - first) / 32, capacity = (*(int*)((nint)p + 8) - first) / 32;
         int newCapacity = Math.Max(capacity + capacity / 2, size + (int)count);
-        int storage = (int)bbs((uint)newCapacity, 32u, true);
+        int storage = (int)Allocate((uint)newCapacity, 32u, true);
         Buffer.MemoryCopy((void*)first, (void*)storage, size * 32, size * 32);
         if (first != 0) {
-            bbt((void*)first, (uint)capacity, 32u);
+            Deallocate((void*)first, (uint)capacity, 32u);
         }
         (*(int*)p, *(int*)((nint)p + 4), *(int*)((nint)p + 8)) = (storage, storage + size * 32, storage + newCapacity * 32);
     }
 
     /// <summary>Copies a MenuItem; its text and tooltip CStrings are shared by reference count.</summary>
-    internal static unsafe void bsm(MenuItem* target, MenuItem* source) {
+    internal static unsafe void Construct(MenuItem* target, MenuItem* source) {
         Buffer.MemoryCopy(source, target, 32, 32);
         ++*(int*)(*(int*)((nint)target + 4) - 4);
         ++*(int*)(*(int*)((nint)target + 8) - 4);
     }
 
-    internal static unsafe void bnj(js* p) {
+    internal static unsafe void Tidy(js* p) {
         int first = *(int*)p;
         for (int item = first; item < *(int*)((nint)p + 4); item += 32) {
-            bzu((al*)(item + 4));
-            bzu((al*)(item + 8));
+            Destruct((al*)(item + 4));
+            Destruct((al*)(item + 8));
         }
         if (first != 0) {
-            bbt((void*)first, (uint)((*(int*)((nint)p + 8) - first) / 32), 32u);
+            Deallocate((void*)first, (uint)((*(int*)((nint)p + 8) - first) / 32), 32u);
         }
         (*(int*)p, *(int*)((nint)p + 4), *(int*)((nint)p + 8)) = (0, 0, 0);
     }
 
-    internal static unsafe Document* bpk(DocumentMap* p, char* docId) => (Document*)LookupStringToPtr((CMapStringToPtr*)p, docId);
+    internal static unsafe Document* FindDocument(DocumentMap* p, char* docId) => (Document*)LookupStringToPtr((CMapStringToPtr*)p, docId);
 
     /// <summary>The file types the connector handles.</summary>
-    internal static unsafe MimeTypes* bqm(MimeTypes* p) {
-        bsh((cv*)p);
-        bsf((cv*)p, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
+    internal static unsafe MimeTypes* Construct(MimeTypes* p) {
+        Construct((cv*)p);
+        Assign((cv*)p, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
             { ".pdf", "application/pdf" }, { ".txt", "text/plain" }, { ".rtf", "application/rtf" },
             { ".doc", "application/msword" }, { ".docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document" },
         });
@@ -154,7 +154,7 @@ internal partial class Module1
         CPropPageDlg* page = (CPropPageDlg*)malloc(8);
         int hWnd = CreateStandInWindow("#32770", 0, 0, (int)hWndParent, (h, msg, wParam, lParam) => {
             int handled = 0;
-            return msg == 272 ? btp(page, msg, wParam, lParam, &handled) : 0;
+            return msg == 272 ? OnInitDialog(page, msg, wParam, lParam, &handled) : 0;
         });
         *(int*)((nint)page + 4) = hWnd;
         SetWindowLongW(hWnd, -21, (int)page);
@@ -166,13 +166,13 @@ internal partial class Module1
     internal static unsafe CEvernoteWrapper* NoteStore(CConnector* p, uint hWndOwner) {
         CEvernoteWrapper* wrapper = (CEvernoteWrapper*)((nint)p + 32);
         if (*(int*)((nint)wrapper + 4) == 0) {
-            bsc((cu*)((nint)wrapper + 4));
-            bmr((cw*)((nint)wrapper + 8));
+            Construct((cu*)((nint)wrapper + 4));
+            Construct((cw*)((nint)wrapper + 8));
             *(int*)((nint)wrapper + 12) = (int)(IntPtr)GCHandle.Alloc(new MD5CryptoServiceProvider());
-            bqx(wrapper, 0);
-            bsj((cw*)((nint)wrapper + 8), bry((cu*)((nint)wrapper + 4)).SignIn());
+            Initialize(wrapper, 0);
+            Assign((cw*)((nint)wrapper + 8), Target((cu*)((nint)wrapper + 4)).SignIn());
         }
-        brc(wrapper, (HWND__*)hWndOwner);
+        SetOwnerWindow(wrapper, (HWND__*)hWndOwner);
         return wrapper;
     }
 
@@ -185,7 +185,7 @@ internal partial class Module1
             FreeBrowseDialog(dialog);
             return hr;
         }
-        Document* document = bpk((DocumentMap*)((nint)p + 96), docId);
+        Document* document = FindDocument((DocumentMap*)((nint)p + 96), docId);
         if (menuItemId != SaveCommand || document == (Document*)0) {
             return -2147024809;
         }
@@ -194,26 +194,26 @@ internal partial class Module1
 
     /// <summary>Writes the attachment named in the dialog's box, of the note of the picked (or selected) row, to a folder of its own.</summary>
     private static unsafe int OpenAttachment(CConnector* p, CEvernoteWrapper* wrapper, BrowseDialog* dialog, char** docId) {
-        int row = *(int*)((nint)dialog + 176) >= 0 ? *(int*)((nint)dialog + 176) : bba((ListCtrlEx*)*(int*)((nint)dialog + 168));
+        int row = *(int*)((nint)dialog + 176) >= 0 ? *(int*)((nint)dialog + 176) : GetSelectedRow((ListCtrlEx*)*(int*)((nint)dialog + 168));
         string name = Windows[*(int*)(*(int*)((nint)dialog + 172) + 32)].Text;
         if (row < 0 || !MatchesFilters(dialog, name)) {
             return -2147467259;
         }
-        Note note = bri(wrapper, (uint)(*(int*)((nint)dialog + 184) + row * 8), true);
-        Resource resource = brk(wrapper, note, name);
+        Note note = GetNote(wrapper, (uint)(*(int*)((nint)dialog + 184) + row * 8), true);
+        Resource resource = FindResourceByName(wrapper, note, name);
         if (resource == null) {
             return -2147467259;
         }
         string folder = Path.GetTempPath() + "cloudnotes-" + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(folder);
-        string fileName = brj(wrapper, resource), file = folder + "\\" + fileName;
+        string fileName = GetResourceName(wrapper, resource), file = folder + "\\" + fileName;
         File.WriteAllBytes(Path.Combine(folder, fileName), resource.Data.Body);
         Document* document = (Document*)malloc(32);
         SetCString((al*)((nint)document + 4), file);
         SetCString((al*)((nint)document + 12), note.Title);
         SetCString((al*)((nint)document + 16), file);
         fixed (char* id = Guid.NewGuid().ToString("B")) {
-            bqi((CMapStringToPtr*)((nint)p + 96), id, document);
+            SetAt((CMapStringToPtr*)((nint)p + 96), id, document);
             *docId = SysAllocString(id);
         }
         return 0;
@@ -224,7 +224,7 @@ internal partial class Module1
         NewNoteDialog* dialog = (NewNoteDialog*)malloc(8);
         int hDlg = CreateStandInWindow("#32770", 0, 0, hWndOwner, (h, msg, wParam, lParam) => {
             int handled = 0;
-            return msg == 273 ? btk(dialog, 0, (ushort)wParam, (HWND__*)0, &handled) : 0;
+            return msg == 273 ? OnCloseCmd(dialog, 0, (ushort)wParam, (HWND__*)0, &handled) : 0;
         });
         *(int*)((nint)dialog + 4) = hDlg;
         int titleBox = CreateStandInWindow("Edit", 1000, 0, hDlg, null);
@@ -234,15 +234,15 @@ internal partial class Module1
         if (string.IsNullOrEmpty(title)) {
             return 1;
         }
-        char* file = cab((dz*)((nint)document + 4));
+        char* file = GetString((dz*)((nint)document + 4));
         byte[] body = File.ReadAllBytes(LocalPath(file));
         Note note = new Note { Title = title };
         note.Resources.Add(new Resource {
-            Mime = bqn(bqp(), new string(bpu(file))),
-            Data = new Data { Body = body, BodyHash = bsk((kl*)((nint)wrapper + 12)).ComputeHash(body) },
-            Attributes = { FileName = new string(file + bpy(file)) }
+            Mime = GetMimeType(GetMimeTypes(), new string(FindExtension(file))),
+            Data = new Data { Body = body, BodyHash = Target((kl*)((nint)wrapper + 12)).ComputeHash(body) },
+            Attributes = { FileName = new string(file + GetFileNameOffset(file)) }
         });
-        bmp((cw*)((nint)wrapper + 8)).CreateNote(note);
+        Target((cw*)((nint)wrapper + 8)).CreateNote(note);
         return 0;
     }
 }

@@ -12,7 +12,7 @@ using EvernoteSharp;
 
 internal partial class Module1
 {
-  internal static unsafe void bit(CRegKey* p)
+  internal static unsafe void Close(CRegKey* p)
   {
     uint hKey;
     hKey = (uint)*(int *)p;
@@ -24,7 +24,7 @@ internal partial class Module1
     *(int *)((nint)p + 4) = 0;
   }
 
-  internal static unsafe int biy(
+  internal static unsafe int SetStringValue(
     CRegKey* p,
     char* pszValueName,
     char* pszValue,
@@ -47,7 +47,7 @@ internal partial class Module1
     return RegSetValueExW(*(int *) p, pszValueName, 0U, dwType, (byte *) pszValue, (uint) (((int) ((nint) end - (nint) pszValue) >> 1 << 1) + 2));
   }
 
-  internal static unsafe int biz(CRegKey* p, char* pszValueName, char* pszValue)
+  internal static unsafe int SetMultiStringValue(CRegKey* p, char* pszValueName, char* pszValue)
   {
     if (pszValue == (char *) null)
       return 13;
@@ -80,7 +80,7 @@ internal partial class Module1
     return RegSetValueExW(*(int *) p, pszValueName, 0U, 7U, (byte *) pszValue, totalBytes);
   }
 
-  internal static unsafe CRegParser.CParseBuffer* bje(CRegParser.CParseBuffer* p, int nInitial)
+  internal static unsafe CRegParser.CParseBuffer* Construct(CRegParser.CParseBuffer* p, int nInitial)
   {
     int size;
     // Requests below 100 are replaced by 1000, not raised to 100, so a small hint yields a larger
@@ -94,27 +94,27 @@ internal partial class Module1
     *(int *) ((nint) p + 4) = nInitial;
     // Buffer holds nInitial wide characters of 2 bytes each; on allocation failure the pointer
     // stays null and the empty-string write is skipped.
-    void* pv = bim((uint) nInitial, 2U);
+    void* pv = AtlCoTaskMemCAlloc((uint) nInitial, 2U);
     *(int *) ((nint) p + 8) = (int) pv;
     if (pv != null)
       *(short *) pv = (short) 0;
     return p;
   }
 
-  internal static unsafe void bjf(CRegParser.CParseBuffer* p)
+  internal static unsafe void Destruct(CRegParser.CParseBuffer* p)
   {
     CoTaskMemFree(*(int *) ((nint) p + 8));
   }
 
-  internal static unsafe int bji(CRegObject* p, _GUID* riid, void** ppvObject) => -2147467263;
+  internal static unsafe int QueryInterface(CRegObject* p, _GUID* riid, void** ppvObject) => -2147467263;
 
-  internal static unsafe uint bjj(CRegObject* p) => 1;
+  internal static unsafe uint AddRef(CRegObject* p) => 1;
 
-  internal static unsafe uint bjk(CRegObject* p) => 0;
+  internal static unsafe uint Release(CRegObject* p) => 0;
 
-  internal static unsafe int bjr(CRegObject* p) => bjd((CExpansionVector *) ((nint) p + 4));
+  internal static unsafe int ClearReplacements(CRegObject* p) => ClearReplacements((CExpansionVector *) ((nint) p + 4));
 
-  internal static byte bjt([MarshalAs(UnmanagedType.U2)] char ch)
+  internal static byte ChToByte([MarshalAs(UnmanagedType.U2)] char ch)
   {
     // Hex digit value: '0'-'9' map to 0-9, 'A'-'F' (offsets 17-22) map to 10-15 via ch - 55,
     // 'a'-'f' (offsets 49-54) via ch - 87; any other character, including those below '0', yields
@@ -217,17 +217,17 @@ internal partial class Module1
     return 0;
   }
 
-  internal static unsafe _ATL_CATMAP_ENTRY* bkd() => (_ATL_CATMAP_ENTRY*) null;
+  internal static unsafe _ATL_CATMAP_ENTRY* GetCategoryMap() => (_ATL_CATMAP_ENTRY*) null;
 
   internal static unsafe uint bko(EvernoteEnumerator* p)
   {
     // Yields 0 whenever the string at offset 16 is empty, otherwise the stored value at offset 32.
-    return !bzy((dz *) ((nint) p + 16)) ? (uint) *(int *) ((nint) p + 32) : 0U;
+    return !IsEmpty((dz *) ((nint) p + 16)) ? (uint) *(int *) ((nint) p + 32) : 0U;
   }
 
-  internal static unsafe int bkr(int bRegister) => bkc(ya, 21U, bRegister, 0);
+  internal static unsafe int UpdateRegistry(int bRegister) => UpdateRegistryFromResource(AtlModule, 21U, bRegister, 0);
 
-  internal static unsafe void bkw(jo* p)
+  internal static unsafe void Destruct(jo* p)
   {
     CWndProcThunk* thunk = (CWndProcThunk*) ((nint) p + 8);
     uint thunkData = (uint) *(int *) ((nint) thunk + 12);
@@ -236,11 +236,11 @@ internal partial class Module1
     AtlThunk_FreeData(thunkData);
   }
 
-  internal static unsafe void bla(GeneralReg* p) => bzu((al *) p);
+  internal static unsafe void Destruct(GeneralReg* p) => Destruct((al *) p);
 
-  internal static unsafe void bld(LangOffsetStruct* p) => bzu((al *) p);
+  internal static unsafe void Destruct(LangOffsetStruct* p) => Destruct((al *) p);
 
-  internal static unsafe void blg(MenuItemList* p) => bnj((js *) p);
+  internal static unsafe void Destruct(MenuItemList* p) => Tidy((js *) p);
 
   /// <summary>
   /// Clears the flag byte at offset 16 and always reports success.
@@ -251,20 +251,20 @@ internal partial class Module1
     return 0;
   }
 
-  internal static unsafe int bll(CConnector* p, char** ConnectorName)
+  internal static unsafe int GetName(CConnector* p, char** ConnectorName)
   {
-    *(int *) ConnectorName = cci((al *) ((nint) p + 8));
+    *(int *) ConnectorName = AllocSysString((al *) ((nint) p + 8));
     return 0;
   }
 
-  internal static unsafe int bln(CConnector* p, int* num, char** title)
+  internal static unsafe int GetMenu(CConnector* p, int* num, char** title)
   {
-    *num = bso((MenuItemList *) ((nint) p + 20));
-    *(int *) title = cci((al *) ((nint) p + 8));
+    *num = GetCount((MenuItemList *) ((nint) p + 20));
+    *(int *) title = AllocSysString((al *) ((nint) p + 8));
     return 0;
   }
 
-  internal static unsafe int blo(
+  internal static unsafe int GetMenuItem(
     CConnector* p,
     int num,
     int* menuItemId,
@@ -278,61 +278,61 @@ internal partial class Module1
   {
     // Any failure from the menu lookup, such as an index out of range, is reported as the generic
     // E_FAIL code.
-    if (!bsp((MenuItemList *) ((nint) p + 20), num, menuItemId, text, tooltip, isPartOfToolbar, cbType, hIconBig, hIconSmall, enabledWithoutDoc))
+    if (!GetMenuItem((MenuItemList *) ((nint) p + 20), num, menuItemId, text, tooltip, isPartOfToolbar, cbType, hIconBig, hIconSmall, enabledWithoutDoc))
       return -2147467259;
     return 0;
   }
 
-  internal static unsafe int blv(CConnector* p, uint hWnd)
+  internal static unsafe int ValidatePage(CConnector* p, uint hWnd)
   {
     // Index -21 reads the window's user data, which holds the dialog object; a window without one
     // is treated as success.
     CPropPageDlg* wndData = (CPropPageDlg*) GetWindowLongW(hWnd, -21);
-    if (wndData != null && !btq(wndData))
+    if (wndData != null && !Validate(wndData))
       return -2147467259;
     return 0;
   }
 
-  internal static unsafe int blw(CConnector* p, uint hWnd)
+  internal static unsafe int ApplyPage(CConnector* p, uint hWnd)
   {
     CPropPageDlg* wndData = (CPropPageDlg*) GetWindowLongW(hWnd, -21);
-    if (wndData != null && !btr(wndData))
+    if (wndData != null && !Apply(wndData))
       return -2147467259;
     return 0;
   }
 
-  internal static unsafe int blx(CConnector* p, uint hWnd)
+  internal static unsafe int CancelPage(CConnector* p, uint hWnd)
   {
     CPropPageDlg* wndData = (CPropPageDlg*) GetWindowLongW(hWnd, -21);
     if (wndData != null)
-      bts(wndData);
+      Cancel(wndData);
     return 0;
   }
 
   /// <summary>
   /// Unknown document ids return E_INVALIDARG; the title string is a new copy handed to the caller.
   /// </summary>
-  internal static unsafe int bly(CConnector* p, char* docId, char** title)
+  internal static unsafe int GetDocumentTitle(CConnector* p, char* docId, char** title)
   {
-    Document* document = bpk((DocumentMap *) ((nint) p + 96), docId);
+    Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
     if (document == (Document *) null)
       return -2147024809;
-    *(int *) title = cci((al *) ((nint) document + 12));
+    *(int *) title = AllocSysString((al *) ((nint) document + 12));
     return 0;
   }
 
-  internal static unsafe int blz(CConnector* p, char* docId, char** localFile)
+  internal static unsafe int GetLocalFile(CConnector* p, char* docId, char** localFile)
   {
-    Document* document = bpk((DocumentMap *) ((nint) p + 96), docId);
+    Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
     if (document == (Document *) null)
       return -2147024809;
-    *(int *) localFile = cci((al *) ((nint) document + 4));
+    *(int *) localFile = AllocSysString((al *) ((nint) document + 4));
     return 0;
   }
 
-  internal static unsafe int bma(CConnector* p, char* docId, DMSConnector.OpenMode* mode)
+  internal static unsafe int GetOpenMode(CConnector* p, char* docId, DMSConnector.OpenMode* mode)
   {
-    Document* document = bpk((DocumentMap *) ((nint) p + 96), docId);
+    Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
     if (document == (Document *) null)
       return -2147024809;
     *(int *) mode = *(int *) document;
@@ -342,26 +342,26 @@ internal partial class Module1
   /// <summary>
   /// Only marks the document by setting its flag byte; nothing is removed here.
   /// </summary>
-  internal static unsafe int bmb(CConnector* p, char* docId)
+  internal static unsafe int CloseDocument(CConnector* p, char* docId)
   {
-    Document* document = bpk((DocumentMap *) ((nint) p + 96), docId);
+    Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
     if (document == (Document *) null)
       return -2147024809;
     *((sbyte *) document + 28) = (sbyte) 1;
     return 0;
   }
 
-  internal static unsafe int bmi(CConnector* p, char* localFile, char** docId) => -2147467263;
+  internal static unsafe int GetDocumentId(CConnector* p, char* localFile, char** docId) => -2147467263;
 
   /// <summary>
   /// A null instance pointer falls through to the class lookup; otherwise the output is cleared
   /// first so callers never see a stale pointer on the error return.
   /// </summary>
-  internal static unsafe int bmn(void* pv, _GUID* riid, void** ppv)
+  internal static unsafe int CreateInstance(void* pv, _GUID* riid, void** ppv)
   {
     int hr;
     if (pv == null)
-      hr = bng(0, riid, ppv);
+      hr = CreateConnector(0, riid, ppv);
     else if (ppv == null)
     {
       hr = -2147467261;
@@ -374,10 +374,10 @@ internal partial class Module1
     return hr;
   }
 
-  internal static unsafe char* bmo() => (char*) null;
+  internal static unsafe char* GetObjectDescription() => (char*) null;
 
   [SecuritySafeCritical]
-  internal static unsafe NoteStoreWrapper bmp(cw* p)
+  internal static unsafe NoteStoreWrapper Target(cw* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -386,7 +386,7 @@ internal partial class Module1
 
   [SecurityCritical]
   [DebuggerStepThrough]
-  internal static unsafe void bmq(cw* p)
+  internal static unsafe void Destruct(cw* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -396,16 +396,16 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecuritySafeCritical]
-  internal static unsafe cw* bmr(cw* p)
+  internal static unsafe cw* Construct(cw* p)
   {
     IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
     *(int *) p = (int) ptr.ToPointer();
     return p;
   }
 
-  internal static unsafe void bmu(cz* p) => bnk(p);
+  internal static unsafe void Destruct(cz* p) => Destroy(p);
 
-  internal static unsafe void bmx(dr* p)
+  internal static unsafe void Destruct(dr* p)
   {
     // Storage still pointing at the inline buffer just past the pointer field was never
     // heap-allocated, so freeing it would corrupt memory.
@@ -413,34 +413,34 @@ internal partial class Module1
     void* inlineBuffer = (void*) ((nint) p + 4);
     if (buffer == inlineBuffer)
       return;
-    bnq(p);
+    FreeHeap(p);
   }
 
-  internal static unsafe void bmy(ds* p)
+  internal static unsafe void Destruct(ds* p)
   {
     void* buffer = (void*) *(int *) p;
     void* inlineBuffer = (void*) ((nint) p + 4);
     if (buffer == inlineBuffer)
       return;
-    bnr(p);
+    FreeHeap(p);
   }
 
-  internal static unsafe void bmz(dt* p)
+  internal static unsafe void Destruct(dt* p)
   {
     void* buffer = (void*) *(int *) p;
     void* inlineBuffer = (void*) ((nint) p + 4);
     if (buffer == inlineBuffer)
       return;
-    bns(p);
+    FreeHeap(p);
   }
 
-  internal static unsafe void bna(du* p)
+  internal static unsafe void Destruct(du* p)
   {
-    cch(*(int *) p);
+    SysFreeString(*(int *) p);
     *(int *) p = 0;
   }
 
-  internal static unsafe void bnc(dv* p)
+  internal static unsafe void RemoveAll(dv* p)
   {
     uint pointer;
     uint keys = (uint) *(int *) p;
@@ -463,7 +463,7 @@ internal partial class Module1
   /// fails the key array has already grown, but the count is unchanged so the extra slot is simply
   /// unused.
   /// </summary>
-  internal static unsafe int bnd(dv* p, char** key, char** val)
+  internal static unsafe int Add(dv* p, char** key, char** val)
   {
     dv* countPtr = (dv*) ((nint) p + 8);
     char** keys = (char**) _recalloc(*(int *) p, (uint) (*(int *) countPtr + 1), 4U);
@@ -494,7 +494,7 @@ internal partial class Module1
     finally
     {
       if (!keyStored)
-        boq((void*) keySlot, (char**) (index * 4 + *(int *) p));
+        PlacementDelete((void*) keySlot, (char**) (index * 4 + *(int *) p));
     }
     dv.dx* valueSlot = (dv.dx*) (*(int *) valuesPtr + offset);
     bool valueStored = false;
@@ -513,17 +513,17 @@ internal partial class Module1
     finally
     {
       if (!valueStored)
-        boq((void*) valueSlot, (char**) (*(int *) ((nint) p + 4) + index * 4));
+        PlacementDelete((void*) valueSlot, (char**) (*(int *) ((nint) p + 4) + index * 4));
     }
     *(int *) countPtr = *(int *) countPtr + 1;
     return 1;
   }
 
-  internal static unsafe void bne(dv* p) => bnc(p);
+  internal static unsafe void Destruct(dv* p) => RemoveAll(p);
 
-  internal static unsafe void bnh(ju* p) => bbt((void*) *(int *) p, 1U, 52U);
+  internal static unsafe void Destruct(ju* p) => Deallocate((void*) *(int *) p, 1U, 52U);
 
-  internal static unsafe int bnk(cz* p)
+  internal static unsafe int Destroy(cz* p)
   {
     int hr = 0;
     // The array is unlocked before it is destroyed; if either step fails the handle is kept so a
@@ -542,13 +542,13 @@ internal partial class Module1
     return hr;
   }
 
-  internal static unsafe void bnq(dr* p) => free(*(int *) p);
+  internal static unsafe void FreeHeap(dr* p) => free(*(int *) p);
 
-  internal static unsafe void bnr(ds* p) => free(*(int *) p);
+  internal static unsafe void FreeHeap(ds* p) => free(*(int *) p);
 
-  internal static unsafe void bns(dt* p) => free(*(int *) p);
+  internal static unsafe void FreeHeap(dt* p) => free(*(int *) p);
 
-  internal static unsafe uint bnx(jw* p)
+  internal static unsafe uint AddRef(jw* p)
   {
     *(int *) ((nint) p + 4) = *(int *) ((nint) p + 4) + 1;
     return (uint) *(int *) ((nint) p + 4);
@@ -560,31 +560,31 @@ internal partial class Module1
     return retstr;
   }
 
-  internal static unsafe void bod(dr* p, uint nBytes)
+  internal static unsafe void AllocateHeap(dr* p, uint nBytes)
   {
     byte* pointer = (byte*) malloc(nBytes);
     if (pointer == null)
-      apw(-2147024882);
+      AtlThrow(-2147024882);
     *(int *) p = (int) pointer;
   }
 
-  internal static unsafe void boe(ds* p, uint nBytes)
+  internal static unsafe void AllocateHeap(ds* p, uint nBytes)
   {
     char* pointer = (char*) malloc(nBytes);
     if (pointer == null)
-      apw(-2147024882);
+      AtlThrow(-2147024882);
     *(int *) p = (int) pointer;
   }
 
-  internal static unsafe void bof(dt* p, uint nBytes)
+  internal static unsafe void AllocateHeap(dt* p, uint nBytes)
   {
     char* pointer = (char*) malloc(nBytes);
     if (pointer == null)
-      apw(-2147024882);
+      AtlThrow(-2147024882);
     *(int *) p = (int) pointer;
   }
 
-  internal static uint bop(uint tLeft, uint tRight)
+  internal static uint AtlMultiplyThrow(uint tLeft, uint tRight)
   {
     // Multiplies in 64 bits so an overflow of the 32-bit size is detected and raised as an
     // arithmetic-overflow error instead of wrapping, e.g. 65536 * 65536 exceeds uint.MaxValue.
@@ -596,39 +596,39 @@ internal partial class Module1
     }
     else
     {
-      apw(-2147024362);
+      AtlThrow(-2147024362);
     }
     return result;
   }
 
-  internal static unsafe void boq(void* pointer, char** value)
+  internal static unsafe void PlacementDelete(void* pointer, char** value)
   {
   }
 
-  internal static unsafe void bov(CWebBrowser2* p) => cby((CWnd *) p);
+  internal static unsafe void Destruct(CWebBrowser2* p) => Destruct((CWnd *) p);
 
-  internal static unsafe CRuntimeClass* bow() => ccs();
+  internal static unsafe CRuntimeClass* GetWebBrowser2Class() => GetCWndClass();
 
-  internal static unsafe void bpd(Document* p) => *((sbyte *) p + 28) = (sbyte) 1;
+  internal static unsafe void MarkClosed(Document* p) => *((sbyte *) p + 28) = (sbyte) 1;
 
   /// <summary>
   /// Deletes the local file, then trims the path at its last backslash and removes that directory;
   /// the path string is cleared in every case.
   /// </summary>
-  internal static unsafe void bpf(Document* p)
+  internal static unsafe void DeleteLocalCopy(Document* p)
   {
     dz* path = (dz*) ((nint) p + 16);
-    if (!bzy(path))
+    if (!IsEmpty(path))
     {
-      DeleteFileW(cab(path));
-      int slash = cck((al*) path, '\\');
+      DeleteFileW(GetString(path));
+      int slash = ReverseFind((al*) path, '\\');
       if (slash > 0)
       {
-        ccu(path, slash);
-        RemoveDirectoryW(cab(path));
+        Truncate(path, slash);
+        RemoveDirectoryW(GetString(path));
       }
     }
-    ccv(path);
+    Empty(path);
   }
 
   internal static unsafe int IsEqualGUID(_GUID* rguid1, _GUID* rguid2)
@@ -652,7 +652,7 @@ internal partial class Module1
   /// Returns the last '.' that follows the last '\\', so dots in directory names are ignored; with
   /// no extension the result points at the terminating null.
   /// </summary>
-  internal static unsafe char* bpu(char* psz)
+  internal static unsafe char* FindExtension(char* psz)
   {
     if (psz == (char *) null)
       return (char*) null;
@@ -676,7 +676,7 @@ internal partial class Module1
     return extension != null ? extension : psz;
   }
 
-  internal static unsafe uint bpy(char* lpszPathName)
+  internal static unsafe uint GetFileNameOffset(char* lpszPathName)
   {
     if (lpszPathName == (char *) null)
       return 0;
@@ -706,25 +706,25 @@ internal partial class Module1
     return (uint) (int) ((nint) pszPrev - (nint) lpszPathName >> 1);
   }
 
-  internal static unsafe void bqi(CMapStringToPtr* p, char* key, void* newValue)
+  internal static unsafe void SetAt(CMapStringToPtr* p, char* key, void* newValue)
   {
-    *(int *) cdc(p, key) = (int) newValue;
+    *(int *) GetValueSlot(p, key) = (int) newValue;
   }
 
-  internal static unsafe string bqn(MimeTypes* p, string ext)
+  internal static unsafe string GetMimeType(MimeTypes* p, string ext)
   {
     string mimeType = string.Empty;
     // Unknown extensions fall back to the generic binary MIME type.
-    return !bsd((cv *) p).TryGetValue(ext, out mimeType) ? "application/octet-stream" : mimeType;
+    return !Target((cv *) p).TryGetValue(ext, out mimeType) ? "application/octet-stream" : mimeType;
   }
 
   /// <summary>
   /// Lazily creates one shared instance; the finally block frees the raw allocation only if the
   /// constructor threw.
   /// </summary>
-  internal static unsafe MimeTypes* bqp()
+  internal static unsafe MimeTypes* GetMimeTypes()
   {
-    if (aln == null)
+    if (MimeTypesInstance == null)
     {
       MimeTypes* p = (MimeTypes*) @new(4U);
       bool flag = false;
@@ -733,7 +733,7 @@ internal partial class Module1
       {
         if (p != null)
         {
-          mimeTypesPtr = bqm(p);
+          mimeTypesPtr = Construct(p);
           flag = true;
         }
         else
@@ -747,36 +747,36 @@ internal partial class Module1
         if (!flag)
           delete((void*) p, 4U);
       }
-      aln = mimeTypesPtr;
+      MimeTypesInstance = mimeTypesPtr;
     }
-    return aln;
+    return MimeTypesInstance;
   }
 
-  internal static unsafe uint bqu(CEvernoteWrapper* p, uint baseResID) => alm + baseResID;
+  internal static unsafe uint GetResourceId(CEvernoteWrapper* p, uint baseResID) => ResourceIdOffset + baseResID;
 
-  internal static unsafe int bqx(CEvernoteWrapper* p, uint offset)
+  internal static unsafe int Initialize(CEvernoteWrapper* p, uint offset)
   {
-    bsa((cu *) ((nint) p + 4), new StoreFactory(new Uri("https://www.evernote.com/"), "YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET"));
-    alm = offset;
+    Assign((cu *) ((nint) p + 4), new StoreFactory(new Uri("https://www.evernote.com/"), "YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET"));
+    ResourceIdOffset = offset;
     return 0;
   }
 
-  internal static unsafe void brc(CEvernoteWrapper* p, HWND__* hWnd)
+  internal static unsafe void SetOwnerWindow(CEvernoteWrapper* p, HWND__* hWnd)
   {
     IntPtr owner = new IntPtr((void*) hWnd);
-    bmp((cw *) ((nint) p + 8)).MsgBoxOwner = owner;
+    Target((cw *) ((nint) p + 8)).MsgBoxOwner = owner;
   }
 
   /// <summary>
   /// First query asks for zero notes just to learn the total, then pages in ascending order until
   /// that total is reached.
   /// </summary>
-  internal static unsafe List<Note> brg(CEvernoteWrapper* p, Notebook notebook)
+  internal static unsafe List<Note> GetAllNotes(CEvernoteWrapper* p, Notebook notebook)
   {
     List<Note> allNotes = new List<Note>();
     NoteFilter noteFilter = new NoteFilter();
     noteFilter.NotebookGuid = notebook.Guid;
-    NoteList firstPage = bmp((cw *) ((nint) p + 8)).FindNotes(noteFilter, 0, 0);
+    NoteList firstPage = Target((cw *) ((nint) p + 8)).FindNotes(noteFilter, 0, 0);
     if (firstPage != null)
     {
       int remaining = firstPage.TotalNotes;
@@ -788,7 +788,7 @@ internal partial class Module1
         {
           // Requests all remaining notes each time; the service may return fewer, and the offset
           // advances by what actually came back.
-          NoteList page = bmp((cw *) ((nint) p + 8)).FindNotes(noteFilter, offset, remaining);
+          NoteList page = Target((cw *) ((nint) p + 8)).FindNotes(noteFilter, offset, remaining);
           if (page == null)
             break;
           List<Note> notes = page.Notes;
@@ -806,27 +806,27 @@ internal partial class Module1
     return allNotes;
   }
 
-  internal static unsafe Note bri(CEvernoteWrapper* p, uint cachedNote, [MarshalAs(UnmanagedType.U1)] bool bWithContent)
+  internal static unsafe Note GetNote(CEvernoteWrapper* p, uint cachedNote, [MarshalAs(UnmanagedType.U1)] bool bWithContent)
   {
-    string guid = new string(cab(cachedNote));
-    return bmp((cw *) ((nint) p + 8)).GetNote(guid, bWithContent);
+    string guid = new string(GetString(cachedNote));
+    return Target((cw *) ((nint) p + 8)).GetNote(guid, bWithContent);
   }
 
-  internal static unsafe string brj(CEvernoteWrapper* p, Resource res)
+  internal static unsafe string GetResourceName(CEvernoteWrapper* p, Resource res)
   {
     // Attachments without a file name are identified by their guid, so both lookups here use the
     // same name.
     return string.IsNullOrEmpty(res.Attributes.FileName) ? res.Guid : res.Attributes.FileName;
   }
 
-  internal static unsafe Resource brk(CEvernoteWrapper* p, Note note, string resName)
+  internal static unsafe Resource FindResourceByName(CEvernoteWrapper* p, Note note, string resName)
   {
     if (note.Resources != null)
     {
       foreach (Resource resource in note.Resources)
       {
         // Names are matched case-insensitively; the first match wins.
-        if (string.Compare(resName, brj(p, resource), true) == 0)
+        if (string.Compare(resName, GetResourceName(p, resource), true) == 0)
           return resource;
       }
     }
@@ -834,7 +834,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe StoreFactory bry(cu* p)
+  internal static unsafe StoreFactory Target(cu* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -842,7 +842,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe StoreFactory brz(cu* p)
+  internal static unsafe StoreFactory Value(cu* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -851,7 +851,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe cu* bsa(cu* p, StoreFactory value)
+  internal static unsafe cu* Assign(cu* p, StoreFactory value)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -861,7 +861,7 @@ internal partial class Module1
 
   [SecurityCritical]
   [DebuggerStepThrough]
-  internal static unsafe void bsb(cu* p)
+  internal static unsafe void Destruct(cu* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -871,7 +871,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecuritySafeCritical]
-  internal static unsafe cu* bsc(cu* p)
+  internal static unsafe cu* Construct(cu* p)
   {
     IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
     *(int *) p = (int) ptr.ToPointer();
@@ -879,7 +879,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe Dictionary<string, string> bsd(cv* p)
+  internal static unsafe Dictionary<string, string> Target(cv* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -887,7 +887,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe Dictionary<string, string> bse(cv* p)
+  internal static unsafe Dictionary<string, string> Value(cv* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -896,7 +896,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe cv* bsf(cv* p, Dictionary<string, string> value)
+  internal static unsafe cv* Assign(cv* p, Dictionary<string, string> value)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -906,7 +906,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe void bsg(cv* p)
+  internal static unsafe void Destruct(cv* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -916,7 +916,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecuritySafeCritical]
-  internal static unsafe cv* bsh(cv* p)
+  internal static unsafe cv* Construct(cv* p)
   {
     IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
     *(int *) p = (int) ptr.ToPointer();
@@ -924,7 +924,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe NoteStoreWrapper bsi(cw* p)
+  internal static unsafe NoteStoreWrapper Value(cw* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -933,7 +933,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe cw* bsj(cw* p, NoteStoreWrapper value)
+  internal static unsafe cw* Assign(cw* p, NoteStoreWrapper value)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -942,7 +942,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe MD5CryptoServiceProvider bsk(kl* p)
+  internal static unsafe MD5CryptoServiceProvider Target(kl* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -951,7 +951,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe void bsl(kl* p)
+  internal static unsafe void Destruct(kl* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -962,9 +962,9 @@ internal partial class Module1
   /// <summary>
   /// Each menu item occupies 32 bytes, so the count is the byte span divided by 32.
   /// </summary>
-  internal static unsafe int bso(MenuItemList* p) => (*(int *) ((nint) p + 4) - *(int *) p) / 32 /*0x20*/;
+  internal static unsafe int GetCount(MenuItemList* p) => (*(int *) ((nint) p + 4) - *(int *) p) / 32 /*0x20*/;
 
-  internal static unsafe void bsr(js* p, MenuItem* _Val)
+  internal static unsafe void PushBack(js* p, MenuItem* _Val)
   {
     MenuItem* last = (MenuItem*) *(int *) ((nint) p + 4);
     // An element inside the vector's own storage is remembered by index, because growing the
@@ -976,7 +976,7 @@ internal partial class Module1
       int index = (int) (((nint) _Val - (nint) first) >> 5);
       // Storage is grown by one element only when full.
       if (last == (MenuItem*) *(int *) ((nint) p + 8))
-        bss(p, 1U);
+        Grow(p, 1U);
       MenuItem* source = (MenuItem*) (index * 32 /*0x20*/ + *(int *) p);
       MenuItem* target = (MenuItem*) *(int *) ((nint) p + 4);
       MenuItem* placement = target;
@@ -989,7 +989,7 @@ internal partial class Module1
         }
         else
         {
-          bsm(target, source);
+          Construct(target, source);
           constructed = true;
         }
       }
@@ -1002,7 +1002,7 @@ internal partial class Module1
     else
     {
       if (last == (MenuItem*) *(int *) ((nint) p + 8))
-        bss(p, 1U);
+        Grow(p, 1U);
       MenuItem* target = (MenuItem*) *(int *) ((nint) p + 4);
       MenuItem* placement = target;
       bool constructed = false;
@@ -1014,7 +1014,7 @@ internal partial class Module1
         }
         else
         {
-          bsm(target, _Val);
+          Construct(target, _Val);
           constructed = true;
         }
       }
@@ -1027,13 +1027,13 @@ internal partial class Module1
     *(int *) ((nint) p + 4) = *(int *) ((nint) p + 4) + 32 /*0x20*/;
   }
 
-  internal static unsafe kn* bst(js* p, kn* retstr)
+  internal static unsafe kn* End(js* p, kn* retstr)
   {
     *(int *) retstr = *(int *) ((nint) p + 4);
     return retstr;
   }
 
-  internal static unsafe void btf(cr* p)
+  internal static unsafe void Destruct(cr* p)
   {
     CWndProcThunk* thunk = (CWndProcThunk*) ((nint) p + 8);
     uint thunkData = (uint) *(int *) ((nint) thunk + 12);
@@ -1042,7 +1042,7 @@ internal partial class Module1
     AtlThunk_FreeData(thunkData);
   }
 
-  internal static unsafe int btk(
+  internal static unsafe int OnCloseCmd(
     NewNoteDialog* p,
     ushort wNotifyCode,
     ushort wID,
@@ -1053,39 +1053,39 @@ internal partial class Module1
     return 0;
   }
 
-  internal static unsafe int btp(
+  internal static unsafe int OnInitDialog(
     CPropPageDlg* p,
     uint uMsg,
     uint wParam,
     int lParam,
     int* bHandled)
   {
-    bfl((dl*) p, 22);
+    ExecuteDlgInit((dl*) p, 22);
     *bHandled = 1;
     return 1;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool btq(CPropPageDlg* p) => true;
+  internal static unsafe bool Validate(CPropPageDlg* p) => true;
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool btr(CPropPageDlg* p) => true;
+  internal static unsafe bool Apply(CPropPageDlg* p) => true;
 
-  internal static unsafe void bts(CPropPageDlg* p)
+  internal static unsafe void Cancel(CPropPageDlg* p)
   {
   }
 
-  internal static unsafe int btt(CWnd* p, tagCREATESTRUCTW* lpCreateStruct) => cbx(p);
+  internal static unsafe int OnCreate(CWnd* p, tagCREATESTRUCTW* lpCreateStruct) => Default(p);
 
-  internal static unsafe int btu(CDialog* p, uint nIDTemplate, CWnd* pParentWnd)
+  internal static unsafe int Create(CDialog* p, uint nIDTemplate, CWnd* pParentWnd)
   {
-    return btu(p, (char*) (ushort) nIDTemplate, pParentWnd);
+    return Create(p, (char*) (ushort) nIDTemplate, pParentWnd);
   }
 
   /// <summary>
   /// Compares code units as unsigned values, returning -1, 0 or 1; a zero count is equal.
   /// </summary>
-  internal static unsafe int btv(char* _First1, char* _First2, uint _Count)
+  internal static unsafe int Compare(char* _First1, char* _First2, uint _Count)
   {
     if (_Count == 0)
       return 0;
@@ -1108,7 +1108,7 @@ internal partial class Module1
     return 0;
   }
 
-  internal static unsafe void bty(
+  internal static unsafe void InvokeHelperV(
     CHtmlControlSite* p,
     int dwDispID,
     ushort wFlags,
@@ -1120,12 +1120,12 @@ internal partial class Module1
     // These two dispatch ids are ignored instead of being forwarded to the base control site.
     if (dwDispID == -516 || dwDispID == -518)
       return;
-    cdm((COleControlSite *) p, dwDispID, wFlags, vtRet, pvRet, pbParamInfo, argList);
+    InvokeHelperV((COleControlSite *) p, dwDispID, wFlags, vtRet, pvRet, pbParamInfo, argList);
   }
 
-  internal static unsafe int buc(CHtmlControlSite.XDocHostUIHandler* p, IDispatch** ppDispatch) => 1;
+  internal static unsafe int GetExternal(CHtmlControlSite.XDocHostUIHandler* p, IDispatch** ppDispatch) => 1;
 
-  internal static unsafe int bud(
+  internal static unsafe int ShowContextMenu(
     CHtmlControlSite.XDocHostUIHandler* p,
     uint menuId,
     tagPOINT* point,

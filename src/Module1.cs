@@ -5,7 +5,7 @@ using System.Text;
 
 internal partial class Module1
 {
-    internal static unsafe int axf(ATL.CAxHostWindow* p, short* pbAllowShowUI) {
+    internal static unsafe int get_AllowShowUI(ATL.CAxHostWindow* p, short* pbAllowShowUI) {
         if (pbAllowShowUI == (short*)0) {
             return -2147467261;
         }
@@ -19,11 +19,11 @@ internal partial class Module1
         *pbAllowShowUI = allowShowUI;
         return 0;
     }
-    internal static unsafe int axg(ATL.CAxHostWindow* p, char* bstrOptionKeyPath) {
-        aqf((ATL.CComBSTR*)((nint)p + 156), bstrOptionKeyPath);
+    internal static unsafe int put_OptionKeyPath(ATL.CAxHostWindow* p, char* bstrOptionKeyPath) {
+        Assign((ATL.CComBSTR*)((nint)p + 156), bstrOptionKeyPath);
         return 0;
     }
-    internal static unsafe int axh(ATL.CAxHostWindow* p, char** pbstrOptionKeyPath) {
+    internal static unsafe int get_OptionKeyPath(ATL.CAxHostWindow* p, char** pbstrOptionKeyPath) {
         if (pbstrOptionKeyPath == (char**)0) {
             return -2147467261;
         }
@@ -31,65 +31,65 @@ internal partial class Module1
         *pbstrOptionKeyPath = (char*)SysAllocString(optionKeyPath);
         return 0;
     }
-    internal static unsafe int axi(ATL.CAxHostWindow* p, IDispatch* pDispatch) {
-        aqb((ATL.ax*)((nint)p + 8), pDispatch);
+    internal static unsafe int put_ExternalDispatch(ATL.CAxHostWindow* p, IDispatch* pDispatch) {
+        Assign((ATL.ax*)((nint)p + 8), pDispatch);
         return 0;
     }
-    internal static unsafe int axk(ATL.CAxHostWindow* p) {
+    internal static unsafe int SaveObject(ATL.CAxHostWindow* p) {
         return -2147467263;
     }
-    internal static unsafe int axl(ATL.CAxHostWindow* p, uint A_0, uint A_1, IMoniker** A_2) {
+    internal static unsafe int GetMoniker(ATL.CAxHostWindow* p, uint A_0, uint A_1, IMoniker** A_2) {
         return -2147467263;
     }
-    internal static unsafe int axo(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int OnShowWindow(ATL.CAxHostWindow* p, int A_0) {
         return -2147467263;
     }
-    internal static unsafe int axp(ATL.CAxHostWindow* p) {
+    internal static unsafe int RequestNewObjectLayout(ATL.CAxHostWindow* p) {
         return -2147467263;
     }
-    internal static unsafe int axq(ATL.CAxHostWindow* p, HWND__** phwnd) {
+    internal static unsafe int GetWindow(ATL.CAxHostWindow* p, HWND__** phwnd) {
         if (phwnd == (HWND__**)0) {
             return -2147467259;
         }
         *(int*)phwnd = *(int*)((nint)p - 40);
         return 0;
     }
-    internal static unsafe int axr(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int ContextSensitiveHelp(ATL.CAxHostWindow* p, int A_0) {
         return -2147467263;
     }
-    internal static unsafe int axs(ATL.CAxHostWindow* p) {
+    internal static unsafe int CanInPlaceActivate(ATL.CAxHostWindow* p) {
         return 0;
     }
-    internal static unsafe int axu(ATL.CAxHostWindow* p) {
+    internal static unsafe int OnUIActivate(ATL.CAxHostWindow* p) {
         *(int*)((nint)p + 108) = *(int*)((nint)p + 108) | 2;
         return 0;
     }
-    internal static unsafe int axw(ATL.CAxHostWindow* p, tagSIZE A_0) {
+    internal static unsafe int Scroll(ATL.CAxHostWindow* p, tagSIZE A_0) {
         return -2147467263;
     }
-    internal static unsafe int axx(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int OnUIDeactivate(ATL.CAxHostWindow* p, int A_0) {
         *(int*)((nint)p + 108) = *(int*)((nint)p + 108) & -3;
         return 0;
     }
-    internal static unsafe int axz(ATL.CAxHostWindow* p) {
+    internal static unsafe int DiscardUndoState(ATL.CAxHostWindow* p) {
         return -2147467263;
     }
-    internal static unsafe int aya(ATL.CAxHostWindow* p) {
+    internal static unsafe int DeactivateAndUndo(ATL.CAxHostWindow* p) {
         return -2147467263;
     }
-    internal static unsafe int aye(ATL.CAxHostWindow* p) {
+    internal static unsafe int RequestUIActivate(ATL.CAxHostWindow* p) {
         return 0;
     }
-    internal static unsafe int ayf(ATL.CAxHostWindow* p) {
+    internal static unsafe int CanWindowlessActivate(ATL.CAxHostWindow* p) {
         return ~*(int*)((nint)p + 156) & 1;
     }
-    internal static unsafe int ayg(ATL.CAxHostWindow* p) {
+    internal static unsafe int GetCapture(ATL.CAxHostWindow* p) {
         return ~(*(int*)((nint)p + 108) >> 4) & 1;
     }
     /// <summary>
-    /// Capture state is kept in bit 16 so that ayg can report it.
+    /// Capture state is kept in bit 16 so that GetCapture can report it.
     /// </summary>
-    internal static unsafe int ayh(ATL.CAxHostWindow* p, int fCapture) {
+    internal static unsafe int SetCapture(ATL.CAxHostWindow* p, int fCapture) {
         if (fCapture != 0) {
             SetCapture((HWND__*)*(int*)((nint)p - 40));
             *(int*)((nint)p + 108) = *(int*)((nint)p + 108) | 16;
@@ -99,79 +99,79 @@ internal partial class Module1
         }
         return 0;
     }
-    internal static unsafe int ayi(ATL.CAxHostWindow* p) {
+    internal static unsafe int GetFocus(ATL.CAxHostWindow* p) {
         return ~(*(int*)((nint)p + 108) >> 5) & 1;
     }
-    internal static unsafe int ayj(ATL.CAxHostWindow* p, int fGotFocus) {
+    internal static unsafe int SetFocus(ATL.CAxHostWindow* p, int fGotFocus) {
         *(int*)((nint)p + 108) = *(int*)((nint)p + 108) ^ (fGotFocus << 5 ^ *(int*)((nint)p + 108)) & 32;
         return 0;
     }
-    internal static unsafe int aym(ATL.CAxHostWindow* p, tagRECT* pRect, int fErase) {
+    internal static unsafe int InvalidateRect(ATL.CAxHostWindow* p, tagRECT* pRect, int fErase) {
         InvalidateRect((HWND__*)*(int*)((nint)p - 40), pRect, fErase);
         return 0;
     }
-    internal static unsafe int ayn(ATL.CAxHostWindow* p, HRGN__* hRGN, int fErase) {
+    internal static unsafe int InvalidateRgn(ATL.CAxHostWindow* p, HRGN__* hRGN, int fErase) {
         InvalidateRgn((HWND__*)*(int*)((nint)p - 40), hRGN, fErase);
         return 0;
     }
-    internal static unsafe int ayo(ATL.CAxHostWindow* p, int A_0, int A_1, tagRECT* A_2, tagRECT* A_3) {
+    internal static unsafe int ScrollRect(ATL.CAxHostWindow* p, int A_0, int A_1, tagRECT* A_2, tagRECT* A_3) {
         return 0;
     }
-    internal static unsafe int ayp(ATL.CAxHostWindow* p, tagRECT* A_0) {
+    internal static unsafe int AdjustRect(ATL.CAxHostWindow* p, tagRECT* A_0) {
         return 0;
     }
-    internal static unsafe int ayq(ATL.CAxHostWindow* p, uint msg, uint wParam, int lParam, int* plResult) {
+    internal static unsafe int OnDefWindowMessage(ATL.CAxHostWindow* p, uint msg, uint wParam, int lParam, int* plResult) {
         *plResult = CallWindowProcW((void*)*(int*)((nint)p - 44 + 32), (HWND__*)*(int*)((nint)p - 44 + 4), msg, wParam, lParam);
         return 0;
     }
-    internal static unsafe int ayr(ATL.CAxHostWindow* p) {
+    internal static unsafe int OnControlInfoChanged(ATL.CAxHostWindow* p) {
         return 0;
     }
-    internal static unsafe int ays(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int LockInPlaceActive(ATL.CAxHostWindow* p, int A_0) {
         return 0;
     }
-    internal static unsafe int ayu(ATL.CAxHostWindow* p, _POINTL* A_0, tagPOINTF* A_1, uint A_2) {
+    internal static unsafe int TransformCoords(ATL.CAxHostWindow* p, _POINTL* A_0, tagPOINTF* A_1, uint A_2) {
         return -2147467263;
     }
-    internal static unsafe int avy(ATL.CAxHostWindow* p, tagMSG* A_0, uint A_1) {
+    internal static unsafe int TranslateAccelerator(ATL.CAxHostWindow* p, tagMSG* A_0, uint A_1) {
         return 1;
     }
-    internal static unsafe int ayv(ATL.CAxHostWindow* p, int fGotFocus) {
+    internal static unsafe int OnFocus(ATL.CAxHostWindow* p, int fGotFocus) {
         *(int*)((nint)p + 104) = *(int*)((nint)p + 104) ^ (fGotFocus << 5 ^ *(int*)((nint)p + 104)) & 32;
         return 0;
     }
-    internal static unsafe int ayw(ATL.CAxHostWindow* p) {
+    internal static unsafe int ShowPropertyFrame(ATL.CAxHostWindow* p) {
         return -2147467263;
     }
-    internal static unsafe void ayx(ATL.CAxHostWindow* p, tagFORMATETC* A_0, tagSTGMEDIUM* A_1) {
+    internal static unsafe void OnDataChange(ATL.CAxHostWindow* p, tagFORMATETC* A_0, tagSTGMEDIUM* A_1) {
     }
-    internal static unsafe void ayy(ATL.CAxHostWindow* p, uint A_0, int A_1) {
+    internal static unsafe void OnViewChange(ATL.CAxHostWindow* p, uint A_0, int A_1) {
     }
-    internal static unsafe void ayz(ATL.CAxHostWindow* p, IMoniker* A_0) {
+    internal static unsafe void OnRename(ATL.CAxHostWindow* p, IMoniker* A_0) {
     }
-    internal static unsafe void aza(ATL.CAxHostWindow* p) {
+    internal static unsafe void OnSave(ATL.CAxHostWindow* p) {
     }
-    internal static unsafe void azb(ATL.CAxHostWindow* p) {
+    internal static unsafe void OnClose(ATL.CAxHostWindow* p) {
     }
-    internal static unsafe int azc(ATL.CAxHostWindow* p, IBindCtx* A_0, char* A_1, uint* A_2, IMoniker** A_3) {
+    internal static unsafe int ParseDisplayName(ATL.CAxHostWindow* p, IBindCtx* A_0, char* A_1, uint* A_2, IMoniker** A_3) {
         return -2147467263;
     }
-    internal static unsafe int aze(ATL.CAxHostWindow* p, int fLock) {
+    internal static unsafe int LockContainer(ATL.CAxHostWindow* p, int fLock) {
         *(int*)((nint)p + 100) = *(int*)((nint)p + 100) ^ (fLock << 7 ^ *(int*)((nint)p + 100)) & 128;
         return 0;
     }
-    internal static unsafe void azg(ATL.CAxHostWindow* p) {
+    internal static unsafe void DestroyOrDetachWindow(ATL.CAxHostWindow* p) {
         // When flag 16 is set, the window is detached instead of destroyed, and the flag is
         // cleared only if detaching returned an object.
         if ((*(int*)((nint)p + 200) & 16) != 0) {
-            if (bgf((ATL.bl*)p, (HWND__*)1) != (IUnknown*)0) {
+            if (UnsubclassWindow((ATL.bl*)p, (HWND__*)1) != (IUnknown*)0) {
                 *(int*)((nint)p + 200) = *(int*)((nint)p + 200) & -17;
             }
         } else {
             DestroyWindow((HWND__*)*(int*)((nint)p + 4));
         }
     }
-    internal static unsafe void azj(ATL.bn* p) {
+    internal static unsafe void Destruct(ATL.bn* p) {
         uint thunkData;
         ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
         // The thunk data is freed only when it was allocated; zero means there is nothing to
@@ -185,12 +185,12 @@ internal partial class Module1
     /// Converts HIMETRIC (0.01 mm) to pixels using the screen DPI. An inch is 2540 HIMETRIC, so
     /// 2540 at 96 DPI gives 96 px. MulDiv rounds and avoids intermediate overflow.
     /// </summary>
-    internal static unsafe void baj(tagSIZE* lpSizeInHiMetric, tagSIZE* lpSizeInPix) {
+    internal static unsafe void AtlHiMetricToPixel(tagSIZE* lpSizeInHiMetric, tagSIZE* lpSizeInPix) {
         if (lpSizeInHiMetric == (tagSIZE*)0) {
-            apw(-2147467261);
+            AtlThrow(-2147467261);
         }
         if (lpSizeInPix == (tagSIZE*)0) {
-            apw(-2147467261);
+            AtlThrow(-2147467261);
         }
         // The screen DC is released before the math, since only the DPI values are needed.
         HDC__* dc = GetDC((HWND__*)0);
@@ -202,14 +202,14 @@ internal partial class Module1
         *(int*)((nint)lpSizeInPix + 4) = MulDiv(pixelsPerInchY, *(int*)((nint)lpSizeInHiMetric + 4), 2540);
     }
     /// <summary>
-    /// Inverse of baj: pixels are converted to HIMETRIC, so 96 px at 96 DPI gives 2540.
+    /// Inverse of AtlHiMetricToPixel: pixels are converted to HIMETRIC, so 96 px at 96 DPI gives 2540.
     /// </summary>
-    internal static unsafe void bak(tagSIZE* lpSizeInPix, tagSIZE* lpSizeInHiMetric) {
+    internal static unsafe void AtlPixelToHiMetric(tagSIZE* lpSizeInPix, tagSIZE* lpSizeInHiMetric) {
         if (lpSizeInPix == (tagSIZE*)0) {
-            apw(-2147467261);
+            AtlThrow(-2147467261);
         }
         if (lpSizeInHiMetric == (tagSIZE*)0) {
-            apw(-2147467261);
+            AtlThrow(-2147467261);
         }
         HDC__* dc = GetDC((HWND__*)0);
         int pixelsPerInchY;
@@ -219,13 +219,13 @@ internal partial class Module1
         *(int*)lpSizeInHiMetric = MulDiv(2540, *(int*)lpSizeInPix, pixelsPerInchX);
         *(int*)((nint)lpSizeInHiMetric + 4) = MulDiv(2540, *(int*)((nint)lpSizeInPix + 4), pixelsPerInchY);
     }
-    internal static unsafe int bap(CListCtrl* p, int nItem, uint dwData) {
-        return can(p, nItem, 0, 4u, 0, 0, 0u, 0u, (int)dwData);
+    internal static unsafe int SetItemData(CListCtrl* p, int nItem, uint dwData) {
+        return SetItem(p, nItem, 0, 4u, 0, 0, 0u, 0u, (int)dwData);
     }
-    internal static unsafe int baq(CListCtrl* p, int nItem, char* lpszItem, int nImage) {
-        return baq(p, 3u, nItem, lpszItem, 0u, 0u, nImage, 0);
+    internal static unsafe int InsertItem(CListCtrl* p, int nItem, char* lpszItem, int nImage) {
+        return InsertItem(p, 3u, nItem, lpszItem, 0u, 0u, nImage, 0);
     }
-    internal static unsafe int bar(CListCtrl* p, int nItem, int nFlags) {
+    internal static unsafe int GetNextItem(CListCtrl* p, int nItem, int nFlags) {
         // The flags are truncated to 16 bits before being sent as LVM_GETNEXTITEM.
         return (int)SendMessageW((HWND__*)*(int*)((nint)p + 32), 4108u, (uint)nItem, (ushort)nFlags);
     }
@@ -233,35 +233,35 @@ internal partial class Module1
     /// Returns the current index and advances pos to the next selected item. Positions are
     /// one-based, so 0 means the end; LVM_GETNEXTITEM returning -1 turns into 0.
     /// </summary>
-    internal static unsafe int bas(CListCtrl* p, __POSITION** pos) {
+    internal static unsafe int GetNextSelectedItem(CListCtrl* p, __POSITION** pos) {
         uint index = (uint)(*(int*)pos - 1);
         HWND__* listWindow = (HWND__*)*(int*)((nint)p + 32);
         *(int*)pos = (int)SendMessageW(listWindow, 4108u, index, 2) + 1;
         return (int)index;
     }
-    internal static unsafe _TREEITEM* bau(CTreeCtrl* p, char* lpszItem, int nImage, int nSelectedImage, _TREEITEM* hParent, _TREEITEM* hInsertAfter) {
-        return bau(p, 35u, lpszItem, nImage, nSelectedImage, 0u, 0u, 0, hParent, hInsertAfter);
+    internal static unsafe _TREEITEM* InsertItem(CTreeCtrl* p, char* lpszItem, int nImage, int nSelectedImage, _TREEITEM* hParent, _TREEITEM* hInsertAfter) {
+        return InsertItem(p, 35u, lpszItem, nImage, nSelectedImage, 0u, 0u, 0, hParent, hInsertAfter);
     }
-    internal static unsafe int bav(CTreeCtrl* p, _TREEITEM* hItem, uint dwData) {
-        return cce(p, hItem, 4u, 0, 0, 0, 0u, 0u, (int)dwData);
+    internal static unsafe int SetItemData(CTreeCtrl* p, _TREEITEM* hItem, uint dwData) {
+        return SetItem(p, hItem, 4u, 0, 0, 0, 0u, 0u, (int)dwData);
     }
-    internal static unsafe void bay(ATL.co* p) {
-        bzu((ATL.al*)p);
+    internal static unsafe void Destruct(ATL.co* p) {
+        Destruct((ATL.al*)p);
     }
-    internal static unsafe void bbc(ListCtrlEx* p, tagNMHDR* __unnamed000, int* pResult) {
-        int selectedIndex = bba(p);
+    internal static unsafe void OnDoubleClick(ListCtrlEx* p, tagNMHDR* __unnamed000, int* pResult) {
+        int selectedIndex = GetSelectedRow(p);
         if (selectedIndex != -1) {
-            SendMessageW((HWND__*)*(int*)((nint)cbp(GetParent((HWND__*)*(int*)((nint)p + 32))) + 32), pl, (uint)selectedIndex, 0);
+            SendMessageW((HWND__*)*(int*)((nint)FromHandle(GetParent((HWND__*)*(int*)((nint)p + 32))) + 32), RowPickedMessage, (uint)selectedIndex, 0);
         }
         *pResult = 0;
     }
     /// <summary>
-    /// Adds the want-all-keys code while Enter is the current message, so Enter reaches bbe instead
+    /// Adds the want-all-keys code while Enter is the current message, so Enter reaches OnKeyDown instead
     /// of closing the dialog.
     /// </summary>
-    internal static unsafe uint bbd(ListCtrlEx* p) {
-        uint code = (uint)cbx((CWnd*)p);
-        if (*(int*)((nint)cbl() + 8) == 13) {
+    internal static unsafe uint OnGetDlgCode(ListCtrlEx* p) {
+        uint code = (uint)Default((CWnd*)p);
+        if (*(int*)((nint)AfxGetCurrentMessage() + 8) == 13) {
             code = code | 4u;
         }
         return code;
@@ -270,42 +270,42 @@ internal partial class Module1
     /// Enter sends the selected index to the parent's window; any other key goes to default
     /// handling.
     /// </summary>
-    internal static unsafe void bbe(ListCtrlEx* p, uint nChar, uint nRepCnt, uint nFlags) {
+    internal static unsafe void OnKeyDown(ListCtrlEx* p, uint nChar, uint nRepCnt, uint nFlags) {
         if (nChar == 13) {
-            int selectedIndex = bba(p);
+            int selectedIndex = GetSelectedRow(p);
             if (selectedIndex != -1) {
-                SendMessageW((HWND__*)*(int*)((nint)cbp(GetParent((HWND__*)*(int*)((nint)p + 32))) + 32), pl, (uint)selectedIndex, 0);
+                SendMessageW((HWND__*)*(int*)((nint)FromHandle(GetParent((HWND__*)*(int*)((nint)p + 32))) + 32), RowPickedMessage, (uint)selectedIndex, 0);
             }
         } else {
-            cbx((CWnd*)p);
+            Default((CWnd*)p);
         }
     }
-    internal static unsafe AFX_MSGMAP* bbg(ListCtrlEx* p) {
-        return bbh();
+    internal static unsafe AFX_MSGMAP* GetMessageMap(ListCtrlEx* p) {
+        return GetListCtrlExMessageMap();
     }
-    internal static unsafe void bbi(FileNameEdit* p, ATL.al* text) {
-        cbs((CWnd*)p, cab((ATL.dz*)text));
+    internal static unsafe void SetText(FileNameEdit* p, ATL.al* text) {
+        SetWindowText((CWnd*)p, GetString((ATL.dz*)text));
     }
-    internal static unsafe int bbk(FileNameEdit* p, tagMSG* pMsg) {
+    internal static unsafe int PreTranslateMessage(FileNameEdit* p, tagMSG* pMsg) {
         // Only Enter arriving as WM_KEYDOWN (256), and only when style bit 11 of the control is
-        // clear, goes to bbl; if bbl returns false, the message falls through to normal
+        // clear, goes to OnEnterKey; if OnEnterKey returns false, the message falls through to normal
         // pretranslation.
-        if (*(int*)((nint)pMsg + 4) == 256 && *(int*)((nint)pMsg + 8) == 13 && (byte)(cbm((CWnd*)p) >> 11 & 1u) == 0 && bbl(p)) {
+        if (*(int*)((nint)pMsg + 4) == 256 && *(int*)((nint)pMsg + 8) == 13 && (byte)(GetStyle((CWnd*)p) >> 11 & 1u) == 0 && OnEnterKey(p)) {
             return 1;
         }
-        return cbw((CWnd*)p, pMsg);
+        return PreTranslateMessage((CWnd*)p, pMsg);
     }
     /// <summary>
     /// The first click only focuses the box and selects all of its text (EM_SETSEL 0..-1), then
     /// scrolls the caret into view. Later clicks behave normally.
     /// </summary>
-    internal static unsafe void bbm(FileNameEdit* p, uint nFlags, CPoint point) {
-        if ((nint)cbp((HWND__*)GetFocus()) != (nint)p) {
-            cbv((CWnd*)p);
+    internal static unsafe void OnLButtonDown(FileNameEdit* p, uint nFlags, CPoint point) {
+        if ((nint)FromHandle((HWND__*)GetFocus()) != (nint)p) {
+            SetFocus((CWnd*)p);
             SendMessageW((HWND__*)*(int*)((nint)p + 32), 177u, 0u, -1);
             SendMessageW((HWND__*)*(int*)((nint)p + 32), 183u, 0u, 0);
         } else {
-            cbx((CWnd*)p);
+            Default((CWnd*)p);
         }
     }
     /// <summary>
@@ -313,7 +313,7 @@ internal partial class Module1
     /// other text is escaped literally. For example, "a*.txt" gives "^a.*\.txt$". An empty pattern
     /// gives "^$", which matches only an empty string.
     /// </summary>
-    internal static string bbn(string pattern) {
+    internal static string WildcardToRegex(string pattern) {
         int wildcardIndex, start;
         StringBuilder builder;
         char[] wildcards;
@@ -358,16 +358,16 @@ internal partial class Module1
         builder.Append("$");
         return builder.ToString();
     }
-    internal static unsafe AFX_MSGMAP* bbp(FileNameEdit* p) {
-        return bbq();
+    internal static unsafe AFX_MSGMAP* GetMessageMap(FileNameEdit* p) {
+        return GetFileNameEditMessageMap();
     }
-    internal static unsafe void* bbs(uint _Count, uint _Sz, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool _Try_aligned_allocation) {
+    internal static unsafe void* Allocate(uint _Count, uint _Sz, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool _Try_aligned_allocation) {
         if (_Count == 0) {
             return (void*)0;
         }
         // Count times size must fit in 32 bits. The multiply below relies on this check.
         if (4294967295 / _Sz < _Count) {
-            cbk();
+            _Throw_bad_array_new_length();
         }
         void* result;
         uint size = _Count * _Sz;
@@ -380,7 +380,7 @@ internal partial class Module1
             // Adding the padding can wrap around, and a wrapped size would be smaller than
             // requested.
             if (paddedSize <= size) {
-                cbk();
+                _Throw_bad_array_new_length();
             }
             rawBlock = (uint)@new(paddedSize);
             if (rawBlock == 0) {
@@ -396,11 +396,11 @@ internal partial class Module1
         }
         return result;
     }
-    internal static unsafe void bbt(void* _Ptr, uint _Count, uint _Sz) {
+    internal static unsafe void Deallocate(void* _Ptr, uint _Count, uint _Sz) {
         if (_Count > 4294967295 / _Sz) {
             _invalid_parameter_noinfo_noreturn();
         }
-        // Freeing must use the same 4096-byte threshold as bbs. Otherwise an aligned block would
+        // Freeing must use the same 4096-byte threshold as Allocate. Otherwise an aligned block would
         // be passed to delete at its shifted address.
         if (4096 <= _Count * _Sz) {
             if (((nint)_Ptr & 31) != 0) {
@@ -411,7 +411,7 @@ internal partial class Module1
                 _invalid_parameter_noinfo_noreturn();
             }
             // The stored raw pointer must lie 4 to 35 bytes below the aligned pointer, matching
-            // the padding added in bbs.
+            // the padding added in Allocate.
             uint offset = (uint)(int)((nint)_Ptr - (int)rawBlock);
             if (4 > offset) {
                 _invalid_parameter_noinfo_noreturn();
@@ -423,7 +423,7 @@ internal partial class Module1
         }
         delete(_Ptr);
     }
-    internal static unsafe void bbw(ATL.cp* p) {
+    internal static unsafe void Destruct(ATL.cp* p) {
         uint thunkData;
         ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
         thunkData = (uint)(*(int*)((nint)thunk + 12));
@@ -431,26 +431,26 @@ internal partial class Module1
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe void bca(ListCtrlEx* p) {
-        car((CListCtrl*)p);
+    internal static unsafe void Destruct(ListCtrlEx* p) {
+        Destruct((CListCtrl*)p);
     }
-    internal static unsafe void bcc(FileNameEdit* p) {
-        cay((CEdit*)p);
+    internal static unsafe void Destruct(FileNameEdit* p) {
+        Destruct((CEdit*)p);
     }
-    internal static unsafe int bce(BrowseDialog* p, ushort wNotifyCode, ushort wID, HWND__* hWndCtl, int* bHandled) {
+    internal static unsafe int OnCloseCmd(BrowseDialog* p, ushort wNotifyCode, ushort wID, HWND__* hWndCtl, int* bHandled) {
         EndDialog((HWND__*)*(int*)((nint)p + 4), wID);
         return 0;
     }
     [System.Security.SecuritySafeCritical]
-    internal static unsafe string bcu(ct* p) {
-        // The int at p holds a GCHandle pointing to a string; bcx creates it with a null target.
+    internal static unsafe string Value(ct* p) {
+        // The int at p holds a GCHandle pointing to a string; Construct creates it with a null target.
         nint handlePointer = new System.IntPtr(*(int*)p);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
         return (string)handle.Target;
     }
     [System.Security.SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe ct* bcv(ct* p, string t) {
+    internal static unsafe ct* Assign(ct* p, string t) {
         nint handlePointer = new System.IntPtr(*(int*)p);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
         handle.Target = (object)t;
@@ -458,7 +458,7 @@ internal partial class Module1
     }
     [System.Security.SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void bcw(ct* p) {
+    internal static unsafe void Destruct(ct* p) {
         nint handlePointer = new System.IntPtr(*(int*)p);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
         // The slot is zeroed after Free, so a stale handle is never reused.
@@ -467,17 +467,17 @@ internal partial class Module1
     }
     [System.Security.SecuritySafeCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe ct* bcx(ct* p) {
+    internal static unsafe ct* Construct(ct* p) {
         System.IntPtr handlePointer = (nint)System.Runtime.InteropServices.GCHandle.Alloc((object)null);
         *(int*)p = (int)handlePointer.ToPointer();
         return p;
     }
-    internal static unsafe int bcz(ATL.cp* p, HWND__* hWnd, uint uMsg, uint wParam, int lParam, int* lResult, uint dwMsgMapID) {
+    internal static unsafe int ProcessWindowMessage(ATL.cp* p, HWND__* hWnd, uint uMsg, uint wParam, int lParam, int* lResult, uint dwMsgMapID) {
         if (dwMsgMapID == 0) {
-            // WM_INITDIALOG (272) triggers bfl on the stored window, and WM_DESTROY (2) is marked
+            // WM_INITDIALOG (272) triggers CenterWindow on the stored window, and WM_DESTROY (2) is marked
             // as handled; all other messages are left unhandled.
             if (uMsg == 272) {
-                bfl((ATL.dl*)p, (HWND__*)*(int*)((nint)p + 164));
+                CenterWindow((ATL.dl*)p, (HWND__*)*(int*)((nint)p + 164));
                 *lResult = 1;
                 return 1;
             } else if (uMsg == 2) {
@@ -487,14 +487,14 @@ internal partial class Module1
         }
         return 0;
     }
-    internal static unsafe int bda(ATL.cp* p, int nRetCode) {
+    internal static unsafe int EndDialog(ATL.cp* p, int nRetCode) {
         return EndDialog((HWND__*)*(int*)((nint)p + 4), nRetCode);
     }
-    internal static unsafe void bdd(ATL.co* p) {
-        PathRemoveExtensionW(caa((ATL.dz*)p, bzz((ATL.dz*)p)));
-        bzx((ATL.dz*)p, -1);
+    internal static unsafe void RemoveExtension(ATL.co* p) {
+        PathRemoveExtensionW(GetBuffer((ATL.dz*)p, GetLength((ATL.dz*)p)));
+        ReleaseBuffer((ATL.dz*)p, -1);
     }
-    internal static unsafe void bdf(ATL.da* p) {
+    internal static unsafe void Destruct(ATL.da* p) {
         void* block = *(void**)p;
         if (block != (void*)0) {
             block = (void*)((nint)block - 8);
@@ -506,30 +506,30 @@ internal partial class Module1
         }
         *(int*)p = 0;
     }
-    internal static unsafe int bdg(ATL.db* p) {
+    internal static unsafe int Reset(ATL.db* p) {
         *(int*)((nint)p + 16) = *(int*)((nint)p + 8);
         return 0;
     }
-    internal static unsafe uint bdj(ATL.dc* p) {
+    internal static unsafe uint AddRef(ATL.dc* p) {
         *(int*)((nint)p + 24) = *(int*)((nint)p + 24) + 1;
         return (uint)(*(int*)((nint)p + 24));
     }
-    internal static unsafe uint bdn(ATL.dd* p) {
+    internal static unsafe uint AddRef(ATL.dd* p) {
         *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
         return (uint)(*(int*)((nint)p + 4));
     }
-    internal static unsafe uint bdr(ATL.de* p) {
+    internal static unsafe uint AddRef(ATL.de* p) {
         *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
         return (uint)(*(int*)((nint)p + 4));
     }
-    internal static unsafe int bdy(ATL.bp* p, uint* pctinfo) {
+    internal static unsafe int GetTypeInfoCount(ATL.bp* p, uint* pctinfo) {
         if (pctinfo == (uint*)0) {
             return -2147467261;
         }
         *(int*)pctinfo = 1;
         return 0;
     }
-    internal static unsafe void bee(ATL.dk* p) {
+    internal static unsafe void Destruct(ATL.dk* p) {
         uint thunkData;
         ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
         thunkData = (uint)(*(int*)((nint)thunk + 12));
@@ -537,9 +537,9 @@ internal partial class Module1
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe void bef(ATL.dl* p, HWND__* A_0) {
+    internal static unsafe void OnFinalMessage(ATL.dl* p, HWND__* A_0) {
     }
-    internal static unsafe void beg(ATL.dl* p) {
+    internal static unsafe void Destruct(ATL.dl* p) {
         uint thunkData;
         ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
         thunkData = (uint)(*(int*)((nint)thunk + 12));
@@ -547,9 +547,9 @@ internal partial class Module1
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe void beh(ATL.bl* p, HWND__* A_0) {
+    internal static unsafe void OnFinalMessage(ATL.bl* p, HWND__* A_0) {
     }
-    internal static unsafe int bei(ATL.bl* p) {
+    internal static unsafe int DefWindowProc(ATL.bl* p) {
         // Without a current message the default result is 0.
         ATL._ATL_MSG* currentMessage = (ATL._ATL_MSG*)*(int*)((nint)p + 24);
         int result = 0;
@@ -565,7 +565,7 @@ internal partial class Module1
     /// <summary>
     /// The buffer is freed only when present, and both trailing fields are always reset to 0.
     /// </summary>
-    internal static unsafe void bel(ATL.dy* p) {
+    internal static unsafe void RemoveAll(ATL.dy* p) {
         uint buffer = (uint)(*(int*)p);
         if (buffer != 0) {
             free((void*)buffer);
@@ -574,23 +574,23 @@ internal partial class Module1
         *(int*)((nint)p + 4) = 0;
         *(int*)((nint)p + 8) = 0;
     }
-    internal static unsafe void bet(ATL.ec* p) {
+    internal static unsafe void Destruct(ATL.ec* p) {
     }
-    internal static unsafe void bev(ATL.ee* p) {
-        bgk((ATL.db*)p);
+    internal static unsafe void Destruct(ATL.ee* p) {
+        Destruct((ATL.db*)p);
     }
-    internal static unsafe void bez(ATL.CWndProcThunk* p) {
+    internal static unsafe void Destruct(ATL.CWndProcThunk* p) {
         uint thunkData = (uint)(*(int*)((nint)p + 12));
         if (thunkData != 0) {
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe IUnknown* bfa(ATL.eg* p) {
+    internal static unsafe IUnknown* GetControllingUnknown(ATL.eg* p) {
         return *(IUnknown**)((nint)p + 80);
     }
-    internal static unsafe int bfe(ATL.co* p) {
+    internal static unsafe int FindExtension(ATL.co* p) {
         char* extension;
-        char* path = cab((ATL.dz*)p);
+        char* path = GetString((ATL.dz*)p);
         extension = PathFindExtensionW(path);
         // An empty extension gives -1. Otherwise the result is the character index of the dot; the
         // byte difference is halved because characters are 2 bytes wide.
@@ -599,13 +599,13 @@ internal partial class Module1
         }
         return (int)((nint)extension - (nint)path >> 1);
     }
-    internal static unsafe uint bfh(ATL.eh* p) {
+    internal static unsafe uint AddRef(ATL.eh* p) {
         *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
         return (uint)(*(int*)((nint)p + 4));
     }
-    internal static unsafe char* bfm(ATL.bh* p, int nLength) {
+    internal static unsafe char* PrepareWrite(ATL.bh* p, int nLength) {
         if (nLength < 0) {
-            apw(-2147024809);
+            AtlThrow(-2147024809);
         }
         ATL.CStringData* data = (ATL.CStringData*)(*(int*)p - 16);
         // One test covers both cases. (1 - refs) goes negative when the buffer is shared, and
@@ -613,14 +613,14 @@ internal partial class Module1
         // if either is negative, so shared or undersized data is reallocated before the pointer is
         // returned.
         if ((1 - *(int*)((nint)data + 12) | *(int*)((nint)data + 8) - nLength) < 0) {
-            bfr(p, nLength);
+            PrepareWrite2(p, nLength);
         }
         return *(char**)p;
     }
-    internal static unsafe void bfo(ATL.eg* p) {
-        auu((ATL.CAxHostWindow*)p);
+    internal static unsafe void FinalRelease(ATL.eg* p) {
+        ReleaseAll((ATL.CAxHostWindow*)p);
     }
-    internal static unsafe void bfr(ATL.bh* p, int nLength) {
+    internal static unsafe void PrepareWrite2(ATL.bh* p, int nLength) {
         int newLength;
         ATL.CStringData* data = (ATL.CStringData*)(*(int*)p - 16);
         int allocLength;
@@ -636,7 +636,7 @@ internal partial class Module1
         // Shared data (reference count above 1) is always copied, never grown in place, so other
         // holders keep their text.
         if ((byte)(*(int*)((nint)data + 12) > 1 ? 1 : 0) != 0) {
-            bfv(p, nLength);
+            Fork(p, nLength);
         } else {
             allocLength = *(int*)((nint)data + 8);
             if (allocLength < nLength) {
@@ -656,11 +656,11 @@ internal partial class Module1
                     grownLength = nLength;
                 }
                 newLength = grownLength;
-                bfu(p, newLength);
+                Reallocate(p, newLength);
             }
         }
     }
-    internal static unsafe void bfs(ATL.ei* p) {
+    internal static unsafe void Destruct(ATL.ei* p) {
         char* buffer = *(char**)p;
         // A pointer to the inline buffer right after the field is not heap memory and must not be
         // freed.
@@ -668,14 +668,14 @@ internal partial class Module1
             free((void*)buffer);
         }
     }
-    internal static void bfx() {
-        apw(-2147024882);
+    internal static void ThrowMemoryException() {
+        AtlThrow(-2147024882);
     }
     /// <summary>
     /// Stores the critical section. The owned flag is set only when the lock is actually entered,
-    /// so bfz leaves it only when it is held.
+    /// so Unlock leaves it only when it is held.
     /// </summary>
-    internal static unsafe ATL.ej* bfy(ATL.ej* p, ATL.CComCriticalSection* cs, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool bInitialLock) {
+    internal static unsafe ATL.ej* Construct(ATL.ej* p, ATL.CComCriticalSection* cs, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool bInitialLock) {
         *(int*)p = (int)cs;
         *(sbyte*)((nint)p + 4) = 0;
         if (bInitialLock) {
@@ -684,7 +684,7 @@ internal partial class Module1
         }
         return p;
     }
-    internal static unsafe void bfz(ATL.ej* p) {
+    internal static unsafe void Unlock(ATL.ej* p) {
         if (*(byte*)((nint)p + 4) != 0) {
             LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)p);
             *(sbyte*)((nint)p + 4) = 0;
@@ -694,7 +694,7 @@ internal partial class Module1
     /// Advances the cursor by up to celt 4-byte entries, stopping at the end. It returns 1 when
     /// fewer than celt entries were skipped and 0 when all were.
     /// </summary>
-    internal static unsafe int bgm(ATL.db* p, uint celt) {
+    internal static unsafe int Skip(ATL.db* p, uint celt) {
         uint skipped, remaining;
         int current = *(int*)((nint)p + 16);
         remaining = (uint)(*(int*)((nint)p + 12) - current >> 2);
@@ -714,7 +714,7 @@ internal partial class Module1
         }
         return result;
     }
-    internal static unsafe Filter* bgt(ek* p) {
+    internal static unsafe Filter* Dereference(ek* p) {
         // A null node is rejected; the payload starts 8 bytes into the node.
         uint node = (uint)(*(int*)((nint)p + 4));
         if (node == 0) {
@@ -722,17 +722,17 @@ internal partial class Module1
         }
         return (Filter*)(node + 8u);
     }
-    internal static unsafe void bgy(void* location, ushort* value) {
+    internal static unsafe void PlacementDelete(void* location, ushort* value) {
     }
-    internal static unsafe void bgz(char** ppBuff, int nLength, char* pszFixedBuffer, int nFixedBufferLength) {
+    internal static unsafe void AtlConvAllocMemory(char** ppBuff, int nLength, char* pszFixedBuffer, int nFixedBufferLength) {
         if (ppBuff == (char**)0) {
-            apw(-2147024809);
+            AtlThrow(-2147024809);
         }
         if (nLength < 0) {
-            apw(-2147024809);
+            AtlThrow(-2147024809);
         }
         if (pszFixedBuffer == (char*)0) {
-            apw(-2147024809);
+            AtlThrow(-2147024809);
         }
         // The buffer either points at the caller's fixed array or owns heap memory. It must move
         // to the heap only when nLength exceeds the fixed capacity, and back to the fixed array
@@ -744,7 +744,7 @@ internal partial class Module1
                 // a byte count.
                 char* newBuffer = (char*)_recalloc(currentBuffer, (uint)nLength, 2u);
                 if (newBuffer == (char*)0) {
-                    apw(-2147024882);
+                    AtlThrow(-2147024882);
                 }
                 *(int*)ppBuff = (int)newBuffer;
             } else {
@@ -759,10 +759,10 @@ internal partial class Module1
         // Failure is reported after every branch, because calloc can return null on the
         // fixed-to-heap path.
         if (*(int*)ppBuff == 0) {
-            apw(-2147024882);
+            AtlThrow(-2147024882);
         }
     }
-    internal static unsafe void* bim(uint nCount, uint nSize) {
+    internal static unsafe void* AtlCoTaskMemCAlloc(uint nCount, uint nSize) {
         // The product is computed in 64 bits so that an overflow returns null instead of
         // allocating a wrapped, too-small size.
         ulong total = (ulong)nCount * (ulong)nSize;
@@ -774,7 +774,7 @@ internal partial class Module1
         }
         return CoTaskMemAlloc(size);
     }
-    internal static unsafe void* bin(void* pvMemory, uint nCount, uint nSize) {
+    internal static unsafe void* AtlCoTaskMemRecalloc(void* pvMemory, uint nCount, uint nSize) {
         ulong total = (ulong)nCount * (ulong)nSize;
         uint size;
         if (total <= 4294967295) {
@@ -784,7 +784,7 @@ internal partial class Module1
         }
         return CoTaskMemRealloc(pvMemory, size);
     }
-    internal static int bip(uint nError) {
+    internal static int AtlHresultFromWin32(uint nError) {
         uint result;
         if ((int)nError <= 0) {
             result = nError;
@@ -801,7 +801,7 @@ internal partial class Module1
     /// including the doubled ones, so the output plus its terminator never exceeds destSizeInChars.
     /// A doubled quote is dropped if it would not fit.
     /// </summary>
-    internal static unsafe void bis(char* lpDest, uint destSizeInChars, char* lp) {
+    internal static unsafe void EscapeSingleQuote(char* lpDest, uint destSizeInChars, char* lp) {
         // Zero capacity writes nothing, not even a terminator.
         if (destSizeInChars != 0) {
             uint count = 0;

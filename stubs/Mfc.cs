@@ -37,7 +37,7 @@ internal partial class Module1
         Windows[hWnd].Proc = AfxWndProc;
     }
     private static unsafe int AfxWndProc(int hWnd, uint msg, uint wParam, int lParam) {
-        int* current = (int*)cbl();
+        int* current = (int*)AfxGetCurrentMessage();
         (int, int, int, int) saved = (current[0], current[1], current[2], current[3]);
         (current[0], current[1], current[2], current[3]) = (hWnd, (int)msg, (int)wParam, lParam);
         void* wnd = (void*)Windows[hWnd].Cwnd;
@@ -62,8 +62,8 @@ internal partial class Module1
         return handler == 0 ? 0 : ((delegate*<void*, tagMSG*, int>)handler)((void*)Windows[hWnd].Cwnd, msg);
     }
 
-    internal static unsafe tagMSG* cbl() => currentMessage != (tagMSG*)0 ? currentMessage : currentMessage = (tagMSG*)malloc(28);
-    internal static unsafe CWnd* cbp(HWND__* hWnd) {
+    internal static unsafe tagMSG* AfxGetCurrentMessage() => currentMessage != (tagMSG*)0 ? currentMessage : currentMessage = (tagMSG*)malloc(28);
+    internal static unsafe CWnd* FromHandle(HWND__* hWnd) {
         if (hWnd == (HWND__*)0) {
             return (CWnd*)0;
         }
@@ -75,22 +75,22 @@ internal partial class Module1
         return (CWnd*)w.Cwnd;
     }
     private static unsafe int WindowOf(CWnd* p) => *(int*)((nint)p + 32);
-    internal static unsafe int cbx(CWnd* p) {
-        int* msg = (int*)cbl();
+    internal static unsafe int Default(CWnd* p) {
+        int* msg = (int*)AfxGetCurrentMessage();
         return CallWindowProcW((void*)0, (HWND__*)WindowOf(p), (uint)msg[1], (uint)msg[2], msg[3]);
     }
-    internal static unsafe uint cbm(CWnd* p) => (uint)Windows[WindowOf(p)].Style;
-    internal static unsafe int cbw(CWnd* p, tagMSG* pMsg) => 0;
-    internal static unsafe int cbv(CWnd* p) => FocusWindow = WindowOf(p);
-    internal static unsafe int cbs(CWnd* p, char* text) => SendMessageW(WindowOf(p), 12, 0, (int)text);
-    internal static unsafe void cby(CWnd* p) {
+    internal static unsafe uint GetStyle(CWnd* p) => (uint)Windows[WindowOf(p)].Style;
+    internal static unsafe int PreTranslateMessage(CWnd* p, tagMSG* pMsg) => 0;
+    internal static unsafe int SetFocus(CWnd* p) => FocusWindow = WindowOf(p);
+    internal static unsafe int SetWindowText(CWnd* p, char* text) => SendMessageW(WindowOf(p), 12, 0, (int)text);
+    internal static unsafe void Destruct(CWnd* p) {
         if (WindowOf(p) != 0) {
             DestroyWindow((HWND__*)WindowOf(p));
         }
     }
-    internal static unsafe void car(CListCtrl* p) => cby((CWnd*)p);
-    internal static unsafe void cay(CEdit* p) => cby((CWnd*)p);
-    internal static unsafe CRuntimeClass* ccs() {
+    internal static unsafe void Destruct(CListCtrl* p) => Destruct((CWnd*)p);
+    internal static unsafe void Destruct(CEdit* p) => Destruct((CWnd*)p);
+    internal static unsafe CRuntimeClass* GetCWndClass() {
         if (cwndRuntimeClass == (CRuntimeClass*)0) {
             // CRuntimeClass: the class name (ANSI), then the object size.
             cwndRuntimeClass = (CRuntimeClass*)malloc(16);
@@ -109,17 +109,17 @@ internal partial class Module1
         free(block);
         return result;
     }
-    internal static unsafe int can(CListCtrl* p, int nItem, int nSubItem, uint nMask, int lpszItem, int nImage, uint nState, uint nStateMask, int lParam) =>
+    internal static unsafe int SetItem(CListCtrl* p, int nItem, int nSubItem, uint nMask, int lpszItem, int nImage, uint nState, uint nStateMask, int lParam) =>
         SendFields(p, 4172, (int)nMask, nItem, nSubItem, (int)nState, (int)nStateMask, lpszItem, 0, nImage, lParam);
-    internal static unsafe int baq(CListCtrl* p, uint nMask, int nItem, char* lpszItem, uint nState, uint nStateMask, int nImage, int lParam) =>
+    internal static unsafe int InsertItem(CListCtrl* p, uint nMask, int nItem, char* lpszItem, uint nState, uint nStateMask, int nImage, int lParam) =>
         SendFields(p, 4173, (int)nMask, nItem, 0, (int)nState, (int)nStateMask, (int)lpszItem, 0, nImage, lParam);
-    internal static unsafe int cce(CTreeCtrl* p, _TREEITEM* hItem, uint nMask, int lpszItem, int nImage, int nSelectedImage, uint nState, uint nStateMask, int lParam) =>
+    internal static unsafe int SetItem(CTreeCtrl* p, _TREEITEM* hItem, uint nMask, int lpszItem, int nImage, int nSelectedImage, uint nState, uint nStateMask, int lParam) =>
         SendFields(p, 4415, (int)nMask, (int)hItem, (int)nState, (int)nStateMask, lpszItem, 0, nImage, nSelectedImage, 0, lParam);
-    internal static unsafe _TREEITEM* bau(CTreeCtrl* p, uint nMask, char* lpszItem, int nImage, int nSelectedImage, uint nState, uint nStateMask, int lParam, _TREEITEM* hParent, _TREEITEM* hInsertAfter) =>
+    internal static unsafe _TREEITEM* InsertItem(CTreeCtrl* p, uint nMask, char* lpszItem, int nImage, int nSelectedImage, uint nState, uint nStateMask, int lParam, _TREEITEM* hParent, _TREEITEM* hInsertAfter) =>
         (_TREEITEM*)SendFields(p, 4402, (int)hParent, (int)hInsertAfter, (int)nMask, 0, (int)nState, (int)nStateMask, (int)lpszItem, 0, nImage, nSelectedImage, 0, lParam);
 
     /// <summary>CDialog::Create: a modeless dialog window for the object.</summary>
-    internal static unsafe int btu(CDialog* p, char* lpszTemplateName, CWnd* pParentWnd) {
+    internal static unsafe int Create(CDialog* p, char* lpszTemplateName, CWnd* pParentWnd) {
         int hWnd = CreateStandInWindow("#32770", 0, 0, pParentWnd == (CWnd*)0 ? 0 : WindowOf(pParentWnd), null);
         *(int*)((nint)p + 32) = hWnd;
         Windows[hWnd].Cwnd = (int)p;
@@ -128,17 +128,17 @@ internal partial class Module1
     }
 
     // ATL: CenterWindow and ExecuteDlgInit (there is no geometry and no DLGINIT data), UnsubclassWindow.
-    internal static unsafe int bfl(dl* p, HWND__* hWndCenter) => 1;
-    internal static unsafe int bfl(dl* p, int nIDDlgInit) => 1;
-    internal static unsafe IUnknown* bgf(bl* p, HWND__* bForce) {
+    internal static unsafe int CenterWindow(dl* p, HWND__* hWndCenter) => 1;
+    internal static unsafe int ExecuteDlgInit(dl* p, int nIDDlgInit) => 1;
+    internal static unsafe IUnknown* UnsubclassWindow(bl* p, HWND__* bForce) {
         int hWnd = *(int*)((nint)p + 4);
         Windows[hWnd].Proc = null;
         (*(int*)((nint)p + 4), *(int*)((nint)p + 32)) = (0, 0);
         return (IUnknown*)hWnd;
     }
     /// <summary>CAxHostWindow's members released: the option key path and the external dispatch.</summary>
-    internal static unsafe void auu(CAxHostWindow* p) {
-        aqf((CComBSTR*)((nint)p + 44 + 156), (char*)0);
-        aqb((ax*)((nint)p + 44 + 8), (IDispatch*)0);
+    internal static unsafe void ReleaseAll(CAxHostWindow* p) {
+        Assign((CComBSTR*)((nint)p + 44 + 156), (char*)0);
+        Assign((ax*)((nint)p + 44 + 8), (IDispatch*)0);
     }
 }

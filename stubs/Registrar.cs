@@ -11,29 +11,29 @@ using ATL;
 
 internal partial class Module1
 {
-    internal static unsafe int bjd(CExpansionVector* p) {
+    internal static unsafe int ClearReplacements(CExpansionVector* p) {
         for (int i = 0; i < *(int*)((nint)p + 8); i++) {
             free(((int*)*(int*)p)[i]);
             free(((int*)*(int*)((nint)p + 4))[i]);
         }
-        bnc((dv*)p);
+        RemoveAll((dv*)p);
         return 0;
     }
 
-    internal static unsafe int bkc(void* module, uint nResID, int bRegister, int pMapEntries) {
+    internal static unsafe int UpdateRegistryFromResource(void* module, uint nResID, int bRegister, int pMapEntries) {
         CRegObject* registrar = (CRegObject*)malloc(16);
         string path = typeof(Module1).Assembly.Location;
         char* key = (char*)malloc(14), value = (char*)malloc((uint)path.Length * 4 + 2);
         Marshal.Copy("Module".ToCharArray(), 0, (System.IntPtr)key, 6);
         fixed (char* module_ = path) {
-            bis(value, (uint)path.Length * 2 + 1, module_);
+            EscapeSingleQuote(value, (uint)path.Length * 2 + 1, module_);
         }
-        bnd((dv*)((nint)registrar + 4), &key, &value);
+        Add((dv*)((nint)registrar + 4), &key, &value);
         string script = new StreamReader(typeof(Module1).Assembly.GetManifestResourceStream(nResID + ".rgs")).ReadToEnd();
         List<string> tokens = Regex.Matches(script, @"'(?:[^']|'')*'|\{[^\s{}]+\}|[{}=]|[^\s{}=']+").Cast<Match>().Select(m => m.Value).ToList();
         int next = 2; // the root key HKCR and its brace
         UpdateRegistryKeys(registrar, tokens, ref next, HKEY_CLASSES_ROOT, bRegister != 0 ? 1 : 2);
-        bjr(registrar);
+        ClearReplacements(registrar);
         free(registrar);
         return 0;
     }
@@ -65,7 +65,7 @@ internal partial class Module1
                 UpdateRegistryKeys(registrar, tokens, ref next, *regKey, *regKey == 0 ? 0 : mode);
                 next++;
             }
-            bit((CRegKey*)regKey);
+            Close((CRegKey*)regKey);
         }
     }
 
@@ -78,23 +78,23 @@ internal partial class Module1
             expanded = expanded.Replace("\\0", "\0") + "\0";
         }
         int* buffer = stackalloc int[3]; // CRegParser::CParseBuffer: length, allocated, characters
-        bje((CRegParser.CParseBuffer*)buffer, expanded.Length + 1);
+        Construct((CRegParser.CParseBuffer*)buffer, expanded.Length + 1);
         char* chars = (char*)buffer[2];
         Marshal.Copy(expanded.ToCharArray(), 0, (System.IntPtr)chars, expanded.Length);
         (chars[expanded.Length], buffer[0]) = ('\0', expanded.Length);
         fixed (char* valueName = name) {
             if (type == "s") {
-                biy(key, valueName, chars, 1);
+                SetStringValue(key, valueName, chars, 1);
             } else if (type == "m") {
-                biz(key, valueName, chars);
+                SetMultiStringValue(key, valueName, chars);
             } else {
                 byte[] bytes = type == "d" ? System.BitConverter.GetBytes(uint.Parse(expanded))
-                    : Enumerable.Range(0, expanded.Length / 2).Select(i => (byte)(bjt(expanded[i * 2]) * 16 + bjt(expanded[i * 2 + 1]))).ToArray();
+                    : Enumerable.Range(0, expanded.Length / 2).Select(i => (byte)(ChToByte(expanded[i * 2]) * 16 + ChToByte(expanded[i * 2 + 1]))).ToArray();
                 fixed (byte* bytes_ = bytes) {
                     RegSetValueExW(*(int*)key, valueName, 0, type == "d" ? 4u : 3u, bytes_, (uint)bytes.Length);
                 }
             }
         }
-        bjf((CRegParser.CParseBuffer*)buffer);
+        Destruct((CRegParser.CParseBuffer*)buffer);
     }
 }

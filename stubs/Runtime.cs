@@ -47,7 +47,7 @@ internal partial class Module1
         }
         return result;
     }
-    internal static unsafe void* calloc(uint count, uint size) => malloc(bop(count, size));
+    internal static unsafe void* calloc(uint count, uint size) => malloc(AtlMultiplyThrow(count, size));
     internal static unsafe void free(void* block) {
         if (block != (void*)0) {
             freeBlocks.Add((int)block);
@@ -55,7 +55,7 @@ internal partial class Module1
     }
     internal static unsafe void free(long block) => free((void*)block);
     internal static unsafe void* _recalloc(long block, uint count, uint size) {
-        uint bytes = bop(count, size);
+        uint bytes = AtlMultiplyThrow(count, size);
         void* result = malloc(bytes);
         if (block != 0 && result != (void*)0) {
             Buffer.MemoryCopy((void*)block, result, bytes, Math.Min(bytes, *(int*)(block - 8)));
@@ -88,14 +88,14 @@ internal partial class Module1
         Buffer.MemoryCopy(text, block + 1, length * 2, length * 2);
         return (char*)(block + 1);
     }
-    internal static unsafe void cch(int bstr) {
+    internal static unsafe void SysFreeString(int bstr) {
         if (bstr != 0) {
             free(bstr - 4);
         }
     }
 
-    internal static void apw(int hr) => throw new COMException("AtlThrow", hr);
-    internal static void cbk() => throw new OverflowException("bad array new length");
+    internal static void AtlThrow(int hr) => throw new COMException("AtlThrow", hr);
+    internal static void _Throw_bad_array_new_length() => throw new OverflowException("bad array new length");
     internal static void _invalid_parameter_noinfo_noreturn() => throw new ArgumentException("invalid parameter");
     internal static void AfxThrowInvalidArgException() => throw new ArgumentException("invalid argument");
 
@@ -121,25 +121,25 @@ internal partial class Module1
         Marshal.Copy(text.ToCharArray(), 0, (IntPtr)chars, text.Length);
         *(int*)((nint)chars - 12) = text.Length;
         if (*(int*)p != 0) {
-            bzu(p);
+            Destruct(p);
         }
         *(int*)p = (int)chars;
     }
-    internal static unsafe string CStringText(al* p) => new string((char*)*(int*)p, 0, bzz((dz*)p));
-    internal static unsafe char* cab(dz* p) => (char*)*(int*)p;
-    internal static unsafe char* cab(uint p) => cab((dz*)p);
-    internal static unsafe int cci(al* p) => (int)SysAllocString((char*)*(int*)p);
-    internal static unsafe void bzu(al* p) {
+    internal static unsafe string CStringText(al* p) => new string((char*)*(int*)p, 0, GetLength((dz*)p));
+    internal static unsafe char* GetString(dz* p) => (char*)*(int*)p;
+    internal static unsafe char* GetString(uint p) => GetString((dz*)p);
+    internal static unsafe int AllocSysString(al* p) => (int)SysAllocString((char*)*(int*)p);
+    internal static unsafe void Destruct(al* p) {
         int* data = (int*)(*(int*)p - 16);
         if (--data[3] == 0) {
             free(data);
         }
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool bzy(dz* p) => bzz(p) == 0;
-    internal static unsafe int bzz(dz* p) => *(int*)(*(int*)p - 12);
-    internal static unsafe char* caa(dz* p, int nMinBufferLength) => bfm((bh*)p, nMinBufferLength);
-    internal static unsafe void bzx(dz* p, int nNewLength) {
+    internal static unsafe bool IsEmpty(dz* p) => GetLength(p) == 0;
+    internal static unsafe int GetLength(dz* p) => *(int*)(*(int*)p - 12);
+    internal static unsafe char* GetBuffer(dz* p, int nMinBufferLength) => PrepareWrite((bh*)p, nMinBufferLength);
+    internal static unsafe void ReleaseBuffer(dz* p, int nNewLength) {
         char* chars = (char*)*(int*)p;
         if (nNewLength == -1) {
             nNewLength = new string(chars).Length;
@@ -147,34 +147,34 @@ internal partial class Module1
         *(int*)((nint)chars - 12) = nNewLength;
         chars[nNewLength] = '\0';
     }
-    internal static unsafe int cck(al* p, char ch) => CStringText(p).LastIndexOf(ch);
-    internal static unsafe void ccu(dz* p, int nNewLength) {
-        bfm((bh*)p, nNewLength);
-        bzx(p, nNewLength);
+    internal static unsafe int ReverseFind(al* p, char ch) => CStringText(p).LastIndexOf(ch);
+    internal static unsafe void Truncate(dz* p, int nNewLength) {
+        PrepareWrite((bh*)p, nNewLength);
+        ReleaseBuffer(p, nNewLength);
     }
-    internal static unsafe void ccv(dz* p) => SetCString((al*)p, "");
-    internal static unsafe void bfu(bh* p, int nLength) {
+    internal static unsafe void Empty(dz* p) => SetCString((al*)p, "");
+    internal static unsafe void Reallocate(bh* p, int nLength) {
         char* chars = (char*)((byte*)_recalloc(*(int*)p - 16, (uint)(16 + nLength * 2 + 2), 1u) + 16);
         *(int*)((nint)chars - 8) = nLength;
         *(int*)p = (int)chars;
     }
-    internal static unsafe void bfv(bh* p, int nLength) {
-        int length = bzz((dz*)p);
+    internal static unsafe void Fork(bh* p, int nLength) {
+        int length = GetLength((dz*)p);
         char* chars = NewCStringData(Math.Max(length, nLength));
         Buffer.MemoryCopy((char*)*(int*)p, chars, length * 2 + 2, length * 2 + 2);
         *(int*)((nint)chars - 12) = length;
-        bzu((al*)p);
+        Destruct((al*)p);
         *(int*)p = (int)chars;
     }
 
-    internal static unsafe void aqf(CComBSTR* p, char* text) {
-        cch(*(int*)p);
+    internal static unsafe void Assign(CComBSTR* p, char* text) {
+        SysFreeString(*(int*)p);
         *(int*)p = (int)SysAllocString(text);
     }
-    internal static unsafe void aqb(ax* p, IDispatch* value) => *(int*)p = (int)value;
+    internal static unsafe void Assign(ax* p, IDispatch* value) => *(int*)p = (int)value;
 
     /// <summary>CComEnumImpl's cleanup: the copied array (begin at +8) is freed when owned (+20).</summary>
-    internal static unsafe void bgk(db* p) {
+    internal static unsafe void Destruct(db* p) {
         if ((*(int*)((nint)p + 20) & 2) != 0) {
             free(*(int*)((nint)p + 8));
         }
@@ -187,7 +187,7 @@ internal partial class Module1
         }
         return (Dictionary<string, int>)((GCHandle)(IntPtr)(*(int*)p)).Target;
     }
-    internal static unsafe void** cdc(CMapStringToPtr* p, char* key) {
+    internal static unsafe void** GetValueSlot(CMapStringToPtr* p, char* key) {
         Dictionary<string, int> map = StringToPtrMap(p);
         if (!map.TryGetValue(new string(key), out int slot)) {
             map[new string(key)] = slot = (int)malloc(4);

@@ -27,7 +27,7 @@ internal partial class Module1
     internal static readonly Queue<(int Control, uint Message, uint WParam, string Text)> UserInput = new Queue<(int, uint, uint, string)>();
     internal static int FocusWindow, CaptureWindow, InvalidatedCount;
     private static int nextWindowHandle = 0x100;
-    private static List<string> registeredMessages; // made on first use: pl is registered while the class starts
+    private static List<string> registeredMessages; // made on first use: RowPickedMessage is registered while the class starts
 
     internal static int CreateStandInWindow(string className, int id, int style, int parent, WindowProc proc) {
         Windows[++nextWindowHandle] = new StandInWindow { Class = className, Id = id, Style = style, Parent = parent, Proc = proc };
@@ -165,7 +165,7 @@ internal partial class Module1
     internal static int MulDiv(int number, int numerator, int denominator) =>
         denominator == 0 ? -1 : (int)Math.Round((double)number * numerator / denominator, MidpointRounding.AwayFromZero);
     internal static unsafe char* CharNextW(char* p) => *p == '\0' ? p : char.IsHighSurrogate(*p) && char.IsLowSurrogate(p[1]) ? p + 2 : p + 1;
-    internal static unsafe char* PathFindExtensionW(char* path) => bpu(path);
+    internal static unsafe char* PathFindExtensionW(char* path) => FindExtension(path);
     internal static unsafe int PathRemoveExtensionW(char* path) {
         *PathFindExtensionW(path) = '\0';
         return 1;

@@ -23,7 +23,7 @@ public unsafe class JobTests : IDisposable
         Environment.SetEnvironmentVariable("NOTE_SERVICE_FOLDER", root);
         Module1.UserInput.Clear();
         void* unknown;
-        Assert.Equal(0, Module1.bmn((void*)0, IUnknown(), &unknown));
+        Assert.Equal(0, Module1.CreateInstance((void*)0, IUnknown(), &unknown));
         connector = (CConnector*)unknown;
     }
 
@@ -58,22 +58,22 @@ public unsafe class JobTests : IDisposable
     [Fact]
     public void CreateConnector() {
         char* name;
-        Assert.Equal(0, Module1.bll(connector, &name));
+        Assert.Equal(0, Module1.GetName(connector, &name));
         Assert.Equal("Cloud Notes", new string(name));
         void* other;
-        Assert.Equal(-2147221232, Module1.bmn((void*)1, IUnknown(), &other));
-        Assert.Equal(-2147467261, Module1.bmn((void*)0, IUnknown(), (void**)0));
-        Assert.Equal(-2147467262, Module1.bmn((void*)0, (_GUID*)Module1.malloc(16), &other));
+        Assert.Equal(-2147221232, Module1.CreateInstance((void*)1, IUnknown(), &other));
+        Assert.Equal(-2147467261, Module1.CreateInstance((void*)0, IUnknown(), (void**)0));
+        Assert.Equal(-2147467262, Module1.CreateInstance((void*)0, (_GUID*)Module1.malloc(16), &other));
     }
 
     [Fact]
     public void RegisterAndUnregister() {
-        Assert.Equal(0, Module1.bkr(1));
+        Assert.Equal(0, Module1.UpdateRegistry(1));
         string clsid = @"HKCR\CLSID\{6C1B3F2E-8A4D-4E7B-9B1C-2D5E7F9A0B34}";
         Assert.Equal(typeof(Module1).Assembly.Location, Module1.Registry[clsid + @"\InprocServer32"]["@"]);
         Assert.Equal("Apartment", Module1.Registry[clsid + @"\InprocServer32"]["ThreadingModel"]);
         Assert.Equal(clsid.Substring(11), Module1.Registry[@"HKCR\CloudNotes.Connector\CLSID"]["@"]);
-        Assert.Equal(0, Module1.bkr(0));
+        Assert.Equal(0, Module1.UpdateRegistry(0));
         Assert.Equal(new[] { @"HKCR\CLSID" }, Module1.Registry.Keys);
     }
 
@@ -84,12 +84,12 @@ public unsafe class JobTests : IDisposable
         short toolbar, enabledWithoutDoc;
         DMSConnector.CallbackType type;
         uint big, small;
-        Assert.Equal(0, Module1.bln(connector, &count, &title));
+        Assert.Equal(0, Module1.GetMenu(connector, &count, &title));
         Assert.Equal((2, "Cloud Notes"), (count, new string(title)));
-        Assert.Equal(0, Module1.blo(connector, 1, &id, &text, &tooltip, &toolbar, &type, &big, &small, &enabledWithoutDoc));
+        Assert.Equal(0, Module1.GetMenuItem(connector, 1, &id, &text, &tooltip, &toolbar, &type, &big, &small, &enabledWithoutDoc));
         Assert.Equal((Module1.SaveCommand, "Save to Cloud Notes...", "Saves the document as a new note", (short)-1, (short)0), (id, new string(text), new string(tooltip), toolbar, enabledWithoutDoc));
-        Assert.Equal(-2147467259, Module1.blo(connector, 2, &id, &text, &tooltip, &toolbar, &type, &big, &small, &enabledWithoutDoc));
-        Assert.Equal(-2147467259, Module1.blo(connector, -1, &id, &text, &tooltip, &toolbar, &type, &big, &small, &enabledWithoutDoc));
+        Assert.Equal(-2147467259, Module1.GetMenuItem(connector, 2, &id, &text, &tooltip, &toolbar, &type, &big, &small, &enabledWithoutDoc));
+        Assert.Equal(-2147467259, Module1.GetMenuItem(connector, -1, &id, &text, &tooltip, &toolbar, &type, &big, &small, &enabledWithoutDoc));
     }
 
     [Fact]
@@ -97,20 +97,20 @@ public unsafe class JobTests : IDisposable
         uint page = Module1.CreateSettingsPage(connector, (uint)owner);
         Assert.Equal(page, (uint)*(int*)(Module1.GetWindowLongW(page, -21) + 4));
         Assert.Equal(1, Module1.SendMessageW((int)page, 272, 0, 0));
-        Assert.Equal((0, 0, 0), (Module1.blv(connector, page), Module1.blw(connector, page), Module1.blx(connector, page)));
-        Assert.Equal((0, 0, 0), (Module1.blv(connector, (uint)owner), Module1.blw(connector, (uint)owner), Module1.blx(connector, (uint)owner)));
+        Assert.Equal((0, 0, 0), (Module1.ValidatePage(connector, page), Module1.ApplyPage(connector, page), Module1.CancelPage(connector, page)));
+        Assert.Equal((0, 0, 0), (Module1.ValidatePage(connector, (uint)owner), Module1.ApplyPage(connector, (uint)owner), Module1.CancelPage(connector, (uint)owner)));
     }
 
     [Fact]
     public void SignInAndListNotes() {
-        Notebook work = Module1.bmp((ATL.cw*)((nint)Wrapper + 8)).ListNotebooks().Single();
-        Assert.Equal(new[] { "Budget", "Minutes" }, Module1.brg(Wrapper, work).Select(n => n.Title));
-        Note budget = Module1.bri(Wrapper, CString("Work/Budget"), true);
+        Notebook work = Module1.Target((ATL.cw*)((nint)Wrapper + 8)).ListNotebooks().Single();
+        Assert.Equal(new[] { "Budget", "Minutes" }, Module1.GetAllNotes(Wrapper, work).Select(n => n.Title));
+        Note budget = Module1.GetNote(Wrapper, CString("Work/Budget"), true);
         Assert.Equal("<en-note>budget</en-note>", budget.Content);
-        Assert.Equal("Work/Budget/Budget.pdf", Module1.brk(Wrapper, budget, "BUDGET.PDF").Guid);
-        Assert.Null(Module1.brk(Wrapper, budget, "missing.pdf"));
-        Assert.Null(Module1.brk(Wrapper, budget, "_scan"));
-        Assert.Equal("nameless", System.Text.Encoding.UTF8.GetString(Module1.brk(Wrapper, budget, "Work/Budget/_scan").Data.Body));
+        Assert.Equal("Work/Budget/Budget.pdf", Module1.FindResourceByName(Wrapper, budget, "BUDGET.PDF").Guid);
+        Assert.Null(Module1.FindResourceByName(Wrapper, budget, "missing.pdf"));
+        Assert.Null(Module1.FindResourceByName(Wrapper, budget, "_scan"));
+        Assert.Equal("nameless", System.Text.Encoding.UTF8.GetString(Module1.FindResourceByName(Wrapper, budget, "Work/Budget/_scan").Data.Body));
     }
 
     [Fact]
@@ -118,8 +118,8 @@ public unsafe class JobTests : IDisposable
         for (int note = 0; note < 60; note++) {
             Directory.CreateDirectory(Path.Combine(root, "Many", "note" + note.ToString("D2")));
         }
-        Notebook many = Module1.bmp((ATL.cw*)((nint)Wrapper + 8)).ListNotebooks().First(n => n.Name == "Many");
-        Assert.Equal(Enumerable.Range(0, 60).Select(n => "note" + n.ToString("D2")), Module1.brg(Wrapper, many).Select(n => n.Title));
+        Notebook many = Module1.Target((ATL.cw*)((nint)Wrapper + 8)).ListNotebooks().First(n => n.Name == "Many");
+        Assert.Equal(Enumerable.Range(0, 60).Select(n => "note" + n.ToString("D2")), Module1.GetAllNotes(Wrapper, many).Select(n => n.Title));
     }
 
     private (int Result, int Row, string Box, int Start, int End) Browse(params (int, uint, uint, string)[] input) {
@@ -159,20 +159,20 @@ public unsafe class JobTests : IDisposable
         uint command = 0;
         int dialog = Module1.CreateStandInWindow("#32770", 0, 0, owner, (h, msg, wParam, lParam) => (int)(command = msg == 273 ? wParam : command));
         FileNameEdit* box = (FileNameEdit*)Module1.malloc(36);
-        Module1.AttachControl((CWnd*)box, Module1.CreateStandInWindow("Edit", 1002, 0x800, dialog, null), Module1.bbp(box));
+        Module1.AttachControl((CWnd*)box, Module1.CreateStandInWindow("Edit", 1002, 0x800, dialog, null), Module1.GetMessageMap(box));
         int* enter = (int*)Module1.malloc(28);
         (enter[0], enter[1], enter[2]) = (*(int*)((nint)box + 32), 256, 13);
-        Assert.Equal((0, 0u), (Module1.bbk(box, (tagMSG*)enter), command));
+        Assert.Equal((0, 0u), (Module1.PreTranslateMessage(box, (tagMSG*)enter), command));
         Module1.Windows[enter[0]].Style = 0;
-        Assert.Equal((1, 1u), (Module1.bbk(box, (tagMSG*)enter), command));
+        Assert.Equal((1, 1u), (Module1.PreTranslateMessage(box, (tagMSG*)enter), command));
     }
 
     [Fact]
     public void WildcardsBecomeAnchoredPatterns() {
-        Assert.Equal(@"^a.*\.txt$", Module1.bbn("a*.txt"));
-        Assert.Equal("^.*.$", Module1.bbn("*?"));
-        Assert.Equal(@"^\(1\)\+\ x$", Module1.bbn("(1)+ x"));
-        Assert.Equal("^$", Module1.bbn(""));
+        Assert.Equal(@"^a.*\.txt$", Module1.WildcardToRegex("a*.txt"));
+        Assert.Equal("^.*.$", Module1.WildcardToRegex("*?"));
+        Assert.Equal(@"^\(1\)\+\ x$", Module1.WildcardToRegex("(1)+ x"));
+        Assert.Equal("^$", Module1.WildcardToRegex(""));
     }
 
     [Fact]
@@ -180,13 +180,13 @@ public unsafe class JobTests : IDisposable
         char* title, file;
         DMSConnector.OpenMode mode;
         fixed (char* id = Open((1001, 515u, 0u, null)), unknown = "{none}") {
-            Assert.Equal((0, "Budget"), (Module1.bly(connector, id, &title), new string(title)));
-            Assert.Equal(0, Module1.blz(connector, id, &file));
+            Assert.Equal((0, "Budget"), (Module1.GetDocumentTitle(connector, id, &title), new string(title)));
+            Assert.Equal(0, Module1.GetLocalFile(connector, id, &file));
             Assert.Equal("%PDF budget", File.ReadAllText(Module1.LocalPath(file)));
-            Assert.Equal((0, 0), (Module1.bma(connector, id, &mode), (int)mode));
-            Assert.Equal(-2147024809, Module1.bly(connector, unknown, &title));
-            Assert.Equal(-2147024809, Module1.bmb(connector, unknown));
-            Assert.Equal(-2147467263, Module1.bmi(connector, file, &title));
+            Assert.Equal((0, 0), (Module1.GetOpenMode(connector, id, &mode), (int)mode));
+            Assert.Equal(-2147024809, Module1.GetDocumentTitle(connector, unknown, &title));
+            Assert.Equal(-2147024809, Module1.CloseDocument(connector, unknown));
+            Assert.Equal(-2147467263, Module1.GetDocumentId(connector, file, &title));
         }
         Assert.StartsWith("{", Open((1001, 513u, 0u, null), (1002, 0u, 0u, "BUDGET.pdf"), (0, 273u, 1u, null)));
         Assert.Equal("hr -2147467259", Open((1001, 513u, 0u, null), (1002, 0u, 0u, "Budget.exe"), (0, 273u, 1u, null)));
@@ -198,21 +198,21 @@ public unsafe class JobTests : IDisposable
     public void CloseDeletesTheLocalCopyOnRelease() {
         char* closedFile, keptFile;
         fixed (char* closed = Open((1001, 515u, 0u, null)), kept = Open((1001, 515u, 1u, null))) {
-            Module1.blz(connector, closed, &closedFile);
-            Module1.blz(connector, kept, &keptFile);
-            Assert.Equal(0, Module1.bmb(connector, closed));
+            Module1.GetLocalFile(connector, closed, &closedFile);
+            Module1.GetLocalFile(connector, kept, &keptFile);
+            Assert.Equal(0, Module1.CloseDocument(connector, closed));
         }
         Module1.ConnectorRelease(connector);
         Assert.False(Directory.Exists(Path.GetDirectoryName(Module1.LocalPath(closedFile))));
         Assert.True(File.Exists(Module1.LocalPath(keptFile)));
         Directory.Delete(Path.GetDirectoryName(Module1.LocalPath(keptFile)), true);
         void* unknown;
-        Module1.bmn((void*)0, IUnknown(), &unknown);
+        Module1.CreateInstance((void*)0, IUnknown(), &unknown);
         connector = (CConnector*)unknown;
         Document* empty = (Document*)Module1.malloc(32);
         Module1.SetCString((ATL.al*)((nint)empty + 16), "");
-        Module1.bpf(empty);
-        Assert.True(Module1.bzy((ATL.dz*)((nint)empty + 16)));
+        Module1.DeleteLocalCopy(empty);
+        Assert.True(Module1.IsEmpty((ATL.dz*)((nint)empty + 16)));
     }
 
     [Fact]
@@ -225,11 +225,11 @@ public unsafe class JobTests : IDisposable
             Assert.Equal(1, Module1.RunCommand(connector, Module1.SaveCommand, (uint)owner, id, (char**)0));
             Assert.Equal(-2147024809, Module1.RunCommand(connector, 3, (uint)owner, id, (char**)0));
         }
-        Resource stored = Module1.bmp((ATL.cw*)((nint)Wrapper + 8)).GetNote("Work/Copy", true).Resources.Single();
+        Resource stored = Module1.Target((ATL.cw*)((nint)Wrapper + 8)).GetNote("Work/Copy", true).Resources.Single();
         Assert.Equal(("Budget.pdf", "application/pdf", "%PDF budget"), (stored.Attributes.FileName, stored.Mime, System.Text.Encoding.UTF8.GetString(stored.Data.Body)));
         Assert.Equal(3, Directory.GetDirectories(Path.Combine(root, "Work")).Length);
-        Assert.Equal("text/plain", Module1.bqn(Module1.bqp(), ".TXT"));
-        Assert.Equal("application/octet-stream", Module1.bqn(Module1.bqp(), ".xyz"));
+        Assert.Equal("text/plain", Module1.GetMimeType(Module1.GetMimeTypes(), ".TXT"));
+        Assert.Equal("application/octet-stream", Module1.GetMimeType(Module1.GetMimeTypes(), ".xyz"));
     }
 
     [Fact]
@@ -248,11 +248,11 @@ public unsafe class JobTests : IDisposable
     public void SiteFlagsKeepTheOtherBits() {
         ATL.CAxHostWindow* site = (ATL.CAxHostWindow*)Module1.malloc(256);
         (*(int*)((nint)site + 100), *(int*)((nint)site + 108)) = (-1, -1);
-        Module1.ayj(site, 0);
-        Module1.ayh(site, 0);
-        Module1.aze(site, 0);
+        Module1.SetFocus(site, 0);
+        Module1.SetCapture(site, 0);
+        Module1.LockContainer(site, 0);
         Assert.Equal((~128, ~48), (*(int*)((nint)site + 100), *(int*)((nint)site + 108)));
-        Assert.Equal((1, 1), (Module1.ayg(site), Module1.ayi(site)));
-        Assert.Throws<System.Runtime.InteropServices.COMException>(() => Module1.baj((tagSIZE*)0, (tagSIZE*)site));
+        Assert.Equal((1, 1), (Module1.GetCapture(site), Module1.GetFocus(site)));
+        Assert.Throws<System.Runtime.InteropServices.COMException>(() => Module1.AtlHiMetricToPixel((tagSIZE*)0, (tagSIZE*)site));
     }
 }
