@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using ATL;
 using Evernote.EDAM.Type;
+using EvernoteSharp;
 
 /// <summary>
 /// The browse dialog: +4 its window, +160 its result, +164 the owner it centers on, +168 the list
@@ -53,23 +54,23 @@ internal partial class Module1
             FillBrowseDialog(p, wrapper);
         } else if (msg == RowPickedMessage) {
             *(int*)((nint)p + 176) = (int)wParam;
-            SetText((FileNameEdit*)*(int*)((nint)p + 172), (al*)(*(int*)((nint)p + 184) + wParam * 8 + 4));
-            return EndDialog((cp*)p, 1);
+            SetText((FileNameEdit*)*(int*)((nint)p + 172), (CStringT*)(*(int*)((nint)p + 184) + wParam * 8 + 4));
+            return EndDialog((CDialogImpl*)p, 1);
         } else if (msg == 273) {
             return OnCloseCmd(p, 0, (ushort)wParam, (HWND__*)0, &result);
         }
-        return ProcessWindowMessage((cp*)p, (HWND__*)hWnd, msg, wParam, lParam, &result, 0) != 0 ? result : 0;
+        return ProcessWindowMessage((CDialogImpl*)p, (HWND__*)hWnd, msg, wParam, lParam, &result, 0) != 0 ? result : 0;
     }
 
     /// <summary>Filters from the MIME table; the notebooks in the tree; a row for each attachment whose name matches a filter.</summary>
     private static unsafe void FillBrowseDialog(BrowseDialog* p, CEvernoteWrapper* wrapper) {
-        foreach (string extension in Target((cv*)GetMimeTypes()).Keys) {
+        foreach (string extension in Target((gcroot<Dictionary<string, string>>*)GetMimeTypes()).Keys) {
             int* node = (int*)malloc(12);
             (node[0], *(int*)((nint)p + 180)) = (*(int*)((nint)p + 180), (int)node);
-            SetCString((al*)(node + 2), "*" + extension);
+            SetCString((CStringT*)(node + 2), "*" + extension);
         }
         List<(string Note, string Name)> rows = new List<(string, string)>();
-        foreach (Notebook notebook in Target((cw*)((nint)wrapper + 8)).ListNotebooks()) {
+        foreach (Notebook notebook in Target((gcroot<NoteStoreWrapper>*)((nint)wrapper + 8)).ListNotebooks()) {
             List<Note> notes = GetAllNotes(wrapper, notebook);
             fixed (char* name = notebook.Name) {
                 char* text = SysAllocString(name);
@@ -88,8 +89,8 @@ internal partial class Module1
         int records = (int)malloc((uint)rows.Count * 8);
         (*(int*)((nint)p + 184), *(int*)((nint)p + 188)) = (records, rows.Count);
         for (int row = 0; row < rows.Count; row++) {
-            SetCString((al*)(records + row * 8), rows[row].Note);
-            SetCString((al*)(records + row * 8 + 4), rows[row].Name);
+            SetCString((CStringT*)(records + row * 8), rows[row].Note);
+            SetCString((CStringT*)(records + row * 8 + 4), rows[row].Name);
             InsertItem((CListCtrl*)*(int*)((nint)p + 168), row, (char*)*(int*)(records + row * 8 + 4), 0);
             SetItemData((CListCtrl*)*(int*)((nint)p + 168), row, (uint)(records + row * 8));
         }
@@ -99,7 +100,7 @@ internal partial class Module1
     internal static unsafe bool MatchesFilters(BrowseDialog* p, string name) {
         int* position = stackalloc int[2]; // the list, the node
         for (position[1] = *(int*)((nint)p + 180); position[1] != 0; position[1] = *(int*)position[1]) {
-            if (Regex.IsMatch(name, WildcardToRegex(CStringText((al*)Dereference((ek*)position))), RegexOptions.IgnoreCase)) {
+            if (Regex.IsMatch(name, WildcardToRegex(CStringText((CStringT*)Dereference((FilterListIterator*)position))), RegexOptions.IgnoreCase)) {
                 return true;
             }
         }
@@ -109,13 +110,13 @@ internal partial class Module1
     internal static unsafe void FreeBrowseDialog(BrowseDialog* p) {
         int records = *(int*)((nint)p + 184);
         for (int row = 0; row < *(int*)((nint)p + 188); row++) {
-            Destruct((al*)(records + row * 8));
-            Destruct((al*)(records + row * 8 + 4));
+            Destruct((CStringT*)(records + row * 8));
+            Destruct((CStringT*)(records + row * 8 + 4));
         }
         free(records);
         for (int node = *(int*)((nint)p + 180), next; node != 0; node = next) {
             next = *(int*)node;
-            Destruct((al*)(node + 8));
+            Destruct((CStringT*)(node + 8));
             free(node);
         }
         Destruct((ListCtrlEx*)*(int*)((nint)p + 168));

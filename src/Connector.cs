@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using ATL;
 using Evernote.EDAM.Type;
+using EvernoteSharp;
 
 /// <summary>
 /// The connector object, CComObject&lt;CConnector&gt;: +4 reference count, +8 name, +16 flag byte,
@@ -28,7 +29,7 @@ internal partial class Module1
             return -2147221232;
         }
         CConnector* p = (CConnector*)malloc(100);
-        SetCString((al*)((nint)p + 8), "Cloud Notes");
+        SetCString((CStringT*)((nint)p + 8), "Cloud Notes");
         AddMenuItem(p, OpenCommand, "Open from Cloud Notes...", "Opens an attachment of a note", -1);
         AddMenuItem(p, SaveCommand, "Save to Cloud Notes...", "Saves the document as a new note", 0);
         int hr = ConnectorQueryInterface(p, riid, ppv);
@@ -41,11 +42,11 @@ internal partial class Module1
 
     private static unsafe void AddMenuItem(CConnector* p, int id, string text, string tooltip, short enabledWithoutDoc) {
         int* item = stackalloc int[8] { id, 0, 0, -1, 0, 200 + id, 100 + id, enabledWithoutDoc };
-        SetCString((al*)(item + 1), text);
-        SetCString((al*)(item + 2), tooltip);
-        PushBack((js*)((nint)p + 20), (MenuItem*)item);
-        Destruct((al*)(item + 1));
-        Destruct((al*)(item + 2));
+        SetCString((CStringT*)(item + 1), text);
+        SetCString((CStringT*)(item + 2), tooltip);
+        PushBack((MenuItemVector*)((nint)p + 20), (MenuItem*)item);
+        Destruct((CStringT*)(item + 1));
+        Destruct((CStringT*)(item + 2));
     }
 
     /// <summary>The connector answers for IUnknown ({00000000-0000-0000-C000-000000000046}).</summary>
@@ -72,20 +73,20 @@ internal partial class Module1
             if (*((byte*)document + 28) != 0) {
                 DeleteLocalCopy(document);
             }
-            Destruct((al*)((nint)document + 4));
-            Destruct((al*)((nint)document + 12));
-            Destruct((al*)((nint)document + 16));
+            Destruct((CStringT*)((nint)document + 4));
+            Destruct((CStringT*)((nint)document + 12));
+            Destruct((CStringT*)((nint)document + 16));
             free(document);
             free(slot);
         }
         ((GCHandle)(IntPtr)(*(int*)((nint)p + 96))).Free();
         if (*(int*)((nint)p + 36) != 0) {
-            Destruct((cu*)((nint)p + 36));
-            Destruct((cw*)((nint)p + 40));
-            Destruct((kl*)((nint)p + 44));
+            Destruct((gcroot<StoreFactory>*)((nint)p + 36));
+            Destruct((gcroot<NoteStoreWrapper>*)((nint)p + 40));
+            Destruct((gcroot<MD5CryptoServiceProvider>*)((nint)p + 44));
         }
         Destruct((MenuItemList*)((nint)p + 20));
-        Destruct((al*)((nint)p + 8));
+        Destruct((CStringT*)((nint)p + 8));
         free(p);
         return 0;
     }
@@ -97,8 +98,8 @@ internal partial class Module1
         }
         int* item = (int*)(*(int*)p + num * 32);
         *menuItemId = item[0];
-        *(int*)text = AllocSysString((al*)(item + 1));
-        *(int*)tooltip = AllocSysString((al*)(item + 2));
+        *(int*)text = AllocSysString((CStringT*)(item + 1));
+        *(int*)tooltip = AllocSysString((CStringT*)(item + 2));
         *isPartOfToolbar = (short)item[3];
         *(int*)cbType = item[4];
         (*hIconBig, *hIconSmall) = ((uint)item[5], (uint)item[6]);
@@ -107,7 +108,7 @@ internal partial class Module1
     }
 
     /// <summary>Grows the menu item vector to hold at least count more items.</summary>
-    internal static unsafe void Grow(js* p, uint count) {
+    internal static unsafe void Grow(MenuItemVector* p, uint count) {
         int first = *(int*)p, size = (*(int*)((nint)p + 4) - first) / 32, capacity = (*(int*)((nint)p + 8) - first) / 32;
         int newCapacity = Math.Max(capacity + capacity / 2, size + (int)count);
         int storage = (int)Allocate((uint)newCapacity, 32u, true);
@@ -125,11 +126,11 @@ internal partial class Module1
         ++*(int*)(*(int*)((nint)target + 8) - 4);
     }
 
-    internal static unsafe void Tidy(js* p) {
+    internal static unsafe void Tidy(MenuItemVector* p) {
         int first = *(int*)p;
         for (int item = first; item < *(int*)((nint)p + 4); item += 32) {
-            Destruct((al*)(item + 4));
-            Destruct((al*)(item + 8));
+            Destruct((CStringT*)(item + 4));
+            Destruct((CStringT*)(item + 8));
         }
         if (first != 0) {
             Deallocate((void*)first, (uint)((*(int*)((nint)p + 8) - first) / 32), 32u);
@@ -141,8 +142,8 @@ internal partial class Module1
 
     /// <summary>The file types the connector handles.</summary>
     internal static unsafe MimeTypes* Construct(MimeTypes* p) {
-        Construct((cv*)p);
-        Assign((cv*)p, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
+        Construct((gcroot<Dictionary<string, string>>*)p);
+        Assign((gcroot<Dictionary<string, string>>*)p, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
             { ".pdf", "application/pdf" }, { ".txt", "text/plain" }, { ".rtf", "application/rtf" },
             { ".doc", "application/msword" }, { ".docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document" },
         });
@@ -166,11 +167,11 @@ internal partial class Module1
     internal static unsafe CEvernoteWrapper* NoteStore(CConnector* p, uint hWndOwner) {
         CEvernoteWrapper* wrapper = (CEvernoteWrapper*)((nint)p + 32);
         if (*(int*)((nint)wrapper + 4) == 0) {
-            Construct((cu*)((nint)wrapper + 4));
-            Construct((cw*)((nint)wrapper + 8));
+            Construct((gcroot<StoreFactory>*)((nint)wrapper + 4));
+            Construct((gcroot<NoteStoreWrapper>*)((nint)wrapper + 8));
             *(int*)((nint)wrapper + 12) = (int)(IntPtr)GCHandle.Alloc(new MD5CryptoServiceProvider());
             Initialize(wrapper, 0);
-            Assign((cw*)((nint)wrapper + 8), Target((cu*)((nint)wrapper + 4)).SignIn());
+            Assign((gcroot<NoteStoreWrapper>*)((nint)wrapper + 8), Target((gcroot<StoreFactory>*)((nint)wrapper + 4)).SignIn());
         }
         SetOwnerWindow(wrapper, (HWND__*)hWndOwner);
         return wrapper;
@@ -209,9 +210,9 @@ internal partial class Module1
         string fileName = GetResourceName(wrapper, resource), file = folder + "\\" + fileName;
         File.WriteAllBytes(Path.Combine(folder, fileName), resource.Data.Body);
         Document* document = (Document*)malloc(32);
-        SetCString((al*)((nint)document + 4), file);
-        SetCString((al*)((nint)document + 12), note.Title);
-        SetCString((al*)((nint)document + 16), file);
+        SetCString((CStringT*)((nint)document + 4), file);
+        SetCString((CStringT*)((nint)document + 12), note.Title);
+        SetCString((CStringT*)((nint)document + 16), file);
         fixed (char* id = Guid.NewGuid().ToString("B")) {
             SetAt((CMapStringToPtr*)((nint)p + 96), id, document);
             *docId = SysAllocString(id);
@@ -234,15 +235,15 @@ internal partial class Module1
         if (string.IsNullOrEmpty(title)) {
             return 1;
         }
-        char* file = GetString((dz*)((nint)document + 4));
+        char* file = GetString((CSimpleStringT*)((nint)document + 4));
         byte[] body = File.ReadAllBytes(LocalPath(file));
         Note note = new Note { Title = title };
         note.Resources.Add(new Resource {
             Mime = GetMimeType(GetMimeTypes(), new string(FindExtension(file))),
-            Data = new Data { Body = body, BodyHash = Target((kl*)((nint)wrapper + 12)).ComputeHash(body) },
+            Data = new Data { Body = body, BodyHash = Target((gcroot<MD5CryptoServiceProvider>*)((nint)wrapper + 12)).ComputeHash(body) },
             Attributes = { FileName = new string(file + GetFileNameOffset(file)) }
         });
-        Target((cw*)((nint)wrapper + 8)).CreateNote(note);
+        Target((gcroot<NoteStoreWrapper>*)((nint)wrapper + 8)).CreateNote(note);
         return 0;
     }
 }

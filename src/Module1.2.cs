@@ -222,7 +222,7 @@ internal partial class Module1
   internal static unsafe uint bko(EvernoteEnumerator* p)
   {
     // Yields 0 whenever the string at offset 16 is empty, otherwise the stored value at offset 32.
-    return !IsEmpty((dz *) ((nint) p + 16)) ? (uint) *(int *) ((nint) p + 32) : 0U;
+    return !IsEmpty((CSimpleStringT *) ((nint) p + 16)) ? (uint) *(int *) ((nint) p + 32) : 0U;
   }
 
   internal static unsafe int UpdateRegistry(int bRegister) => UpdateRegistryFromResource(AtlModule, 21U, bRegister, 0);
@@ -236,11 +236,11 @@ internal partial class Module1
     AtlThunk_FreeData(thunkData);
   }
 
-  internal static unsafe void Destruct(GeneralReg* p) => Destruct((al *) p);
+  internal static unsafe void Destruct(GeneralReg* p) => Destruct((CStringT *) p);
 
-  internal static unsafe void Destruct(LangOffsetStruct* p) => Destruct((al *) p);
+  internal static unsafe void Destruct(LangOffsetStruct* p) => Destruct((CStringT *) p);
 
-  internal static unsafe void Destruct(MenuItemList* p) => Tidy((js *) p);
+  internal static unsafe void Destruct(MenuItemList* p) => Tidy((MenuItemVector *) p);
 
   /// <summary>
   /// Clears the flag byte at offset 16 and always reports success.
@@ -253,14 +253,14 @@ internal partial class Module1
 
   internal static unsafe int GetName(CConnector* p, char** ConnectorName)
   {
-    *(int *) ConnectorName = AllocSysString((al *) ((nint) p + 8));
+    *(int *) ConnectorName = AllocSysString((CStringT *) ((nint) p + 8));
     return 0;
   }
 
   internal static unsafe int GetMenu(CConnector* p, int* num, char** title)
   {
     *num = GetCount((MenuItemList *) ((nint) p + 20));
-    *(int *) title = AllocSysString((al *) ((nint) p + 8));
+    *(int *) title = AllocSysString((CStringT *) ((nint) p + 8));
     return 0;
   }
 
@@ -317,7 +317,7 @@ internal partial class Module1
     Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
     if (document == (Document *) null)
       return -2147024809;
-    *(int *) title = AllocSysString((al *) ((nint) document + 12));
+    *(int *) title = AllocSysString((CStringT *) ((nint) document + 12));
     return 0;
   }
 
@@ -326,7 +326,7 @@ internal partial class Module1
     Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
     if (document == (Document *) null)
       return -2147024809;
-    *(int *) localFile = AllocSysString((al *) ((nint) document + 4));
+    *(int *) localFile = AllocSysString((CStringT *) ((nint) document + 4));
     return 0;
   }
 
@@ -377,7 +377,7 @@ internal partial class Module1
   internal static unsafe char* GetObjectDescription() => (char*) null;
 
   [SecuritySafeCritical]
-  internal static unsafe NoteStoreWrapper Target(cw* p)
+  internal static unsafe NoteStoreWrapper Target(gcroot<NoteStoreWrapper>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -386,7 +386,7 @@ internal partial class Module1
 
   [SecurityCritical]
   [DebuggerStepThrough]
-  internal static unsafe void Destruct(cw* p)
+  internal static unsafe void Destruct(gcroot<NoteStoreWrapper>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -396,14 +396,14 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecuritySafeCritical]
-  internal static unsafe cw* Construct(cw* p)
+  internal static unsafe gcroot<NoteStoreWrapper>* Construct(gcroot<NoteStoreWrapper>* p)
   {
     IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
     *(int *) p = (int) ptr.ToPointer();
     return p;
   }
 
-  internal static unsafe void Destruct(cz* p) => Destroy(p);
+  internal static unsafe void Destruct(CComSafeArray* p) => Destroy(p);
 
   internal static unsafe void Destruct(dr* p)
   {
@@ -440,7 +440,7 @@ internal partial class Module1
     *(int *) p = 0;
   }
 
-  internal static unsafe void RemoveAll(dv* p)
+  internal static unsafe void RemoveAll(CSimpleMap* p)
   {
     uint pointer;
     uint keys = (uint) *(int *) p;
@@ -463,21 +463,21 @@ internal partial class Module1
   /// fails the key array has already grown, but the count is unchanged so the extra slot is simply
   /// unused.
   /// </summary>
-  internal static unsafe int Add(dv* p, char** key, char** val)
+  internal static unsafe int Add(CSimpleMap* p, char** key, char** val)
   {
-    dv* countPtr = (dv*) ((nint) p + 8);
+    CSimpleMap* countPtr = (CSimpleMap*) ((nint) p + 8);
     char** keys = (char**) _recalloc(*(int *) p, (uint) (*(int *) countPtr + 1), 4U);
     if (keys == null)
       return 0;
     *(int *) p = (int) keys;
-    dv* valuesPtr = (dv*) ((nint) p + 4);
+    CSimpleMap* valuesPtr = (CSimpleMap*) ((nint) p + 4);
     char** values = (char**) _recalloc(*(int *) valuesPtr, (uint) (*(int *) countPtr + 1), 4U);
     if (values == null)
       return 0;
     *(int *) valuesPtr = (int) values;
     int index = *(int *) countPtr;
     int offset = index * 4;
-    dv.dx* keySlot = (dv.dx*) (offset + *(int *) p);
+    CSimpleMap.Wrapper* keySlot = (CSimpleMap.Wrapper*) (offset + *(int *) p);
     bool keyStored = false;
     try
     {
@@ -496,7 +496,7 @@ internal partial class Module1
       if (!keyStored)
         PlacementDelete((void*) keySlot, (char**) (index * 4 + *(int *) p));
     }
-    dv.dx* valueSlot = (dv.dx*) (*(int *) valuesPtr + offset);
+    CSimpleMap.Wrapper* valueSlot = (CSimpleMap.Wrapper*) (*(int *) valuesPtr + offset);
     bool valueStored = false;
     try
     {
@@ -519,11 +519,11 @@ internal partial class Module1
     return 1;
   }
 
-  internal static unsafe void Destruct(dv* p) => RemoveAll(p);
+  internal static unsafe void Destruct(CSimpleMap* p) => RemoveAll(p);
 
   internal static unsafe void Destruct(ju* p) => Deallocate((void*) *(int *) p, 1U, 52U);
 
-  internal static unsafe int Destroy(cz* p)
+  internal static unsafe int Destroy(CComSafeArray* p)
   {
     int hr = 0;
     // The array is unlocked before it is destroyed; if either step fails the handle is kept so a
@@ -617,11 +617,11 @@ internal partial class Module1
   /// </summary>
   internal static unsafe void DeleteLocalCopy(Document* p)
   {
-    dz* path = (dz*) ((nint) p + 16);
+    CSimpleStringT* path = (CSimpleStringT*) ((nint) p + 16);
     if (!IsEmpty(path))
     {
       DeleteFileW(GetString(path));
-      int slash = ReverseFind((al*) path, '\\');
+      int slash = ReverseFind((CStringT*) path, '\\');
       if (slash > 0)
       {
         Truncate(path, slash);
@@ -715,7 +715,7 @@ internal partial class Module1
   {
     string mimeType = string.Empty;
     // Unknown extensions fall back to the generic binary MIME type.
-    return !Target((cv *) p).TryGetValue(ext, out mimeType) ? "application/octet-stream" : mimeType;
+    return !Target((gcroot<Dictionary<string, string>> *) p).TryGetValue(ext, out mimeType) ? "application/octet-stream" : mimeType;
   }
 
   /// <summary>
@@ -756,7 +756,7 @@ internal partial class Module1
 
   internal static unsafe int Initialize(CEvernoteWrapper* p, uint offset)
   {
-    Assign((cu *) ((nint) p + 4), new StoreFactory(new Uri("https://www.evernote.com/"), "YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET"));
+    Assign((gcroot<StoreFactory> *) ((nint) p + 4), new StoreFactory(new Uri("https://www.evernote.com/"), "YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET"));
     ResourceIdOffset = offset;
     return 0;
   }
@@ -764,7 +764,7 @@ internal partial class Module1
   internal static unsafe void SetOwnerWindow(CEvernoteWrapper* p, HWND__* hWnd)
   {
     IntPtr owner = new IntPtr((void*) hWnd);
-    Target((cw *) ((nint) p + 8)).MsgBoxOwner = owner;
+    Target((gcroot<NoteStoreWrapper> *) ((nint) p + 8)).MsgBoxOwner = owner;
   }
 
   /// <summary>
@@ -776,7 +776,7 @@ internal partial class Module1
     List<Note> allNotes = new List<Note>();
     NoteFilter noteFilter = new NoteFilter();
     noteFilter.NotebookGuid = notebook.Guid;
-    NoteList firstPage = Target((cw *) ((nint) p + 8)).FindNotes(noteFilter, 0, 0);
+    NoteList firstPage = Target((gcroot<NoteStoreWrapper> *) ((nint) p + 8)).FindNotes(noteFilter, 0, 0);
     if (firstPage != null)
     {
       int remaining = firstPage.TotalNotes;
@@ -788,7 +788,7 @@ internal partial class Module1
         {
           // Requests all remaining notes each time; the service may return fewer, and the offset
           // advances by what actually came back.
-          NoteList page = Target((cw *) ((nint) p + 8)).FindNotes(noteFilter, offset, remaining);
+          NoteList page = Target((gcroot<NoteStoreWrapper> *) ((nint) p + 8)).FindNotes(noteFilter, offset, remaining);
           if (page == null)
             break;
           List<Note> notes = page.Notes;
@@ -809,7 +809,7 @@ internal partial class Module1
   internal static unsafe Note GetNote(CEvernoteWrapper* p, uint cachedNote, [MarshalAs(UnmanagedType.U1)] bool bWithContent)
   {
     string guid = new string(GetString(cachedNote));
-    return Target((cw *) ((nint) p + 8)).GetNote(guid, bWithContent);
+    return Target((gcroot<NoteStoreWrapper> *) ((nint) p + 8)).GetNote(guid, bWithContent);
   }
 
   internal static unsafe string GetResourceName(CEvernoteWrapper* p, Resource res)
@@ -834,7 +834,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe StoreFactory Target(cu* p)
+  internal static unsafe StoreFactory Target(gcroot<StoreFactory>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -842,7 +842,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe StoreFactory Value(cu* p)
+  internal static unsafe StoreFactory Value(gcroot<StoreFactory>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -851,7 +851,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe cu* Assign(cu* p, StoreFactory value)
+  internal static unsafe gcroot<StoreFactory>* Assign(gcroot<StoreFactory>* p, StoreFactory value)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -861,7 +861,7 @@ internal partial class Module1
 
   [SecurityCritical]
   [DebuggerStepThrough]
-  internal static unsafe void Destruct(cu* p)
+  internal static unsafe void Destruct(gcroot<StoreFactory>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -871,7 +871,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecuritySafeCritical]
-  internal static unsafe cu* Construct(cu* p)
+  internal static unsafe gcroot<StoreFactory>* Construct(gcroot<StoreFactory>* p)
   {
     IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
     *(int *) p = (int) ptr.ToPointer();
@@ -879,7 +879,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe Dictionary<string, string> Target(cv* p)
+  internal static unsafe Dictionary<string, string> Target(gcroot<Dictionary<string, string>>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -887,7 +887,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe Dictionary<string, string> Value(cv* p)
+  internal static unsafe Dictionary<string, string> Value(gcroot<Dictionary<string, string>>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -896,7 +896,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe cv* Assign(cv* p, Dictionary<string, string> value)
+  internal static unsafe gcroot<Dictionary<string, string>>* Assign(gcroot<Dictionary<string, string>>* p, Dictionary<string, string> value)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -906,7 +906,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe void Destruct(cv* p)
+  internal static unsafe void Destruct(gcroot<Dictionary<string, string>>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -916,7 +916,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecuritySafeCritical]
-  internal static unsafe cv* Construct(cv* p)
+  internal static unsafe gcroot<Dictionary<string, string>>* Construct(gcroot<Dictionary<string, string>>* p)
   {
     IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
     *(int *) p = (int) ptr.ToPointer();
@@ -924,7 +924,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe NoteStoreWrapper Value(cw* p)
+  internal static unsafe NoteStoreWrapper Value(gcroot<NoteStoreWrapper>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -933,7 +933,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe cw* Assign(cw* p, NoteStoreWrapper value)
+  internal static unsafe gcroot<NoteStoreWrapper>* Assign(gcroot<NoteStoreWrapper>* p, NoteStoreWrapper value)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -942,7 +942,7 @@ internal partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static unsafe MD5CryptoServiceProvider Target(kl* p)
+  internal static unsafe MD5CryptoServiceProvider Target(gcroot<MD5CryptoServiceProvider>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -951,7 +951,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static unsafe void Destruct(kl* p)
+  internal static unsafe void Destruct(gcroot<MD5CryptoServiceProvider>* p)
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
@@ -964,7 +964,7 @@ internal partial class Module1
   /// </summary>
   internal static unsafe int GetCount(MenuItemList* p) => (*(int *) ((nint) p + 4) - *(int *) p) / 32 /*0x20*/;
 
-  internal static unsafe void PushBack(js* p, MenuItem* _Val)
+  internal static unsafe void PushBack(MenuItemVector* p, MenuItem* _Val)
   {
     MenuItem* last = (MenuItem*) *(int *) ((nint) p + 4);
     // An element inside the vector's own storage is remembered by index, because growing the
@@ -1027,7 +1027,7 @@ internal partial class Module1
     *(int *) ((nint) p + 4) = *(int *) ((nint) p + 4) + 32 /*0x20*/;
   }
 
-  internal static unsafe kn* End(js* p, kn* retstr)
+  internal static unsafe kn* End(MenuItemVector* p, kn* retstr)
   {
     *(int *) retstr = *(int *) ((nint) p + 4);
     return retstr;
@@ -1060,7 +1060,7 @@ internal partial class Module1
     int lParam,
     int* bHandled)
   {
-    ExecuteDlgInit((dl*) p, 22);
+    ExecuteDlgInit((CDialogImplBaseT*) p, 22);
     *bHandled = 1;
     return 1;
   }

@@ -32,7 +32,7 @@ internal partial class Module1
         return 0;
     }
     internal static unsafe int put_ExternalDispatch(ATL.CAxHostWindow* p, IDispatch* pDispatch) {
-        Assign((ATL.ax*)((nint)p + 8), pDispatch);
+        Assign((ATL.CComPtr*)((nint)p + 8), pDispatch);
         return 0;
     }
     internal static unsafe int SaveObject(ATL.CAxHostWindow* p) {
@@ -164,7 +164,7 @@ internal partial class Module1
         // When flag 16 is set, the window is detached instead of destroyed, and the flag is
         // cleared only if detaching returned an object.
         if ((*(int*)((nint)p + 200) & 16) != 0) {
-            if (UnsubclassWindow((ATL.bl*)p, (HWND__*)1) != (IUnknown*)0) {
+            if (UnsubclassWindow((ATL.CWindowImplBaseT*)p, (HWND__*)1) != (IUnknown*)0) {
                 *(int*)((nint)p + 200) = *(int*)((nint)p + 200) & -17;
             }
         } else {
@@ -245,8 +245,8 @@ internal partial class Module1
     internal static unsafe int SetItemData(CTreeCtrl* p, _TREEITEM* hItem, uint dwData) {
         return SetItem(p, hItem, 4u, 0, 0, 0, 0u, 0u, (int)dwData);
     }
-    internal static unsafe void Destruct(ATL.co* p) {
-        Destruct((ATL.al*)p);
+    internal static unsafe void Destruct(ATL.CPathT* p) {
+        Destruct((ATL.CStringT*)p);
     }
     internal static unsafe void OnDoubleClick(ListCtrlEx* p, tagNMHDR* __unnamed000, int* pResult) {
         int selectedIndex = GetSelectedRow(p);
@@ -283,8 +283,8 @@ internal partial class Module1
     internal static unsafe AFX_MSGMAP* GetMessageMap(ListCtrlEx* p) {
         return GetListCtrlExMessageMap();
     }
-    internal static unsafe void SetText(FileNameEdit* p, ATL.al* text) {
-        SetWindowText((CWnd*)p, GetString((ATL.dz*)text));
+    internal static unsafe void SetText(FileNameEdit* p, ATL.CStringT* text) {
+        SetWindowText((CWnd*)p, GetString((ATL.CSimpleStringT*)text));
     }
     internal static unsafe int PreTranslateMessage(FileNameEdit* p, tagMSG* pMsg) {
         // Only Enter arriving as WM_KEYDOWN (256), and only when style bit 11 of the control is
@@ -423,7 +423,7 @@ internal partial class Module1
         }
         delete(_Ptr);
     }
-    internal static unsafe void Destruct(ATL.cp* p) {
+    internal static unsafe void Destruct(ATL.CDialogImpl* p) {
         uint thunkData;
         ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
         thunkData = (uint)(*(int*)((nint)thunk + 12));
@@ -442,7 +442,7 @@ internal partial class Module1
         return 0;
     }
     [System.Security.SecuritySafeCritical]
-    internal static unsafe string Value(ct* p) {
+    internal static unsafe string Value(gcroot<string>* p) {
         // The int at p holds a GCHandle pointing to a string; Construct creates it with a null target.
         nint handlePointer = new System.IntPtr(*(int*)p);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
@@ -450,7 +450,7 @@ internal partial class Module1
     }
     [System.Security.SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe ct* Assign(ct* p, string t) {
+    internal static unsafe gcroot<string>* Assign(gcroot<string>* p, string t) {
         nint handlePointer = new System.IntPtr(*(int*)p);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
         handle.Target = (object)t;
@@ -458,7 +458,7 @@ internal partial class Module1
     }
     [System.Security.SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void Destruct(ct* p) {
+    internal static unsafe void Destruct(gcroot<string>* p) {
         nint handlePointer = new System.IntPtr(*(int*)p);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
         // The slot is zeroed after Free, so a stale handle is never reused.
@@ -467,17 +467,17 @@ internal partial class Module1
     }
     [System.Security.SecuritySafeCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe ct* Construct(ct* p) {
+    internal static unsafe gcroot<string>* Construct(gcroot<string>* p) {
         System.IntPtr handlePointer = (nint)System.Runtime.InteropServices.GCHandle.Alloc((object)null);
         *(int*)p = (int)handlePointer.ToPointer();
         return p;
     }
-    internal static unsafe int ProcessWindowMessage(ATL.cp* p, HWND__* hWnd, uint uMsg, uint wParam, int lParam, int* lResult, uint dwMsgMapID) {
+    internal static unsafe int ProcessWindowMessage(ATL.CDialogImpl* p, HWND__* hWnd, uint uMsg, uint wParam, int lParam, int* lResult, uint dwMsgMapID) {
         if (dwMsgMapID == 0) {
             // WM_INITDIALOG (272) triggers CenterWindow on the stored window, and WM_DESTROY (2) is marked
             // as handled; all other messages are left unhandled.
             if (uMsg == 272) {
-                CenterWindow((ATL.dl*)p, (HWND__*)*(int*)((nint)p + 164));
+                CenterWindow((ATL.CDialogImplBaseT*)p, (HWND__*)*(int*)((nint)p + 164));
                 *lResult = 1;
                 return 1;
             } else if (uMsg == 2) {
@@ -487,12 +487,12 @@ internal partial class Module1
         }
         return 0;
     }
-    internal static unsafe int EndDialog(ATL.cp* p, int nRetCode) {
+    internal static unsafe int EndDialog(ATL.CDialogImpl* p, int nRetCode) {
         return EndDialog((HWND__*)*(int*)((nint)p + 4), nRetCode);
     }
-    internal static unsafe void RemoveExtension(ATL.co* p) {
-        PathRemoveExtensionW(GetBuffer((ATL.dz*)p, GetLength((ATL.dz*)p)));
-        ReleaseBuffer((ATL.dz*)p, -1);
+    internal static unsafe void RemoveExtension(ATL.CPathT* p) {
+        PathRemoveExtensionW(GetBuffer((ATL.CSimpleStringT*)p, GetLength((ATL.CSimpleStringT*)p)));
+        ReleaseBuffer((ATL.CSimpleStringT*)p, -1);
     }
     internal static unsafe void Destruct(ATL.da* p) {
         void* block = *(void**)p;
@@ -506,7 +506,7 @@ internal partial class Module1
         }
         *(int*)p = 0;
     }
-    internal static unsafe int Reset(ATL.db* p) {
+    internal static unsafe int Reset(ATL.CComEnumImpl* p) {
         *(int*)((nint)p + 16) = *(int*)((nint)p + 8);
         return 0;
     }
@@ -522,7 +522,7 @@ internal partial class Module1
         *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
         return (uint)(*(int*)((nint)p + 4));
     }
-    internal static unsafe int GetTypeInfoCount(ATL.bp* p, uint* pctinfo) {
+    internal static unsafe int GetTypeInfoCount(ATL.IDispatchImpl* p, uint* pctinfo) {
         if (pctinfo == (uint*)0) {
             return -2147467261;
         }
@@ -537,9 +537,9 @@ internal partial class Module1
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe void OnFinalMessage(ATL.dl* p, HWND__* A_0) {
+    internal static unsafe void OnFinalMessage(ATL.CDialogImplBaseT* p, HWND__* A_0) {
     }
-    internal static unsafe void Destruct(ATL.dl* p) {
+    internal static unsafe void Destruct(ATL.CDialogImplBaseT* p) {
         uint thunkData;
         ATL.CWndProcThunk* thunk = (ATL.CWndProcThunk*)((nint)p + 8);
         thunkData = (uint)(*(int*)((nint)thunk + 12));
@@ -547,9 +547,9 @@ internal partial class Module1
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe void OnFinalMessage(ATL.bl* p, HWND__* A_0) {
+    internal static unsafe void OnFinalMessage(ATL.CWindowImplBaseT* p, HWND__* A_0) {
     }
-    internal static unsafe int DefWindowProc(ATL.bl* p) {
+    internal static unsafe int DefWindowProc(ATL.CWindowImplBaseT* p) {
         // Without a current message the default result is 0.
         ATL._ATL_MSG* currentMessage = (ATL._ATL_MSG*)*(int*)((nint)p + 24);
         int result = 0;
@@ -565,7 +565,7 @@ internal partial class Module1
     /// <summary>
     /// The buffer is freed only when present, and both trailing fields are always reset to 0.
     /// </summary>
-    internal static unsafe void RemoveAll(ATL.dy* p) {
+    internal static unsafe void RemoveAll(ATL.CSimpleArray* p) {
         uint buffer = (uint)(*(int*)p);
         if (buffer != 0) {
             free((void*)buffer);
@@ -576,8 +576,8 @@ internal partial class Module1
     }
     internal static unsafe void Destruct(ATL.ec* p) {
     }
-    internal static unsafe void Destruct(ATL.ee* p) {
-        Destruct((ATL.db*)p);
+    internal static unsafe void Destruct(ATL.CComEnum* p) {
+        Destruct((ATL.CComEnumImpl*)p);
     }
     internal static unsafe void Destruct(ATL.CWndProcThunk* p) {
         uint thunkData = (uint)(*(int*)((nint)p + 12));
@@ -588,9 +588,9 @@ internal partial class Module1
     internal static unsafe IUnknown* GetControllingUnknown(ATL.eg* p) {
         return *(IUnknown**)((nint)p + 80);
     }
-    internal static unsafe int FindExtension(ATL.co* p) {
+    internal static unsafe int FindExtension(ATL.CPathT* p) {
         char* extension;
-        char* path = GetString((ATL.dz*)p);
+        char* path = GetString((ATL.CSimpleStringT*)p);
         extension = PathFindExtensionW(path);
         // An empty extension gives -1. Otherwise the result is the character index of the dot; the
         // byte difference is halved because characters are 2 bytes wide.
@@ -603,7 +603,7 @@ internal partial class Module1
         *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
         return (uint)(*(int*)((nint)p + 4));
     }
-    internal static unsafe char* PrepareWrite(ATL.bh* p, int nLength) {
+    internal static unsafe char* PrepareWrite(ATL.CSimpleStringT* p, int nLength) {
         if (nLength < 0) {
             AtlThrow(-2147024809);
         }
@@ -620,7 +620,7 @@ internal partial class Module1
     internal static unsafe void FinalRelease(ATL.eg* p) {
         ReleaseAll((ATL.CAxHostWindow*)p);
     }
-    internal static unsafe void PrepareWrite2(ATL.bh* p, int nLength) {
+    internal static unsafe void PrepareWrite2(ATL.CSimpleStringT* p, int nLength) {
         int newLength;
         ATL.CStringData* data = (ATL.CStringData*)(*(int*)p - 16);
         int allocLength;
@@ -675,7 +675,7 @@ internal partial class Module1
     /// Stores the critical section. The owned flag is set only when the lock is actually entered,
     /// so Unlock leaves it only when it is held.
     /// </summary>
-    internal static unsafe ATL.ej* Construct(ATL.ej* p, ATL.CComCriticalSection* cs, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool bInitialLock) {
+    internal static unsafe ATL.CComCritSecLock* Construct(ATL.CComCritSecLock* p, ATL.CComCriticalSection* cs, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool bInitialLock) {
         *(int*)p = (int)cs;
         *(sbyte*)((nint)p + 4) = 0;
         if (bInitialLock) {
@@ -684,7 +684,7 @@ internal partial class Module1
         }
         return p;
     }
-    internal static unsafe void Unlock(ATL.ej* p) {
+    internal static unsafe void Unlock(ATL.CComCritSecLock* p) {
         if (*(byte*)((nint)p + 4) != 0) {
             LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)p);
             *(sbyte*)((nint)p + 4) = 0;
@@ -694,7 +694,7 @@ internal partial class Module1
     /// Advances the cursor by up to celt 4-byte entries, stopping at the end. It returns 1 when
     /// fewer than celt entries were skipped and 0 when all were.
     /// </summary>
-    internal static unsafe int Skip(ATL.db* p, uint celt) {
+    internal static unsafe int Skip(ATL.CComEnumImpl* p, uint celt) {
         uint skipped, remaining;
         int current = *(int*)((nint)p + 16);
         remaining = (uint)(*(int*)((nint)p + 12) - current >> 2);
@@ -714,7 +714,7 @@ internal partial class Module1
         }
         return result;
     }
-    internal static unsafe Filter* Dereference(ek* p) {
+    internal static unsafe Filter* Dereference(FilterListIterator* p) {
         // A null node is rejected; the payload starts 8 bytes into the node.
         uint node = (uint)(*(int*)((nint)p + 4));
         if (node == 0) {

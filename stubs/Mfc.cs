@@ -128,9 +128,9 @@ internal partial class Module1
     }
 
     // ATL: CenterWindow and ExecuteDlgInit (there is no geometry and no DLGINIT data), UnsubclassWindow.
-    internal static unsafe int CenterWindow(dl* p, HWND__* hWndCenter) => 1;
-    internal static unsafe int ExecuteDlgInit(dl* p, int nIDDlgInit) => 1;
-    internal static unsafe IUnknown* UnsubclassWindow(bl* p, HWND__* bForce) {
+    internal static unsafe int CenterWindow(CDialogImplBaseT* p, HWND__* hWndCenter) => 1;
+    internal static unsafe int ExecuteDlgInit(CDialogImplBaseT* p, int nIDDlgInit) => 1;
+    internal static unsafe IUnknown* UnsubclassWindow(CWindowImplBaseT* p, HWND__* bForce) {
         int hWnd = *(int*)((nint)p + 4);
         Windows[hWnd].Proc = null;
         (*(int*)((nint)p + 4), *(int*)((nint)p + 32)) = (0, 0);
@@ -139,6 +139,6 @@ internal partial class Module1
     /// <summary>CAxHostWindow's members released: the option key path and the external dispatch.</summary>
     internal static unsafe void ReleaseAll(CAxHostWindow* p) {
         Assign((CComBSTR*)((nint)p + 44 + 156), (char*)0);
-        Assign((ax*)((nint)p + 44 + 8), (IDispatch*)0);
+        Assign((CComPtr*)((nint)p + 44 + 8), (IDispatch*)0);
     }
 }

@@ -16,7 +16,7 @@ internal partial class Module1
             free(((int*)*(int*)p)[i]);
             free(((int*)*(int*)((nint)p + 4))[i]);
         }
-        RemoveAll((dv*)p);
+        RemoveAll((CSimpleMap*)p);
         return 0;
     }
 
@@ -28,7 +28,7 @@ internal partial class Module1
         fixed (char* module_ = path) {
             EscapeSingleQuote(value, (uint)path.Length * 2 + 1, module_);
         }
-        Add((dv*)((nint)registrar + 4), &key, &value);
+        Add((CSimpleMap*)((nint)registrar + 4), &key, &value);
         string script = new StreamReader(typeof(Module1).Assembly.GetManifestResourceStream(nResID + ".rgs")).ReadToEnd();
         List<string> tokens = Regex.Matches(script, @"'(?:[^']|'')*'|\{[^\s{}]+\}|[{}=]|[^\s{}=']+").Cast<Match>().Select(m => m.Value).ToList();
         int next = 2; // the root key HKCR and its brace

@@ -116,7 +116,7 @@ internal partial class Module1
         data[3] = 1;
         return (char*)(data + 4);
     }
-    internal static unsafe void SetCString(al* p, string text) {
+    internal static unsafe void SetCString(CStringT* p, string text) {
         char* chars = NewCStringData(text.Length);
         Marshal.Copy(text.ToCharArray(), 0, (IntPtr)chars, text.Length);
         *(int*)((nint)chars - 12) = text.Length;
@@ -125,21 +125,21 @@ internal partial class Module1
         }
         *(int*)p = (int)chars;
     }
-    internal static unsafe string CStringText(al* p) => new string((char*)*(int*)p, 0, GetLength((dz*)p));
-    internal static unsafe char* GetString(dz* p) => (char*)*(int*)p;
-    internal static unsafe char* GetString(uint p) => GetString((dz*)p);
-    internal static unsafe int AllocSysString(al* p) => (int)SysAllocString((char*)*(int*)p);
-    internal static unsafe void Destruct(al* p) {
+    internal static unsafe string CStringText(CStringT* p) => new string((char*)*(int*)p, 0, GetLength((CSimpleStringT*)p));
+    internal static unsafe char* GetString(CSimpleStringT* p) => (char*)*(int*)p;
+    internal static unsafe char* GetString(uint p) => GetString((CSimpleStringT*)p);
+    internal static unsafe int AllocSysString(CStringT* p) => (int)SysAllocString((char*)*(int*)p);
+    internal static unsafe void Destruct(CStringT* p) {
         int* data = (int*)(*(int*)p - 16);
         if (--data[3] == 0) {
             free(data);
         }
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsEmpty(dz* p) => GetLength(p) == 0;
-    internal static unsafe int GetLength(dz* p) => *(int*)(*(int*)p - 12);
-    internal static unsafe char* GetBuffer(dz* p, int nMinBufferLength) => PrepareWrite((bh*)p, nMinBufferLength);
-    internal static unsafe void ReleaseBuffer(dz* p, int nNewLength) {
+    internal static unsafe bool IsEmpty(CSimpleStringT* p) => GetLength(p) == 0;
+    internal static unsafe int GetLength(CSimpleStringT* p) => *(int*)(*(int*)p - 12);
+    internal static unsafe char* GetBuffer(CSimpleStringT* p, int nMinBufferLength) => PrepareWrite(p, nMinBufferLength);
+    internal static unsafe void ReleaseBuffer(CSimpleStringT* p, int nNewLength) {
         char* chars = (char*)*(int*)p;
         if (nNewLength == -1) {
             nNewLength = new string(chars).Length;
@@ -147,23 +147,23 @@ internal partial class Module1
         *(int*)((nint)chars - 12) = nNewLength;
         chars[nNewLength] = '\0';
     }
-    internal static unsafe int ReverseFind(al* p, char ch) => CStringText(p).LastIndexOf(ch);
-    internal static unsafe void Truncate(dz* p, int nNewLength) {
-        PrepareWrite((bh*)p, nNewLength);
+    internal static unsafe int ReverseFind(CStringT* p, char ch) => CStringText(p).LastIndexOf(ch);
+    internal static unsafe void Truncate(CSimpleStringT* p, int nNewLength) {
+        PrepareWrite(p, nNewLength);
         ReleaseBuffer(p, nNewLength);
     }
-    internal static unsafe void Empty(dz* p) => SetCString((al*)p, "");
-    internal static unsafe void Reallocate(bh* p, int nLength) {
+    internal static unsafe void Empty(CSimpleStringT* p) => SetCString((CStringT*)p, "");
+    internal static unsafe void Reallocate(CSimpleStringT* p, int nLength) {
         char* chars = (char*)((byte*)_recalloc(*(int*)p - 16, (uint)(16 + nLength * 2 + 2), 1u) + 16);
         *(int*)((nint)chars - 8) = nLength;
         *(int*)p = (int)chars;
     }
-    internal static unsafe void Fork(bh* p, int nLength) {
-        int length = GetLength((dz*)p);
+    internal static unsafe void Fork(CSimpleStringT* p, int nLength) {
+        int length = GetLength(p);
         char* chars = NewCStringData(Math.Max(length, nLength));
         Buffer.MemoryCopy((char*)*(int*)p, chars, length * 2 + 2, length * 2 + 2);
         *(int*)((nint)chars - 12) = length;
-        Destruct((al*)p);
+        Destruct((CStringT*)p);
         *(int*)p = (int)chars;
     }
 
@@ -171,10 +171,10 @@ internal partial class Module1
         SysFreeString(*(int*)p);
         *(int*)p = (int)SysAllocString(text);
     }
-    internal static unsafe void Assign(ax* p, IDispatch* value) => *(int*)p = (int)value;
+    internal static unsafe void Assign(CComPtr* p, IDispatch* value) => *(int*)p = (int)value;
 
     /// <summary>CComEnumImpl's cleanup: the copied array (begin at +8) is freed when owned (+20).</summary>
-    internal static unsafe void Destruct(db* p) {
+    internal static unsafe void Destruct(CComEnumImpl* p) {
         if ((*(int*)((nint)p + 20) & 2) != 0) {
             free(*(int*)((nint)p + 8));
         }

@@ -6,20 +6,21 @@ namespace ATL
     internal struct CStringData { } internal struct CWndProcThunk { } internal struct _ATL_MSG { }
     internal struct _ATL_CATMAP_ENTRY { } internal struct CRegKey { } internal struct CRegObject { }
     internal struct CRegParser { internal struct CParseBuffer { } } internal struct CExpansionVector { }
-    internal struct al { } internal struct ax { } internal struct bh { } internal struct bl { } internal struct bn { }
-    internal struct bp { } internal struct co { } internal struct cp { } internal struct cr { } internal struct cu { }
-    internal struct cv { } internal struct cw { } internal struct cz { } internal struct da { } internal struct db { }
-    internal struct dc { } internal struct dd { } internal struct de { } internal struct dk { } internal struct dl { }
+    internal struct CStringT { } internal struct CComPtr { } internal struct CSimpleStringT { } internal struct CWindowImplBaseT { } internal struct bn { }
+    internal struct IDispatchImpl { } internal struct CPathT { } internal struct CDialogImpl { } internal struct cr { }
+    internal struct CComSafeArray { } internal struct da { } internal struct CComEnumImpl { }
+    internal struct dc { } internal struct dd { } internal struct de { } internal struct dk { } internal struct CDialogImplBaseT { }
     internal struct dr { } internal struct ds { } internal struct dt { } internal struct du { }
-    internal struct dv { internal struct dx { } } internal struct dy { } internal struct dz { } internal struct ec { }
-    internal struct ee { } internal struct eg { } internal struct eh { } internal struct ei { } internal struct ej { }
-    internal struct jo { } internal struct jr { } internal struct js { } internal struct ju { } internal struct jw { }
-    internal struct jy { } internal struct kl { } internal struct kn { }
+    internal struct CSimpleMap { internal struct Wrapper { } } internal struct CSimpleArray { } internal struct ec { }
+    internal struct CComEnum { } internal struct eg { } internal struct eh { } internal struct ei { } internal struct CComCritSecLock { }
+    internal struct jo { } internal struct jr { } internal struct MenuItemVector { } internal struct ju { } internal struct jw { }
+    internal struct jy { } internal struct kn { }
 }
 // The files import std; its vector lives in the ATL-named structs above.
 namespace std { internal struct allocator { } }
 
-internal struct ct { } internal struct ek { }
+// gcroot<T>: a GCHandle to a T in an int field.
+internal struct gcroot<T> { } internal struct FilterListIterator { }
 internal struct CWnd { } internal struct CDialog { } internal struct CEdit { } internal struct CListCtrl { }
 internal struct CTreeCtrl { } internal struct CMapStringToPtr { } internal struct CRuntimeClass { }
 internal struct COleControlSite { } internal struct AFX_MSGMAP { } internal struct CPoint { }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Evernote.EDAM.Type;
+using EvernoteSharp;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,7 +42,7 @@ public unsafe class JobTests : IDisposable
     private CEvernoteWrapper* Wrapper => Module1.NoteStore(connector, (uint)owner);
 
     private static uint CString(string text) {
-        ATL.al* p = (ATL.al*)Module1.malloc(4);
+        ATL.CStringT* p = (ATL.CStringT*)Module1.malloc(4);
         Module1.SetCString(p, text);
         return (uint)p;
     }
@@ -103,7 +104,7 @@ public unsafe class JobTests : IDisposable
 
     [Fact]
     public void SignInAndListNotes() {
-        Notebook work = Module1.Target((ATL.cw*)((nint)Wrapper + 8)).ListNotebooks().Single();
+        Notebook work = Module1.Target((gcroot<NoteStoreWrapper>*)((nint)Wrapper + 8)).ListNotebooks().Single();
         Assert.Equal(new[] { "Budget", "Minutes" }, Module1.GetAllNotes(Wrapper, work).Select(n => n.Title));
         Note budget = Module1.GetNote(Wrapper, CString("Work/Budget"), true);
         Assert.Equal("<en-note>budget</en-note>", budget.Content);
@@ -118,7 +119,7 @@ public unsafe class JobTests : IDisposable
         for (int note = 0; note < 60; note++) {
             Directory.CreateDirectory(Path.Combine(root, "Many", "note" + note.ToString("D2")));
         }
-        Notebook many = Module1.Target((ATL.cw*)((nint)Wrapper + 8)).ListNotebooks().First(n => n.Name == "Many");
+        Notebook many = Module1.Target((gcroot<NoteStoreWrapper>*)((nint)Wrapper + 8)).ListNotebooks().First(n => n.Name == "Many");
         Assert.Equal(Enumerable.Range(0, 60).Select(n => "note" + n.ToString("D2")), Module1.GetAllNotes(Wrapper, many).Select(n => n.Title));
     }
 
@@ -210,9 +211,9 @@ public unsafe class JobTests : IDisposable
         Module1.CreateInstance((void*)0, IUnknown(), &unknown);
         connector = (CConnector*)unknown;
         Document* empty = (Document*)Module1.malloc(32);
-        Module1.SetCString((ATL.al*)((nint)empty + 16), "");
+        Module1.SetCString((ATL.CStringT*)((nint)empty + 16), "");
         Module1.DeleteLocalCopy(empty);
-        Assert.True(Module1.IsEmpty((ATL.dz*)((nint)empty + 16)));
+        Assert.True(Module1.IsEmpty((ATL.CSimpleStringT*)((nint)empty + 16)));
     }
 
     [Fact]
@@ -225,7 +226,7 @@ public unsafe class JobTests : IDisposable
             Assert.Equal(1, Module1.RunCommand(connector, Module1.SaveCommand, (uint)owner, id, (char**)0));
             Assert.Equal(-2147024809, Module1.RunCommand(connector, 3, (uint)owner, id, (char**)0));
         }
-        Resource stored = Module1.Target((ATL.cw*)((nint)Wrapper + 8)).GetNote("Work/Copy", true).Resources.Single();
+        Resource stored = Module1.Target((gcroot<NoteStoreWrapper>*)((nint)Wrapper + 8)).GetNote("Work/Copy", true).Resources.Single();
         Assert.Equal(("Budget.pdf", "application/pdf", "%PDF budget"), (stored.Attributes.FileName, stored.Mime, System.Text.Encoding.UTF8.GetString(stored.Data.Body)));
         Assert.Equal(3, Directory.GetDirectories(Path.Combine(root, "Work")).Length);
         Assert.Equal("text/plain", Module1.GetMimeType(Module1.GetMimeTypes(), ".TXT"));

@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Evernote.EDAM.Type;
+using EvernoteSharp;
 
 internal static unsafe class Program
 {
@@ -62,9 +63,9 @@ internal static unsafe class Program
 
         Console.WriteLine("== 5. sign in and list a notebook's notes");
         CEvernoteWrapper* wrapper = Module1.NoteStore(connector, (uint)owner);
-        Notebook work = Module1.Target((ATL.cw*)((nint)wrapper + 8)).ListNotebooks()[0];
+        Notebook work = Module1.Target((gcroot<NoteStoreWrapper>*)((nint)wrapper + 8)).ListNotebooks()[0];
         Console.WriteLine($"notes of {work.Name}: " + string.Join(", ", Module1.GetAllNotes(wrapper, work).Select(n => n.Title + " (" + n.Guid + ")")));
-        ATL.al* guid = (ATL.al*)Module1.malloc(4);
+        ATL.CStringT* guid = (ATL.CStringT*)Module1.malloc(4);
         Module1.SetCString(guid, "Work/Budget");
         Note budget = Module1.GetNote(wrapper, (uint)guid, true);
         Console.WriteLine($"GetNote: {budget.Title}, content {budget.Content}, attachments " + string.Join(", ", budget.Resources.Select(r => Module1.GetResourceName(wrapper, r))));
@@ -97,7 +98,7 @@ internal static unsafe class Program
         Module1.UserInput.Enqueue((1000, 0u, 0u, "Budget copy"));
         Module1.UserInput.Enqueue((0, 273u, 1u, null));
         Console.WriteLine("save: " + Hr(Module1.RunCommand(connector, Module1.SaveCommand, (uint)owner, docId, (char**)0)));
-        Note stored = Module1.Target((ATL.cw*)((nint)wrapper + 8)).GetNote("Work/Budget copy", true);
+        Note stored = Module1.Target((gcroot<NoteStoreWrapper>*)((nint)wrapper + 8)).GetNote("Work/Budget copy", true);
         Console.WriteLine($"stored: {stored.Title}, " + string.Join(", ", stored.Resources.Select(r => $"{r.Attributes.FileName} {r.Mime}, {r.Data.Body.Length} bytes, MD5 {BitConverter.ToString(r.Data.BodyHash)} (the service refuses one that does not match)")));
         Console.WriteLine("MIME type of an extension the table lacks (.xyz): " + Module1.GetMimeType(Module1.GetMimeTypes(), ".xyz"));
 
