@@ -38,10 +38,10 @@ internal partial class Module1
     internal static unsafe int SaveObject(ATL.CAxHostWindow* p) {
         return -2147467263;
     }
-    internal static unsafe int GetMoniker(ATL.CAxHostWindow* p, uint A_0, uint A_1, IMoniker** A_2) {
+    internal static unsafe int GetMoniker(ATL.CAxHostWindow* p, uint dwAssign, uint dwWhichMoniker, IMoniker** ppmk) {
         return -2147467263;
     }
-    internal static unsafe int OnShowWindow(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int OnShowWindow(ATL.CAxHostWindow* p, int fShow) {
         return -2147467263;
     }
     internal static unsafe int RequestNewObjectLayout(ATL.CAxHostWindow* p) {
@@ -54,7 +54,7 @@ internal partial class Module1
         *(int*)phwnd = *(int*)((nint)p - 40);
         return 0;
     }
-    internal static unsafe int ContextSensitiveHelp(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int ContextSensitiveHelp(ATL.CAxHostWindow* p, int fEnterMode) {
         return -2147467263;
     }
     internal static unsafe int CanInPlaceActivate(ATL.CAxHostWindow* p) {
@@ -64,10 +64,10 @@ internal partial class Module1
         *(int*)((nint)p + 108) = *(int*)((nint)p + 108) | 2;
         return 0;
     }
-    internal static unsafe int Scroll(ATL.CAxHostWindow* p, tagSIZE A_0) {
+    internal static unsafe int Scroll(ATL.CAxHostWindow* p, tagSIZE scrollExtent) {
         return -2147467263;
     }
-    internal static unsafe int OnUIDeactivate(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int OnUIDeactivate(ATL.CAxHostWindow* p, int fUndoable) {
         *(int*)((nint)p + 108) = *(int*)((nint)p + 108) & -3;
         return 0;
     }
@@ -114,10 +114,10 @@ internal partial class Module1
         InvalidateRgn((HWND__*)*(int*)((nint)p - 40), hRGN, fErase);
         return 0;
     }
-    internal static unsafe int ScrollRect(ATL.CAxHostWindow* p, int A_0, int A_1, tagRECT* A_2, tagRECT* A_3) {
+    internal static unsafe int ScrollRect(ATL.CAxHostWindow* p, int dx, int dy, tagRECT* pRectScroll, tagRECT* pRectClip) {
         return 0;
     }
-    internal static unsafe int AdjustRect(ATL.CAxHostWindow* p, tagRECT* A_0) {
+    internal static unsafe int AdjustRect(ATL.CAxHostWindow* p, tagRECT* prc) {
         return 0;
     }
     internal static unsafe int OnDefWindowMessage(ATL.CAxHostWindow* p, uint msg, uint wParam, int lParam, int* plResult) {
@@ -127,13 +127,13 @@ internal partial class Module1
     internal static unsafe int OnControlInfoChanged(ATL.CAxHostWindow* p) {
         return 0;
     }
-    internal static unsafe int LockInPlaceActive(ATL.CAxHostWindow* p, int A_0) {
+    internal static unsafe int LockInPlaceActive(ATL.CAxHostWindow* p, int fLock) {
         return 0;
     }
-    internal static unsafe int TransformCoords(ATL.CAxHostWindow* p, _POINTL* A_0, tagPOINTF* A_1, uint A_2) {
+    internal static unsafe int TransformCoords(ATL.CAxHostWindow* p, _POINTL* pPtlHimetric, tagPOINTF* pPtfContainer, uint dwFlags) {
         return -2147467263;
     }
-    internal static unsafe int TranslateAccelerator(ATL.CAxHostWindow* p, tagMSG* A_0, uint A_1) {
+    internal static unsafe int TranslateAccelerator(ATL.CAxHostWindow* p, tagMSG* pMsg, uint grfModifiers) {
         return 1;
     }
     internal static unsafe int OnFocus(ATL.CAxHostWindow* p, int fGotFocus) {
@@ -143,17 +143,17 @@ internal partial class Module1
     internal static unsafe int ShowPropertyFrame(ATL.CAxHostWindow* p) {
         return -2147467263;
     }
-    internal static unsafe void OnDataChange(ATL.CAxHostWindow* p, tagFORMATETC* A_0, tagSTGMEDIUM* A_1) {
+    internal static unsafe void OnDataChange(ATL.CAxHostWindow* p, tagFORMATETC* pFormatetc, tagSTGMEDIUM* pStgmed) {
     }
-    internal static unsafe void OnViewChange(ATL.CAxHostWindow* p, uint A_0, int A_1) {
+    internal static unsafe void OnViewChange(ATL.CAxHostWindow* p, uint dwAspect, int lindex) {
     }
-    internal static unsafe void OnRename(ATL.CAxHostWindow* p, IMoniker* A_0) {
+    internal static unsafe void OnRename(ATL.CAxHostWindow* p, IMoniker* pmk) {
     }
     internal static unsafe void OnSave(ATL.CAxHostWindow* p) {
     }
     internal static unsafe void OnClose(ATL.CAxHostWindow* p) {
     }
-    internal static unsafe int ParseDisplayName(ATL.CAxHostWindow* p, IBindCtx* A_0, char* A_1, uint* A_2, IMoniker** A_3) {
+    internal static unsafe int ParseDisplayName(ATL.CAxHostWindow* p, IBindCtx* pbc, char* pszDisplayName, uint* pchEaten, IMoniker** ppmkOut) {
         return -2147467263;
     }
     internal static unsafe int LockContainer(ATL.CAxHostWindow* p, int fLock) {
@@ -248,7 +248,7 @@ internal partial class Module1
     internal static unsafe void Destruct(ATL.CPathT* p) {
         Destruct((ATL.CStringT*)p);
     }
-    internal static unsafe void OnDoubleClick(ListCtrlEx* p, tagNMHDR* __unnamed000, int* pResult) {
+    internal static unsafe void OnDoubleClick(ListCtrlEx* p, tagNMHDR* pNMHDR, int* pResult) {
         int selectedIndex = GetSelectedRow(p);
         if (selectedIndex != -1) {
             SendMessageW((HWND__*)*(int*)((nint)FromHandle(GetParent((HWND__*)*(int*)((nint)p + 32))) + 32), RowPickedMessage, (uint)selectedIndex, 0);
@@ -537,7 +537,7 @@ internal partial class Module1
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe void OnFinalMessage(ATL.CDialogImplBaseT* p, HWND__* A_0) {
+    internal static unsafe void OnFinalMessage(ATL.CDialogImplBaseT* p, HWND__* hWnd) {
     }
     internal static unsafe void Destruct(ATL.CDialogImplBaseT* p) {
         uint thunkData;
@@ -547,7 +547,7 @@ internal partial class Module1
             AtlThunk_FreeData(thunkData);
         }
     }
-    internal static unsafe void OnFinalMessage(ATL.CWindowImplBaseT* p, HWND__* A_0) {
+    internal static unsafe void OnFinalMessage(ATL.CWindowImplBaseT* p, HWND__* hWnd) {
     }
     internal static unsafe int DefWindowProc(ATL.CWindowImplBaseT* p) {
         // Without a current message the default result is 0.
