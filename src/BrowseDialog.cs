@@ -11,7 +11,7 @@ using EvernoteSharp;
 /// (note guid CString, attachment name CString), +188 the row count, +192 the notebook tree. The
 /// controls are MFC objects of 36 bytes, m_hWnd at +32.
 /// </summary>
-internal partial class Module1
+internal partial class ConnectorModule
 {
     internal static readonly uint RowPickedMessage = RegisterWindowMessageW("ListCtrlEx row picked");
     private static unsafe AFX_MSGMAP* listCtrlExMessageMap, fileNameEditMessageMap;

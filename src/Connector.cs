@@ -13,7 +13,7 @@ using EvernoteSharp;
 /// +12 MD5 provider), +96 DocumentMap. A Document: +0 open mode, +4 local file, +12 title, +16 the
 /// path that DeleteLocalCopy removes, +28 closed flag.
 /// </summary>
-internal partial class Module1
+internal partial class ConnectorModule
 {
     internal static unsafe void* AtlModule; // ATL's module object: the registrar reads nothing from it here
     internal static uint ResourceIdOffset;

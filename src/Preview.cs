@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using ATL;
 using Evernote.EDAM.Type;
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
     /// <summary>
     /// Previews a note in the web browser control: CWebBrowser2 on a CHtmlControlSite, inside an

@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using ATL;
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
     internal static readonly List<string> BrowserControlProperties = new List<string>();
 

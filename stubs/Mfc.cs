@@ -5,7 +5,7 @@
 using System;
 using ATL;
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
     private static unsafe tagMSG* currentMessage;
     private static unsafe CRuntimeClass* cwndRuntimeClass;

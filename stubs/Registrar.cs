@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using ATL;
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
     internal static unsafe int ClearReplacements(CExpansionVector* p) {
         for (int i = 0; i < *(int*)((nint)p + 8); i++) {
@@ -22,14 +22,14 @@ internal partial class Module1
 
     internal static unsafe int UpdateRegistryFromResource(void* module, uint nResID, int bRegister, int pMapEntries) {
         CRegObject* registrar = (CRegObject*)malloc(16);
-        string path = typeof(Module1).Assembly.Location;
+        string path = typeof(ConnectorModule).Assembly.Location;
         char* key = (char*)malloc(14), value = (char*)malloc((uint)path.Length * 4 + 2);
         Marshal.Copy("Module".ToCharArray(), 0, (System.IntPtr)key, 6);
         fixed (char* module_ = path) {
             EscapeSingleQuote(value, (uint)path.Length * 2 + 1, module_);
         }
         Add((CSimpleMap*)((nint)registrar + 4), &key, &value);
-        string script = new StreamReader(typeof(Module1).Assembly.GetManifestResourceStream(nResID + ".rgs")).ReadToEnd();
+        string script = new StreamReader(typeof(ConnectorModule).Assembly.GetManifestResourceStream(nResID + ".rgs")).ReadToEnd();
         List<string> tokens = Regex.Matches(script, @"'(?:[^']|'')*'|\{[^\s{}]+\}|[{}=]|[^\s{}=']+").Cast<Match>().Select(m => m.Value).ToList();
         int next = 2; // the root key HKCR and its brace
         UpdateRegistryKeys(registrar, tokens, ref next, HKEY_CLASSES_ROOT, bRegister != 0 ? 1 : 2);

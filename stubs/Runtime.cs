@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using ATL;
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
     [DllImport("libc")]
     private static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, IntPtr offset);

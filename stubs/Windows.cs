@@ -20,7 +20,7 @@ internal sealed class StandInWindow
     internal readonly List<(string Text, int State, int Data)> Items = new List<(string, int, int)>();
 }
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
     internal static readonly Dictionary<int, StandInWindow> Windows = new Dictionary<int, StandInWindow>();
     /// <summary>The user's input for the next modal loop: control id (0: the focused window), message, wParam, text.</summary>

@@ -10,7 +10,7 @@ using Evernote.EDAM.NoteStore;
 using Evernote.EDAM.Type;
 using EvernoteSharp;
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
   internal static unsafe void Close(CRegKey* p)
   {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-internal partial class Module1
+internal partial class ConnectorModule
 {
     internal static unsafe int get_AllowShowUI(ATL.CAxHostWindow* p, short* pbAllowShowUI) {
         if (pbAllowShowUI == (short*)0) {
