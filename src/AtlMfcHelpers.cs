@@ -6,7 +6,7 @@ using System.Text;
 internal partial class ConnectorModule
 {
     internal static unsafe int get_AllowShowUI(ATL.CAxHostWindow* p, short* pbAllowShowUI) {
-        if (pbAllowShowUI == (short*)0) {
+        if (pbAllowShowUI == null) {
             return -2147467261;
         }
         int allowValue = -1;
@@ -15,8 +15,7 @@ internal partial class ConnectorModule
         if ((*(int*)((nint)p + 124) & 64) == 0) {
             allowValue = ~allowValue;
         }
-        short allowShowUI = (short)allowValue;
-        *pbAllowShowUI = allowShowUI;
+        *pbAllowShowUI = (short)allowValue;
         return 0;
     }
     internal static unsafe int put_OptionKeyPath(ATL.CAxHostWindow* p, char* bstrOptionKeyPath) {
@@ -24,7 +23,7 @@ internal partial class ConnectorModule
         return 0;
     }
     internal static unsafe int get_OptionKeyPath(ATL.CAxHostWindow* p, char** pbstrOptionKeyPath) {
-        if (pbstrOptionKeyPath == (char**)0) {
+        if (pbstrOptionKeyPath == null) {
             return -2147467261;
         }
         char* optionKeyPath = (char*)*(int*)((nint)p + 156);
@@ -48,7 +47,7 @@ internal partial class ConnectorModule
         return -2147467263;
     }
     internal static unsafe int GetWindow(ATL.CAxHostWindow* p, HWND__** phwnd) {
-        if (phwnd == (HWND__**)0) {
+        if (phwnd == null) {
             return -2147467259;
         }
         *(int*)phwnd = *(int*)((nint)p - 40);
@@ -164,7 +163,7 @@ internal partial class ConnectorModule
         // When flag 16 is set, the window is detached instead of destroyed, and the flag is
         // cleared only if detaching returned an object.
         if ((*(int*)((nint)p + 200) & 16) != 0) {
-            if (UnsubclassWindow((ATL.CWindowImplBaseT*)p, (HWND__*)1) != (IUnknown*)0) {
+            if (UnsubclassWindow((ATL.CWindowImplBaseT*)p, (HWND__*)1) != null) {
                 *(int*)((nint)p + 200) = *(int*)((nint)p + 200) & -17;
             }
         } else {
@@ -186,10 +185,10 @@ internal partial class ConnectorModule
     /// 2540 at 96 DPI gives 96 px. MulDiv rounds and avoids intermediate overflow.
     /// </summary>
     internal static unsafe void AtlHiMetricToPixel(tagSIZE* lpSizeInHiMetric, tagSIZE* lpSizeInPix) {
-        if (lpSizeInHiMetric == (tagSIZE*)0) {
+        if (lpSizeInHiMetric == null) {
             AtlThrow(-2147467261);
         }
-        if (lpSizeInPix == (tagSIZE*)0) {
+        if (lpSizeInPix == null) {
             AtlThrow(-2147467261);
         }
         // The screen DC is released before the math, since only the DPI values are needed.
@@ -205,10 +204,10 @@ internal partial class ConnectorModule
     /// Inverse of AtlHiMetricToPixel: pixels are converted to HIMETRIC, so 96 px at 96 DPI gives 2540.
     /// </summary>
     internal static unsafe void AtlPixelToHiMetric(tagSIZE* lpSizeInPix, tagSIZE* lpSizeInHiMetric) {
-        if (lpSizeInPix == (tagSIZE*)0) {
+        if (lpSizeInPix == null) {
             AtlThrow(-2147467261);
         }
-        if (lpSizeInHiMetric == (tagSIZE*)0) {
+        if (lpSizeInHiMetric == null) {
             AtlThrow(-2147467261);
         }
         HDC__* dc = GetDC((HWND__*)0);
@@ -390,7 +389,7 @@ internal partial class ConnectorModule
             *(int*)((nint)result - 4) = (int)rawBlock;
         } else {
             result = @new(size);
-            if (result == (void*)0) {
+            if (result == null) {
                 _invalid_parameter_noinfo_noreturn();
             }
         }
@@ -453,7 +452,7 @@ internal partial class ConnectorModule
     internal static unsafe gcroot<string>* Assign(gcroot<string>* p, string t) {
         nint handlePointer = new System.IntPtr(*(int*)p);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)handlePointer;
-        handle.Target = (object)t;
+        handle.Target = t;
         return p;
     }
     [System.Security.SecurityCritical]
@@ -468,7 +467,7 @@ internal partial class ConnectorModule
     [System.Security.SecuritySafeCritical]
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe gcroot<string>* Construct(gcroot<string>* p) {
-        System.IntPtr handlePointer = (nint)System.Runtime.InteropServices.GCHandle.Alloc((object)null);
+        System.IntPtr handlePointer = (nint)System.Runtime.InteropServices.GCHandle.Alloc(null);
         *(int*)p = (int)handlePointer.ToPointer();
         return p;
     }
@@ -496,7 +495,7 @@ internal partial class ConnectorModule
     }
     internal static unsafe void Destruct(ATL.da* p) {
         void* block = *(void**)p;
-        if (block != (void*)0) {
+        if (block != null) {
             block = (void*)((nint)block - 8);
             // The block is freed only when the marker 8 bytes before the pointer matches; the
             // pointer is always cleared afterwards.
@@ -523,7 +522,7 @@ internal partial class ConnectorModule
         return (uint)(*(int*)((nint)p + 4));
     }
     internal static unsafe int GetTypeInfoCount(ATL.IDispatchImpl* p, uint* pctinfo) {
-        if (pctinfo == (uint*)0) {
+        if (pctinfo == null) {
             return -2147467261;
         }
         *(int*)pctinfo = 1;
@@ -553,7 +552,7 @@ internal partial class ConnectorModule
         // Without a current message the default result is 0.
         ATL._ATL_MSG* currentMessage = (ATL._ATL_MSG*)*(int*)((nint)p + 24);
         int result = 0;
-        if (currentMessage != (ATL._ATL_MSG*)0) {
+        if (currentMessage != null) {
             uint message, wParam;
             int lParam = *(int*)((nint)currentMessage + 12);
             wParam = (uint)(*(int*)((nint)currentMessage + 8));
@@ -625,17 +624,13 @@ internal partial class ConnectorModule
         ATL.CStringData* data = (ATL.CStringData*)(*(int*)p - 16);
         int allocLength;
         int currentLength = *(int*)((nint)data + 4);
-        int requiredLength;
         // The new length is never below the current length, so existing text is kept.
-        if (currentLength <= nLength) {
-            requiredLength = nLength;
-        } else {
-            requiredLength = currentLength;
+        if (currentLength > nLength) {
+            nLength = currentLength;
         }
-        nLength = requiredLength;
         // Shared data (reference count above 1) is always copied, never grown in place, so other
         // holders keep their text.
-        if ((byte)(*(int*)((nint)data + 12) > 1 ? 1 : 0) != 0) {
+        if (*(int*)((nint)data + 12) > 1) {
             Fork(p, nLength);
         } else {
             allocLength = *(int*)((nint)data + 8);
@@ -649,13 +644,9 @@ internal partial class ConnectorModule
                 } else {
                     newLength = newLength / 2 + newLength;
                 }
-                int grownLength;
-                if (newLength >= nLength) {
-                    grownLength = newLength;
-                } else {
-                    grownLength = nLength;
+                if (newLength < nLength) {
+                    newLength = nLength;
                 }
-                newLength = grownLength;
                 Reallocate(p, newLength);
             }
         }
@@ -698,21 +689,13 @@ internal partial class ConnectorModule
         uint skipped, remaining;
         int current = *(int*)((nint)p + 16);
         remaining = (uint)(*(int*)((nint)p + 12) - current >> 2);
-        uint count;
         if (celt <= remaining) {
-            count = celt;
+            skipped = celt;
         } else {
-            count = remaining;
+            skipped = remaining;
         }
-        skipped = count;
         *(int*)((nint)p + 16) = (int)skipped * 4 + current;
-        int result;
-        if (celt != skipped) {
-            result = 1;
-        } else {
-            result = 0;
-        }
-        return result;
+        return celt != skipped ? 1 : 0;
     }
     internal static unsafe Filter* Dereference(FilterListIterator* p) {
         // A null node is rejected; the payload starts 8 bytes into the node.
@@ -725,13 +708,13 @@ internal partial class ConnectorModule
     internal static unsafe void PlacementDelete(void* location, ushort* value) {
     }
     internal static unsafe void AtlConvAllocMemory(char** ppBuff, int nLength, char* pszFixedBuffer, int nFixedBufferLength) {
-        if (ppBuff == (char**)0) {
+        if (ppBuff == null) {
             AtlThrow(-2147024809);
         }
         if (nLength < 0) {
             AtlThrow(-2147024809);
         }
-        if (pszFixedBuffer == (char*)0) {
+        if (pszFixedBuffer == null) {
             AtlThrow(-2147024809);
         }
         // The buffer either points at the caller's fixed array or owns heap memory. It must move
@@ -743,7 +726,7 @@ internal partial class ConnectorModule
                 // The reallocation counts 2-byte characters, so nLength is a character count, not
                 // a byte count.
                 char* newBuffer = (char*)_recalloc(currentBuffer, (uint)nLength, 2u);
-                if (newBuffer == (char*)0) {
+                if (newBuffer == null) {
                     AtlThrow(-2147024882);
                 }
                 *(int*)ppBuff = (int)newBuffer;

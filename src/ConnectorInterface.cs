@@ -31,16 +31,16 @@ internal partial class ConnectorModule
     uint dwType)
   {
     // A null value string returns 13 rather than writing an empty value.
-    if (pszValue == (char *) null)
+    if (pszValue == null)
       return 13;
     char* end = pszValue;
-    if ((int) *(short *) pszValue != 0)
+    if (*(short *) pszValue != 0)
     {
       do
       {
         end++;
       }
-      while ((int) *(short *) end != 0);
+      while (*(short *) end != 0);
     }
     // Byte count is the string length rounded to whole UTF-16 units plus 2 for the terminator,
     // e.g. "ab" gives 4 + 2 = 6 bytes; the registry expects the null counted in the size.
@@ -49,7 +49,7 @@ internal partial class ConnectorModule
 
   internal static unsafe int SetMultiStringValue(CRegKey* p, char* pszValueName, char* pszValue)
   {
-    if (pszValue == (char *) null)
+    if (pszValue == null)
       return 13;
     uint totalBytes = 0;
     char* current = pszValue;
@@ -60,13 +60,13 @@ internal partial class ConnectorModule
     do
     {
       end = current;
-      if ((int) *(short *) current != 0)
+      if (*(short *) current != 0)
       {
         do
         {
           end++;
         }
-        while ((int) *(short *) end != 0);
+        while (*(short *) end != 0);
       }
       length = (uint) (((int) ((nint) end - (nint) current) >> 1) + 1);
       current += length;
@@ -97,7 +97,7 @@ internal partial class ConnectorModule
     void* pv = AtlCoTaskMemCAlloc((uint) nInitial, 2U);
     *(int *) ((nint) p + 8) = (int) pv;
     if (pv != null)
-      *(short *) pv = (short) 0;
+      *(short *) pv = 0;
     return p;
   }
 
@@ -119,7 +119,7 @@ internal partial class ConnectorModule
     // Hex digit value: '0'-'9' map to 0-9, 'A'-'F' (offsets 17-22) map to 10-15 via ch - 55,
     // 'a'-'f' (offsets 49-54) via ch - 87; any other character, including those below '0', yields
     // 0, which cannot be told apart from '0'.
-    int value = (int) ch - 48;
+    int value = ch - 48;
     switch (value)
     {
       case 0:
@@ -147,13 +147,13 @@ internal partial class ConnectorModule
         break;
       case 16:
         break;
-      case 17 /*0x11*/:
+      case 17:
       case 18:
       case 19:
       case 20:
       case 21:
       case 22:
-        return (byte) ((int) ch - 55);
+        return (byte) (ch - 55);
       case 23:
         break;
       case 24:
@@ -170,9 +170,9 @@ internal partial class ConnectorModule
         break;
       case 30:
         break;
-      case 31 /*0x1F*/:
+      case 31:
         break;
-      case 32 /*0x20*/:
+      case 32:
         break;
       case 33:
         break;
@@ -204,7 +204,7 @@ internal partial class ConnectorModule
         break;
       case 47:
         break;
-      case 48 /*0x30*/:
+      case 48:
         break;
       case 49:
       case 50:
@@ -212,7 +212,7 @@ internal partial class ConnectorModule
       case 52:
       case 53:
       case 54:
-        return (byte) ((int) ch - 87);
+        return (byte) (ch - 87);
     }
     return 0;
   }
@@ -247,7 +247,7 @@ internal partial class ConnectorModule
   /// </summary>
   internal static unsafe int blk(CConnector* p)
   {
-    *((sbyte *) p + 16 /*0x10*/) = (sbyte) 0;
+    *((sbyte *) p + 16) = 0;
     return 0;
   }
 
@@ -315,7 +315,7 @@ internal partial class ConnectorModule
   internal static unsafe int GetDocumentTitle(CConnector* p, char* docId, char** title)
   {
     Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
-    if (document == (Document *) null)
+    if (document == null)
       return -2147024809;
     *(int *) title = AllocSysString((CStringT *) ((nint) document + 12));
     return 0;
@@ -324,7 +324,7 @@ internal partial class ConnectorModule
   internal static unsafe int GetLocalFile(CConnector* p, char* docId, char** localFile)
   {
     Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
-    if (document == (Document *) null)
+    if (document == null)
       return -2147024809;
     *(int *) localFile = AllocSysString((CStringT *) ((nint) document + 4));
     return 0;
@@ -333,7 +333,7 @@ internal partial class ConnectorModule
   internal static unsafe int GetOpenMode(CConnector* p, char* docId, DMSConnector.OpenMode* mode)
   {
     Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
-    if (document == (Document *) null)
+    if (document == null)
       return -2147024809;
     *(int *) mode = *(int *) document;
     return 0;
@@ -345,9 +345,9 @@ internal partial class ConnectorModule
   internal static unsafe int CloseDocument(CConnector* p, char* docId)
   {
     Document* document = FindDocument((DocumentMap *) ((nint) p + 96), docId);
-    if (document == (Document *) null)
+    if (document == null)
       return -2147024809;
-    *((sbyte *) document + 28) = (sbyte) 1;
+    *((sbyte *) document + 28) = 1;
     return 0;
   }
 
@@ -398,7 +398,7 @@ internal partial class ConnectorModule
   [SecuritySafeCritical]
   internal static unsafe gcroot<NoteStoreWrapper>* Construct(gcroot<NoteStoreWrapper>* p)
   {
-    IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
+    IntPtr ptr = (IntPtr) GCHandle.Alloc(null);
     *(int *) p = (int) ptr.ToPointer();
     return p;
   }
@@ -609,7 +609,7 @@ internal partial class ConnectorModule
 
   internal static unsafe CRuntimeClass* GetWebBrowser2Class() => GetCWndClass();
 
-  internal static unsafe void MarkClosed(Document* p) => *((sbyte *) p + 28) = (sbyte) 1;
+  internal static unsafe void MarkClosed(Document* p) => *((sbyte *) p + 28) = 1;
 
   /// <summary>
   /// Deletes the local file, then trims the path at its last backslash and removes that directory;
@@ -633,7 +633,7 @@ internal partial class ConnectorModule
 
   internal static unsafe int IsEqualGUID(_GUID* rguid1, _GUID* rguid2)
   {
-    uint remaining = 16 /*0x10*/;
+    uint remaining = 16;
     byte* left = (byte*) rguid1;
     byte* right = (byte*) rguid2;
     // Compares the 16 GUID bytes in order, returning 1 only if all match.
@@ -654,11 +654,11 @@ internal partial class ConnectorModule
   /// </summary>
   internal static unsafe char* FindExtension(char* psz)
   {
-    if (psz == (char *) null)
-      return (char*) null;
+    if (psz == null)
+      return null;
     char* extension = (char*) null;
     ushort ch = *(ushort *) psz;
-    while (ch != (ushort) 0)
+    while (ch != 0)
     {
       switch (ch)
       {
@@ -678,12 +678,12 @@ internal partial class ConnectorModule
 
   internal static unsafe uint GetFileNameOffset(char* lpszPathName)
   {
-    if (lpszPathName == (char *) null)
+    if (lpszPathName == null)
       return 0;
     char* pszPrev = lpszPathName;
     char* pszNext = lpszPathName;
     ushort first = *(ushort *) lpszPathName;
-    if (first != (ushort) 0)
+    if (first != 0)
     {
       do
       {
@@ -703,7 +703,7 @@ internal partial class ConnectorModule
     }
     // Result is a character count up to just after the last '/', ':' or '\\', i.e. where the file
     // name starts; "c:\\a\\b.txt" gives 5.
-    return (uint) (int) ((nint) pszPrev - (nint) lpszPathName >> 1);
+    return (uint) ((nint) pszPrev - (nint) lpszPathName >> 1);
   }
 
   internal static unsafe void SetAt(CMapStringToPtr* p, char* key, void* newValue)
@@ -713,9 +713,8 @@ internal partial class ConnectorModule
 
   internal static unsafe string GetMimeType(MimeTypes* p, string ext)
   {
-    string mimeType = string.Empty;
     // Unknown extensions fall back to the generic binary MIME type.
-    return !Target((gcroot<Dictionary<string, string>> *) p).TryGetValue(ext, out mimeType) ? "application/octet-stream" : mimeType;
+    return !Target((gcroot<Dictionary<string, string>> *) p).TryGetValue(ext, out string mimeType) ? "application/octet-stream" : mimeType;
   }
 
   /// <summary>
@@ -796,7 +795,7 @@ internal partial class ConnectorModule
           // An empty page ends the loop so a total that shrinks during paging cannot spin forever.
           if (count <= 0)
             break;
-          allNotes.AddRange((IEnumerable<Note>) notes);
+          allNotes.AddRange(notes);
           remaining -= count;
           offset += count;
         }
@@ -830,7 +829,7 @@ internal partial class ConnectorModule
           return resource;
       }
     }
-    return (Resource) null;
+    return null;
   }
 
   [SecuritySafeCritical]
@@ -855,7 +854,7 @@ internal partial class ConnectorModule
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
-    gcHandle.Target = (object) value;
+    gcHandle.Target = value;
     return p;
   }
 
@@ -873,7 +872,7 @@ internal partial class ConnectorModule
   [SecuritySafeCritical]
   internal static unsafe gcroot<StoreFactory>* Construct(gcroot<StoreFactory>* p)
   {
-    IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
+    IntPtr ptr = (IntPtr) GCHandle.Alloc(null);
     *(int *) p = (int) ptr.ToPointer();
     return p;
   }
@@ -900,7 +899,7 @@ internal partial class ConnectorModule
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
-    gcHandle.Target = (object) value;
+    gcHandle.Target = value;
     return p;
   }
 
@@ -918,7 +917,7 @@ internal partial class ConnectorModule
   [SecuritySafeCritical]
   internal static unsafe gcroot<Dictionary<string, string>>* Construct(gcroot<Dictionary<string, string>>* p)
   {
-    IntPtr ptr = (IntPtr) GCHandle.Alloc((object) null);
+    IntPtr ptr = (IntPtr) GCHandle.Alloc(null);
     *(int *) p = (int) ptr.ToPointer();
     return p;
   }
@@ -937,7 +936,7 @@ internal partial class ConnectorModule
   {
     IntPtr ptr = new IntPtr(*(int *) p);
     GCHandle gcHandle = (GCHandle) ptr;
-    gcHandle.Target = (object) value;
+    gcHandle.Target = value;
     return p;
   }
 
@@ -962,7 +961,7 @@ internal partial class ConnectorModule
   /// <summary>
   /// Each menu item occupies 32 bytes, so the count is the byte span divided by 32.
   /// </summary>
-  internal static unsafe int GetCount(MenuItemList* p) => (*(int *) ((nint) p + 4) - *(int *) p) / 32 /*0x20*/;
+  internal static unsafe int GetCount(MenuItemList* p) => (*(int *) ((nint) p + 4) - *(int *) p) / 32;
 
   internal static unsafe void PushBack(MenuItemVector* p, MenuItem* _Val)
   {
@@ -977,7 +976,7 @@ internal partial class ConnectorModule
       // Storage is grown by one element only when full.
       if (last == (MenuItem*) *(int *) ((nint) p + 8))
         Grow(p, 1U);
-      MenuItem* source = (MenuItem*) (index * 32 /*0x20*/ + *(int *) p);
+      MenuItem* source = (MenuItem*) (index * 32 + *(int *) p);
       MenuItem* target = (MenuItem*) *(int *) ((nint) p + 4);
       MenuItem* placement = target;
       bool constructed = false;
@@ -1024,7 +1023,7 @@ internal partial class ConnectorModule
           delete((void*) placement, (void*) target);
       }
     }
-    *(int *) ((nint) p + 4) = *(int *) ((nint) p + 4) + 32 /*0x20*/;
+    *(int *) ((nint) p + 4) = *(int *) ((nint) p + 4) + 32;
   }
 
   internal static unsafe kn* End(MenuItemVector* p, kn* retstr)
