@@ -434,7 +434,7 @@ internal partial class ConnectorModule
     FreeHeap(p);
   }
 
-  internal static unsafe void Destruct(du* p)
+  internal static unsafe void Destruct(CComBSTR* p)
   {
     SysFreeString(*(int *) p);
     *(int *) p = 0;

@@ -10,7 +10,7 @@ namespace ATL
     internal struct IDispatchImpl { } internal struct CPathT { } internal struct CDialogImpl { } internal struct cr { }
     internal struct CComSafeArray { } internal struct da { } internal struct CComEnumImpl { }
     internal struct dc { } internal struct dd { } internal struct de { } internal struct dk { } internal struct CDialogImplBaseT { }
-    internal struct dr { } internal struct ds { } internal struct dt { } internal struct du { }
+    internal struct dr { } internal struct ds { } internal struct dt { }
     internal struct CSimpleMap { internal struct Wrapper { } } internal struct CSimpleArray { } internal struct ec { }
     internal struct CComEnum { } internal struct eg { } internal struct eh { } internal struct ei { } internal struct CComCritSecLock { }
     internal struct jo { } internal struct jr { } internal struct MenuItemVector { } internal struct ju { } internal struct jw { }
