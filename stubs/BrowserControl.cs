@@ -1,6 +1,6 @@
 // Stand-in for the web browser control, a host program that can't be had here: once hosted it
 // makes the calls that a hosted control makes on its site, and records what each answered.
-// COleControlSite::InvokeHelperV (InvokeHelperV) hands a property to it.
+// COleControlSite::InvokeHelperV hands a property to it.
 using System.Collections.Generic;
 using ATL;
 
