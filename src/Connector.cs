@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using ATL;
 using Evernote.EDAM.Type;
 using EvernoteSharp;
+using std;
 
 /// <summary>
 /// The connector object, CComObject&lt;CConnector&gt;: +4 reference count, +8 name, +16 flag byte,

@@ -13,11 +13,11 @@ namespace ATL
     internal struct dr { } internal struct ds { } internal struct dt { }
     internal struct CSimpleMap { internal struct Wrapper { } } internal struct CSimpleArray { } internal struct ec { }
     internal struct CComEnum { } internal struct eg { } internal struct eh { } internal struct ei { } internal struct CComCritSecLock { }
-    internal struct jo { } internal struct jr { } internal struct MenuItemVector { } internal struct ju { } internal struct jw { }
+    internal struct jo { } internal struct jr { } internal struct ju { } internal struct jw { }
     internal struct jy { } internal struct kn { }
 }
-// The files import std; its vector lives in the ATL-named structs above.
-namespace std { internal struct allocator { } }
+// The files import std: its vector of menu items.
+namespace std { internal struct MenuItemVector { } }
 
 // gcroot<T>: a GCHandle to a T in an int field.
 internal struct gcroot<T> { } internal struct FilterListIterator { }
