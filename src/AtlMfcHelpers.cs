@@ -255,8 +255,8 @@ internal partial class ConnectorModule
         *pResult = 0;
     }
     /// <summary>
-    /// Adds the want-all-keys code while Enter is the current message, so Enter reaches OnKeyDown instead
-    /// of closing the dialog.
+    /// Adds the want-all-keys code while Enter is the current message, so Enter reaches OnKeyDown
+    /// instead of closing the dialog.
     /// </summary>
     internal static unsafe uint OnGetDlgCode(ListCtrlEx* p) {
         uint code = (uint)Default((CWnd*)p);
@@ -473,8 +473,8 @@ internal partial class ConnectorModule
     }
     internal static unsafe int ProcessWindowMessage(ATL.CDialogImpl* p, HWND__* hWnd, uint uMsg, uint wParam, int lParam, int* lResult, uint dwMsgMapID) {
         if (dwMsgMapID == 0) {
-            // WM_INITDIALOG (272) triggers CenterWindow on the stored window, and WM_DESTROY (2) is marked
-            // as handled; all other messages are left unhandled.
+            // WM_INITDIALOG (272) triggers CenterWindow on the stored window, and WM_DESTROY (2) is
+            // marked as handled; all other messages are left unhandled.
             if (uMsg == 272) {
                 CenterWindow((ATL.CDialogImplBaseT*)p, (HWND__*)*(int*)((nint)p + 164));
                 *lResult = 1;

@@ -6,10 +6,10 @@ using EvernoteSharp;
 
 /// <summary>
 /// The browse dialog: +4 its window, +160 its result, +164 the owner it centers on, +168 the list
-/// (ListCtrlEx), +172 the file-name box (FileNameEdit), +176 the row picked through RowPickedMessage, +180 the
-/// first node of its filter list (next, previous, Filter: pattern CString), +184 one record a row
-/// (note guid CString, attachment name CString), +188 the row count, +192 the notebook tree. The
-/// controls are MFC objects of 36 bytes, m_hWnd at +32.
+/// (ListCtrlEx), +172 the file-name box (FileNameEdit), +176 the row picked through
+/// RowPickedMessage, +180 the first node of its filter list (next, previous, Filter: pattern
+/// CString), +184 one record a row (note guid CString, attachment name CString), +188 the row
+/// count, +192 the notebook tree. The controls are MFC objects of 36 bytes, m_hWnd at +32.
 /// </summary>
 internal partial class ConnectorModule
 {
