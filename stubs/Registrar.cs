@@ -25,8 +25,8 @@ internal partial class ConnectorModule
         string path = typeof(ConnectorModule).Assembly.Location;
         char* key = (char*)malloc(14), value = (char*)malloc((uint)path.Length * 4 + 2);
         Marshal.Copy("Module".ToCharArray(), 0, (System.IntPtr)key, 6);
-        fixed (char* module_ = path) {
-            EscapeSingleQuote(value, (uint)path.Length * 2 + 1, module_);
+        fixed (char* modulePath = path) {
+            EscapeSingleQuote(value, (uint)path.Length * 2 + 1, modulePath);
         }
         Add((CSimpleMap*)((nint)registrar + 4), &key, &value);
         string script = new StreamReader(typeof(ConnectorModule).Assembly.GetManifestResourceStream(nResID + ".rgs")).ReadToEnd();
@@ -90,8 +90,8 @@ internal partial class ConnectorModule
             } else {
                 byte[] bytes = type == "d" ? System.BitConverter.GetBytes(uint.Parse(expanded))
                     : Enumerable.Range(0, expanded.Length / 2).Select(i => (byte)(ChToByte(expanded[i * 2]) * 16 + ChToByte(expanded[i * 2 + 1]))).ToArray();
-                fixed (byte* bytes_ = bytes) {
-                    RegSetValueExW(*(int*)key, valueName, 0, type == "d" ? 4u : 3u, bytes_, (uint)bytes.Length);
+                fixed (byte* valueData = bytes) {
+                    RegSetValueExW(*(int*)key, valueName, 0, type == "d" ? 4u : 3u, valueData, (uint)bytes.Length);
                 }
             }
         }
